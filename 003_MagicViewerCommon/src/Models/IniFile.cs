@@ -1,0 +1,21 @@
+using System.Collections.Generic;
+
+namespace MagicViewerCommon.Models
+{
+    /// <summary>
+    /// classicProject.iniに使うファイルを扱うクラス
+    /// 
+    /// </summary>
+    public static class IniFile
+    {
+        /// <summary>
+        /// classicProject.iniの情報を
+        /// Key -> 値
+        /// Value -> 行番号とかそういう
+        /// に格納していったリスト
+        /// 
+        /// Sectionについてはゴミなので考えなくていい
+        /// </summary>
+        public static List<KeyValuePair<string, string>> InstallSectionDataList { get; set; }
+    }
+}
