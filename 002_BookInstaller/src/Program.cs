@@ -62,7 +62,7 @@ namespace BookInstaller
                         service.isDoubleClickInstall = true;
                         // Index and count of 0 mark a single-file install, unlike the 1-based
                         // numbering used in the DVD loop.
-                        if (service.InstallLocalTextbook(user, targetPath, 0, 0) == MagicViewerCommon.Enum.InstallResult.Succeeded)
+                        if (service.InstallLocalTextbook(user, targetPath, 0, 0) == MagicViewerCommon.Enum.InstallResult.Success)
                         {
                             Utils.ShowInfoMessage("インストールが完了しました。", "確認");
                         }
@@ -147,8 +147,8 @@ namespace BookInstaller
                             targetPath = Path.Combine(currentDir, kvp.Key + "." + Config.TextbookFileExtension);
                             MagicViewerCommon.Enum.InstallResult installResult = service.InstallLocalTextbook(user, targetPath, index, installBookList.Count);
                             // キャンセルまたは中断の場合は処理中止
-                            if (installResult == MagicViewerCommon.Enum.InstallResult.Canceled
-                                || installResult == MagicViewerCommon.Enum.InstallResult.Aborted)
+                            if (installResult == MagicViewerCommon.Enum.InstallResult.Cancel
+                                || installResult == MagicViewerCommon.Enum.InstallResult.Error)
                             {
                                 // A cancel or abort stops the rest of the list, and no completion
                                 // message is shown.

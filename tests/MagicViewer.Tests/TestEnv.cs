@@ -1,6 +1,10 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using MagicViewerCommon;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace MagicViewer.Tests
 {
@@ -9,6 +13,16 @@ namespace MagicViewer.Tests
     /// </summary>
     public static class TestEnv
     {
+        static TestEnv()
+        {
+            // テストのアプリドメインには起動アセンブリがないので、引数なしで何もしない Cleanup.exe を起動アセンブリにする
+            // （Config.AppViewerVersion は起動アセンブリの製品バージョンを読む）
+            if (System.Reflection.Assembly.GetEntryAssembly() == null)
+            {
+                AppDomain.CurrentDomain.ExecuteAssembly(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Cleanup.exe"));
+            }
+        }
+
         public static string NewTempDir()
         {
             var dir = Path.Combine(Path.GetTempPath(), "mvtest_" + Guid.NewGuid().ToString("N"));
@@ -17,9 +31,34 @@ namespace MagicViewer.Tests
         }
 
         /// <summary>
+        /// 新しいユーザーのように、空のホーム（アプリデータ）で始める
+        /// </summary>
+        public static string UseFreshProfile()
+        {
+            var home = NewTempDir();
+            Environment.SetEnvironmentVariable("HOME", home);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, ".config"));
+            Config.InstallType = Config.InstallTypeUser;
+            return home;
+        }
+
+        /// <summary>
         /// テスト対象と同じフォルダにある exe を mono で起動し、終了を待つ
         /// </summary>
         public static int RunExe(string exeName, string args, string home, int timeoutMs = 60000)
+        {
+            using (var p = StartExe(exeName, args, home))
+            {
+                if (!p.WaitForExit(timeoutMs))
+                {
+                    p.Kill();
+                    throw new TimeoutException(exeName);
+                }
+                return p.ExitCode;
+            }
+        }
+
+        public static Process StartExe(string exeName, string args, string home)
         {
             var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exeName);
             var psi = new ProcessStartInfo("mono", "\"" + exe + "\" " + args)
@@ -30,15 +69,7 @@ namespace MagicViewer.Tests
             psi.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(home, ".config");
             psi.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(home, ".local", "share");
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-            using (var p = Process.Start(psi))
-            {
-                if (!p.WaitForExit(timeoutMs))
-                {
-                    p.Kill();
-                    throw new TimeoutException(exeName);
-                }
-                return p.ExitCode;
-            }
+            return Process.Start(psi);
         }
     }
 }

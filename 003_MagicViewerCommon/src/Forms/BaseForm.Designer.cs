@@ -42,7 +42,7 @@ namespace MagicViewerCommon.Forms
             this.Name = "BaseForm";
             this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
             this.Load += new System.EventHandler(this.BaseForm_Load);
-            this.DpiChanged += new System.Windows.Forms.DpiChangedEventHandler(this.BaseForm_DpiChanged);
+            WhenDpiChangedSupported(() => this.DpiChanged += new System.Windows.Forms.DpiChangedEventHandler(this.BaseForm_DpiChanged));
             this.Move += new System.EventHandler(this.BaseForm_Move);
             this.Resize += new System.EventHandler(this.BaseForm_Resize);
             this.ResumeLayout(false);

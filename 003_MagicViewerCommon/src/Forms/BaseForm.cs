@@ -166,6 +166,18 @@ namespace MagicViewerCommon.Forms
             CurrentDpi = dpi;
         }
 
+        /// <summary>
+        /// DpiChanged イベントのあるフレームワーク（Windows の .NET Framework 4.7 以降）でだけ登録する
+        /// （Mono の WinForms にはこのイベントと型がない）
+        /// </summary>
+        protected void WhenDpiChangedSupported(Action subscribe)
+        {
+            if (typeof(Form).GetEvent("DpiChanged") != null)
+            {
+                subscribe();
+            }
+        }
+
         protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
         {
             return base.ProcessCmdKey(ref msg, keyData);

@@ -126,7 +126,7 @@ namespace MagicViewerCommon.Forms
             Text = "エスビューア";
             FormClosed += BookInstallForm_FormClosed;
             Load += BookInstallForm_Load;
-            DpiChanged += BookInstallForm_DpiChanged;
+            WhenDpiChangedSupported(() => DpiChanged += BookInstallForm_DpiChanged);
             MainPanel.ResumeLayout(false);
             MainPanel.PerformLayout();
             ResumeLayout(false);

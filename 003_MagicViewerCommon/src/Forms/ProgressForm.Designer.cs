@@ -129,7 +129,7 @@ namespace MagicViewerCommon.Forms
             StartPosition = System.Windows.Forms.FormStartPosition.CenterParent;
             Text = "エスビューア";
             Load += new System.EventHandler(ProgressForm_Load);
-            DpiChanged += ProgressForm_DpiChanged;
+            WhenDpiChangedSupported(() => DpiChanged += ProgressForm_DpiChanged);
             MainPanel.ResumeLayout(false);
             MainPanel.PerformLayout();
             ResumeLayout(false);

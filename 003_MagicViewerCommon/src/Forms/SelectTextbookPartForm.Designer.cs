@@ -182,7 +182,7 @@ namespace MagicViewerCommon.Forms
             this.MinimizeBox = false;
             this.Name = "SelectTextbookPartForm";
             this.Shown += new System.EventHandler(this.SelectTextbookPartForm_Shown);
-            this.DpiChanged += new System.Windows.Forms.DpiChangedEventHandler(this.SelectTextbookPartForm_DpiChanged);
+            WhenDpiChangedSupported(() => this.DpiChanged += new System.Windows.Forms.DpiChangedEventHandler(this.SelectTextbookPartForm_DpiChanged));
             this.MainPanel.ResumeLayout(false);
             this.MainPanel.PerformLayout();
             this.ButtonPanel.ResumeLayout(false);

@@ -1,0 +1,58 @@
+using System;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+
+namespace MagicViewerCommon.Extensions
+{
+    public static class ControlExtensions
+    {
+        /// <summary>
+        /// 必要ならUIスレッドで実行する
+        /// </summary>
+        public static void InvokeIfRequired(this Control control, Action action)
+        {
+            if (control.InvokeRequired)
+            {
+                control.Invoke(action);
+            }
+            else
+            {
+                action();
+            }
+        }
+
+        /// <summary>
+        /// 必要ならUIスレッドに非同期で渡す
+        /// </summary>
+        public static Task InvokeIfRequiredAsync(this Control control, Action action)
+        {
+            return control.InvokeIfRequiredAsync(() =>
+            {
+                action();
+                return Task.CompletedTask;
+            });
+        }
+
+        public static Task InvokeIfRequiredAsync(this Control control, Func<Task> func)
+        {
+            if (!control.InvokeRequired)
+            {
+                return func();
+            }
+            var completion = new TaskCompletionSource<bool>();
+            control.BeginInvoke(new Action(async () =>
+            {
+                try
+                {
+                    await func();
+                    completion.SetResult(true);
+                }
+                catch (Exception ex)
+                {
+                    completion.SetException(ex);
+                }
+            }));
+            return completion.Task;
+        }
+    }
+}

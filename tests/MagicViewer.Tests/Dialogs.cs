@@ -1,0 +1,90 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using MagicViewerCommon.Forms;
+
+namespace MagicViewer.Tests
+{
+    /// <summary>
+    /// テストが開いたダイアログに答える（モーダルのメッセージループで動くタイマー）
+    /// </summary>
+    public sealed class Dialogs : IDisposable
+    {
+        private readonly Timer _timer = new Timer { Interval = 100 };
+        private readonly HashSet<Form> _answered = new HashSet<Form>();
+        private readonly Func<Form, bool> _handler;
+
+        /// <summary>表示されたメッセージ（MessageForm の本文）</summary>
+        public List<string> Messages { get; } = new List<string>();
+
+        /// <summary>
+        /// handler が true を返したフォームには再度答えない。メッセージは既定で OK/はい で閉じる
+        /// </summary>
+        public Dialogs(Func<Form, bool> handler = null)
+        {
+            _handler = handler ?? (form => false);
+            _timer.Tick += (s, e) => Answer();
+            _timer.Start();
+        }
+
+        private void Answer()
+        {
+            foreach (var form in Application.OpenForms.Cast<Form>().ToList())
+            {
+                if (_answered.Contains(form) || !form.IsHandleCreated)
+                {
+                    continue;
+                }
+                if (_handler(form))
+                {
+                    _answered.Add(form);
+                }
+                else if (form is MessageForm)
+                {
+                    _answered.Add(form);
+                    Messages.Add(Get<Label>(form, "MessageLabel").Text);
+                    form.DialogResult = Get<Button>(form, "OkButton").DialogResult == DialogResult.OK ? DialogResult.OK : DialogResult.Yes;
+                }
+            }
+        }
+
+        /// <summary>
+        /// タイマーの処理を終えてから実行する（モーダルを開く操作はタイマーの中では行えない）
+        /// </summary>
+        public static void Later(Control control, Action action)
+        {
+            control.BeginInvoke(action);
+        }
+
+        /// <summary>
+        /// ボタンを押す（後で）
+        /// </summary>
+        public static bool Click(Form form, string buttonName)
+        {
+            var button = Get<Button>(form, buttonName);
+            Later(form, () => button.PerformClick());
+            return true;
+        }
+
+        public static T Get<T>(object target, string name)
+        {
+            for (var type = target.GetType(); type != null; type = type.BaseType)
+            {
+                var field = type.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+                if (field != null)
+                {
+                    return (T)field.GetValue(target);
+                }
+            }
+            throw new MissingFieldException(target.GetType().Name, name);
+        }
+
+        public void Dispose()
+        {
+            _timer.Stop();
+            _timer.Dispose();
+        }
+    }
+}
