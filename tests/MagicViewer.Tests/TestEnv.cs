@@ -58,12 +58,40 @@ namespace MagicViewer.Tests
             }
         }
 
+        /// <summary>
+        /// 画面に見えているウィンドウの名前（xdotool）
+        /// </summary>
+        public static string[] WindowNames()
+        {
+            var names = new System.Collections.Generic.List<string>();
+            foreach (var id in Output("xdotool", "search --onlyvisible --name \"\"").Split('\n'))
+            {
+                if (id.Trim().Length > 0)
+                {
+                    names.Add(Output("xdotool", "getwindowname " + id.Trim()).Trim());
+                }
+            }
+            return names.ToArray();
+        }
+
+        private static string Output(string file, string args)
+        {
+            var psi = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            using (var p = Process.Start(psi))
+            {
+                var text = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                return text;
+            }
+        }
+
         public static Process StartExe(string exeName, string args, string home)
         {
             var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exeName);
             var psi = new ProcessStartInfo("mono", "\"" + exe + "\" " + args)
             {
                 UseShellExecute = false,
+                WorkingDirectory = Path.GetDirectoryName(exe),
             };
             psi.EnvironmentVariables["HOME"] = home;
             psi.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(home, ".config");

@@ -51,9 +51,7 @@ namespace MagicViewerApp
                 try
                 {
                     var rollbar = RollbarLocator.RollbarInstance;
-                    var rollbarConfig = new RollbarConfig(Settings.Default.POST_SERVER_ITEM_ACCESS_TOKEN);
-
-                    rollbarConfig.Environment = "Debug";
+                    var rollbarConfig = new RollbarLoggerConfig(Settings.Default.POST_SERVER_ITEM_ACCESS_TOKEN, "Debug");
 
                     rollbar.Configure(rollbarConfig);
 

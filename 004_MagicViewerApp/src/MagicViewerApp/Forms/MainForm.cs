@@ -1013,7 +1013,7 @@ namespace MagicViewerApp.Forms
             {
                 ProgressInfo progressInfo = new ProgressInfo()
                 {
-                    State = ProgressInfo.ProgressState.Waiting,
+                    State = ProgressInfo.ProgressState.Working,
                     Message = "ダウンロード中 ... ",
                     Details = $"{fileName} {op.BytesReceived} / {op.TotalBytesToReceive}",
                     Value = (op.TotalBytesToReceive > 0) ? (int)((float)op.BytesReceived / op.TotalBytesToReceive * 100) : 0
@@ -1062,7 +1062,7 @@ namespace MagicViewerApp.Forms
             {
                 ProgressInfo progressInfo = new ProgressInfo()
                 {
-                    State = ProgressInfo.ProgressState.Waiting,
+                    State = ProgressInfo.ProgressState.Working,
                     Message = "ダウンロード中 ... ",
                     Details = $"{fileName} {downloadSender.BytesReceived} / {downloadSender.TotalBytesToReceive}",
                     Value = (downloadSender.TotalBytesToReceive > 0) ? (int)((float)downloadSender.BytesReceived / downloadSender.TotalBytesToReceive * 100) : 0
@@ -1082,7 +1082,7 @@ namespace MagicViewerApp.Forms
                 }
                 else
                 {
-                    progressInfo.State = ProgressInfo.ProgressState.Success;
+                    progressInfo.State = ProgressInfo.ProgressState.Completed;
                     string msg = $"ファイル保存が完了しました。";
                     // The installer check uses the final file name, since the user may have
                     // renamed it in the save dialog.

@@ -1,3 +1,4 @@
+using MagicViewerApp.Extensions;
 using MagicViewerApp.Forms;
 using MagicViewerApp.Services;
 using MagicViewerCommon;
@@ -168,8 +169,8 @@ namespace MagicViewerApp.JsBinders
             _form.InvokeIfRequired(() =>
             {
                 JObject json = new JObject();
-                var mainTabs = this._form.TabPages.Where(tab => tab.TabType == PrivoroViewerTabType.Main);
-                var subTabs = this._form.TabPages.Where(tab => tab.TabType == PrivoroViewerTabType.Sub);
+                var mainTabs = this._form.TabPages.Where(tab => tab.TabType == PrivoroViewerTabType.TAB_TEXTBOOK);
+                var subTabs = this._form.TabPages.Where(tab => tab.TabType == PrivoroViewerTabType.TAB_SUBTAB);
                 json["mainTab"] = new JArray(mainTabs.Select(tab => getTabInfoJson(tab)).ToList<JObject>());
                 json["subTab"] = new JArray(subTabs.Select(tab => getTabInfoJson(tab)).ToList<JObject>());
                 jsonString = json.ToString();
@@ -199,7 +200,7 @@ namespace MagicViewerApp.JsBinders
             var ret = false;
             _form.InvokeIfRequired(() =>
             {
-                ret = this._form.SelectedTab.TabType == PrivoroViewerTabType.Main;
+                ret = this._form.SelectedTab.TabType == PrivoroViewerTabType.TAB_TEXTBOOK;
             });
             return ret;
         }
@@ -208,7 +209,7 @@ namespace MagicViewerApp.JsBinders
             var ret = false;
             _form.InvokeIfRequired(() =>
             {
-                ret = this._form.SelectedTab.TabType == PrivoroViewerTabType.Sub;
+                ret = this._form.SelectedTab.TabType == PrivoroViewerTabType.TAB_SUBTAB;
             });
             return ret;
         }

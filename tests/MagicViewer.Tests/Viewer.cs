@@ -1,0 +1,90 @@
+using System;
+using System.Linq;
+using System.Net.Http;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using MagicViewerApp;
+using MagicViewerApp.Forms;
+using MagicViewerApp.JsBinders;
+
+namespace MagicViewer.Tests
+{
+    /// <summary>
+    /// ビューアを Program の Main から起動し（UIスレッドは別）、終了確認に答えて閉じる
+    /// </summary>
+    public sealed class Viewer : IDisposable
+    {
+        private readonly ManualResetEventSlim _ended;
+        public MainForm Form { get; private set; }
+        public WinCefJsBinder Binder => Dialogs.Get<WinCefJsBinder>(Form, "<WinCefBindObject>k__BackingField");
+        public static readonly HttpClient Http = new HttpClient();
+
+        public Viewer()
+        {
+            Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            var main = typeof(MainForm).Assembly.GetType("MagicViewerApp.Program").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
+            _ended = UiThread.Start(() => main.Invoke(null, null));
+            Form = Wait(() => Application.OpenForms.OfType<MainForm>().FirstOrDefault(form => !form.IsDisposed && form.Visible), 30000);
+            try
+            {
+                Wait(() => Ui(() => Form.TabPages.Any() && !Form.TabPages.Any(tab => tab.Text.Contains("Loading"))));
+            }
+            catch (TimeoutException)
+            {
+                string answer;
+                try { answer = Http.GetStringAsync(MagicViewerCommon.Config.BookShelfUrl).Result; } catch (Exception ex) { answer = ex.ToString(); }
+                throw new TimeoutException(answer + string.Join(", ", Application.OpenForms.Cast<Form>().Select(form => form.GetType().Name + ":" + (form is MagicViewerCommon.Forms.MessageForm ? Dialogs.Get<Label>(form, "MessageLabel").Text : string.Join("/", ((MainForm)form).TabPages.Select(t => t.Text))))));
+            }
+        }
+
+        public static T Wait<T>(Func<T> get, int timeoutMs = 15000)
+        {
+            var end = DateTime.Now.AddMilliseconds(timeoutMs);
+            while (true)
+            {
+                var value = get();
+                if (!Equals(value, default(T)))
+                {
+                    return value;
+                }
+                if (DateTime.Now > end)
+                {
+                    throw new TimeoutException();
+                }
+                Thread.Sleep(100);
+            }
+        }
+
+        public T Ui<T>(Func<T> func)
+        {
+            return (T)Form.Invoke(func);
+        }
+
+        public void Ui(Action action)
+        {
+            Form.Invoke(action);
+        }
+
+        /// <summary>
+        /// 本棚以外のタブの種類と名前
+        /// </summary>
+        public string[] Tabs()
+        {
+            return Ui(() => Form.TabPages.Select(tab => tab.TabType.GetName() + ":" + tab.TabInfo.TabName).ToArray());
+        }
+
+        public void Dispose()
+        {
+            if (!_ended.IsSet)
+            {
+                Ui(() =>
+                {
+                    new Dialogs();
+                    Form.Close();
+                });
+                _ended.Wait(30000);
+            }
+        }
+    }
+}
