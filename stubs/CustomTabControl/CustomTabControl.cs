@@ -120,6 +120,34 @@ namespace System.Windows.Forms
             }
         }
 
+        /// <summary>
+        /// Mono's TabControl reads its selected tab on focus even when it has no tabs left (after
+        /// TabPages.Clear), which throws; with no tabs there is nothing to enter.
+        /// </summary>
+        protected override void OnEnter(EventArgs e)
+        {
+            if (TabCount > 0)
+            {
+                base.OnEnter(e);
+            }
+        }
+
+        /// <summary>
+        /// Mono's TabControl fails to paint itself while it has no tabs (after TabPages.Clear),
+        /// so that paint is skipped until tabs are added again.
+        /// </summary>
+        protected override void WndProc(ref Message m)
+        {
+            const int WM_PAINT = 0x000F;
+            try
+            {
+                base.WndProc(ref m);
+            }
+            catch (ArgumentOutOfRangeException) when (m.Msg == WM_PAINT && TabCount == 0)
+            {
+            }
+        }
+
         protected override void OnMouseUp(MouseEventArgs e)
         {
             base.OnMouseUp(e);

@@ -39,6 +39,8 @@ namespace MagicViewer.Tests
             Environment.SetEnvironmentVariable("HOME", home);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, ".config"));
             Config.InstallType = Config.InstallTypeUser;
+            // 新しいプロセスと同じく、このプロフィールの保存済みセッションを読み直す
+            MagicViewerCommon.Models.UserSession.Instance.Load();
             return home;
         }
 

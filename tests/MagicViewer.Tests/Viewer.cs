@@ -23,7 +23,10 @@ namespace MagicViewer.Tests
         public Viewer()
         {
             Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
-            var main = typeof(MainForm).Assembly.GetType("MagicViewerApp.Program").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
+            var program = typeof(MainForm).Assembly.GetType("MagicViewerApp.Program");
+            // 新しいプロセスと同じく、検索プロキシは起動していない状態から始める
+            program.GetField("_proxy", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            var main = program.GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
             _ended = UiThread.Start(() => main.Invoke(null, null));
             Form = Wait(() => Application.OpenForms.OfType<MainForm>().FirstOrDefault(form => !form.IsDisposed && form.Visible), 30000);
             try
@@ -78,12 +81,10 @@ namespace MagicViewer.Tests
         {
             if (!_ended.IsSet)
             {
-                Ui(() =>
-                {
-                    new Dialogs();
-                    Form.Close();
-                });
+                var dialogs = Ui(() => new Dialogs());
+                Ui(() => Form.Close());
                 _ended.Wait(30000);
+                UiThread.Run(dialogs.Dispose);
             }
         }
     }
