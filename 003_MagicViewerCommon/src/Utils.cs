@@ -67,7 +67,8 @@ namespace MagicViewerCommon
         /// </summary>
         public static string EncodeExpireDatetime(string yy, string month, string day)
         {
-            var year = CultureInfo.InvariantCulture.Calendar.ToFourDigitYear(int.Parse(yy));
+            // 年は西暦の下2桁（20xx年）
+            var year = 2000 + int.Parse(yy) % 100;
             var date = new DateTime(year, int.Parse(month), int.Parse(day), 23, 59, 59, DateTimeKind.Local);
             return new DateTimeOffset(date).ToUnixTimeMilliseconds().ToString();
         }
@@ -480,6 +481,10 @@ namespace MagicViewerCommon
             else if (ex is LoginSessionExpiredException)
             {
                 message = "ログインの有効期限が切れました。" + Environment.NewLine + "再度ログインしてください。";
+            }
+            else if (ex is OperationCanceledException)
+            {
+                message = ex.Message;
             }
             else
             {

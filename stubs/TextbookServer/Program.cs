@@ -1,8 +1,8 @@
 // Replacement for the textbook server that the viewer talks to through ApiClientService (account,
 // book, download, cooperation and exercise APIs) and the search API that its proxy relays to.
 // The real server cannot be had here. This small HTTP server answers each endpoint from the data
-// folder (accounts.json, settings.json, books/, renkei/, exercise/) and the request; it keeps the
-// tokens it hands out in memory.
+// folder (accounts.json, settings.json, books/, renkei/, exercise/) and the request; its tokens are
+// signed, not stored.
 //   mono TextbookServer.exe [--port 8090] [--data <folder>]
 using System;
 using System.Collections.Concurrent;
@@ -20,13 +20,6 @@ namespace TextbookServer
     partial class Program
     {
         private static string _dataDir;
-        private static readonly ConcurrentDictionary<string, Session> Sessions = new ConcurrentDictionary<string, Session>();
-
-        private class Session
-        {
-            public string AccountId;
-            public DateTime Expires;
-        }
 
         static void Main(string[] args)
         {
@@ -116,19 +109,35 @@ namespace TextbookServer
             return authorization.StartsWith("Bearer ") ? authorization.Substring("Bearer ".Length) : "";
         }
 
+        /// <summary>
+        /// A signed token "account.expiry.signature", so it stays valid across restarts until it
+        /// expires.
+        /// </summary>
         private static string NewToken(string accountId)
         {
-            var token = Guid.NewGuid().ToString("N");
-            Sessions[token] = new Session { AccountId = accountId, Expires = DateTime.Now.AddSeconds(Settings.Value<int>("token_lifetime_seconds")) };
-            return token;
+            var payload = Convert.ToBase64String(Encoding.UTF8.GetBytes(accountId)) + "." + DateTime.UtcNow.AddSeconds(Settings.Value<int>("token_lifetime_seconds")).Ticks;
+            return payload + "." + Sign(payload);
+        }
+
+        private static string Sign(string payload)
+        {
+            using (var hmac = new System.Security.Cryptography.HMACSHA256(Encoding.UTF8.GetBytes(Settings.Value<string>("secret_key"))))
+            {
+                return BitConverter.ToString(hmac.ComputeHash(Encoding.UTF8.GetBytes(payload))).Replace("-", "");
+            }
         }
 
         /// <summary>
-        /// The account of a token that has not expired, or null.
+        /// The account of a token that is signed here and has not expired, or null.
         /// </summary>
         private static string TokenAccount(string token)
         {
-            return token != null && Sessions.TryGetValue(token, out var session) && session.Expires > DateTime.Now ? session.AccountId : null;
+            var parts = (token ?? "").Split('.');
+            if (parts.Length != 3 || Sign(parts[0] + "." + parts[1]) != parts[2] || !long.TryParse(parts[1], out var ticks) || ticks < DateTime.UtcNow.Ticks)
+            {
+                return null;
+            }
+            return Encoding.UTF8.GetString(Convert.FromBase64String(parts[0]));
         }
 
         private static JObject Account(string accountId)

@@ -15,6 +15,7 @@ namespace MagicViewer.Tests
         private readonly Timer _timer = new Timer { Interval = 100 };
         private readonly HashSet<Form> _answered = new HashSet<Form>();
         private readonly Func<Form, bool> _handler;
+        private readonly System.Threading.SynchronizationContext _context = System.Threading.SynchronizationContext.Current;
 
         /// <summary>表示されたメッセージ（MessageForm の本文）</summary>
         public List<string> Messages { get; } = new List<string>();
@@ -81,10 +82,32 @@ namespace MagicViewer.Tests
             throw new MissingFieldException(target.GetType().Name, name);
         }
 
+        /// <summary>
+        /// ファイル選択ダイアログ（Mono の CommonDialog）にパスを入れて開く・保存する
+        /// </summary>
+        public static bool AnswerFileDialog(Form form, string path)
+        {
+            if (form.GetType().FullName != "System.Windows.Forms.CommonDialog+DialogForm")
+            {
+                return false;
+            }
+            var controls = form.Controls.Cast<Control>().ToList();
+            controls.OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle != ComboBoxStyle.DropDownList).Text = path;
+            var button = controls.OfType<Button>().First(b => b.Text == "Open" || b.Text == "Save");
+            Later(form, () => button.PerformClick());
+            return true;
+        }
+
         public void Dispose()
         {
-            _timer.Stop();
-            _timer.Dispose();
+            if (_context != null && _context != System.Threading.SynchronizationContext.Current)
+            {
+                _context.Send(_ => _timer.Dispose(), null);
+            }
+            else
+            {
+                _timer.Dispose();
+            }
         }
     }
 }

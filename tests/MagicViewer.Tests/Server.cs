@@ -64,6 +64,10 @@ namespace MagicViewer.Tests
         {
             _process.Kill();
             _process.WaitForExit();
+            // 次のテストのサーバに、止めたサーバとの接続を使い回さない
+            var servicePoint = System.Net.ServicePointManager.FindServicePoint(new Uri(Url));
+            servicePoint.CloseConnectionGroup(null);
+            servicePoint.CloseConnectionGroup("");
         }
     }
 }

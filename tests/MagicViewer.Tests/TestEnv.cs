@@ -15,6 +15,7 @@ namespace MagicViewer.Tests
     {
         static TestEnv()
         {
+            System.Net.ServicePointManager.MaxServicePointIdleTime = 200;
             // テストのアプリドメインには起動アセンブリがないので、引数なしで何もしない Cleanup.exe を起動アセンブリにする
             // （Config.AppViewerVersion は起動アセンブリの製品バージョンを読む）
             if (System.Reflection.Assembly.GetEntryAssembly() == null)

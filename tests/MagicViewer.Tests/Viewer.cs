@@ -64,6 +64,14 @@ namespace MagicViewer.Tests
             return (T)Form.Invoke(func);
         }
 
+        /// <summary>
+        /// UIスレッドでダイアログに答え始める
+        /// </summary>
+        public Dialogs Answer(Func<Form, bool> handler = null)
+        {
+            return Ui(() => new Dialogs(handler));
+        }
+
         public void Ui(Action action)
         {
             Form.Invoke(action);
@@ -81,7 +89,7 @@ namespace MagicViewer.Tests
         {
             if (!_ended.IsSet)
             {
-                var dialogs = Ui(() => new Dialogs());
+                var dialogs = Answer();
                 Ui(() => Form.Close());
                 _ended.Wait(30000);
                 UiThread.Run(dialogs.Dispose);

@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 
@@ -11,6 +12,7 @@ namespace MagicViewerCommon.Extensions
         /// </summary>
         public static void InvokeIfRequired(this Control control, Action action)
         {
+            WaitForHandleOnWorkerThread(control);
             if (control.InvokeRequired)
             {
                 control.Invoke(action);
@@ -18,6 +20,22 @@ namespace MagicViewerCommon.Extensions
             else
             {
                 action();
+            }
+        }
+
+        /// <summary>
+        /// UIスレッドでないスレッド（同期コンテキストなし）から、まだ表示途中のフォームを触るときは、
+        /// ハンドルができるまで待つ（ハンドルがないと InvokeRequired が false になり、このスレッドで触ってしまうため）
+        /// </summary>
+        private static void WaitForHandleOnWorkerThread(Control control)
+        {
+            if (SynchronizationContext.Current != null)
+            {
+                return;
+            }
+            for (int i = 0; i < 100 && !control.IsHandleCreated && !control.IsDisposed; i++)
+            {
+                Thread.Sleep(50);
             }
         }
 
