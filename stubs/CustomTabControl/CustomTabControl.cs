@@ -121,20 +121,21 @@ namespace System.Windows.Forms
         }
 
         /// <summary>
-        /// Mono's TabControl reads its selected tab on focus even when it has no tabs left (after
-        /// TabPages.Clear), which throws; with no tabs there is nothing to enter.
+        /// Mono's TabControl reads its selected tab on focus even while its selected index points
+        /// past the tabs left (during TabPages.Clear), which throws; then there is nothing to enter.
         /// </summary>
         protected override void OnEnter(EventArgs e)
         {
-            if (TabCount > 0)
+            if (SelectedIndex >= 0 && SelectedIndex < TabCount)
             {
                 base.OnEnter(e);
             }
         }
 
         /// <summary>
-        /// Mono's TabControl fails to paint itself while it has no tabs (after TabPages.Clear),
-        /// so that paint is skipped until tabs are added again.
+        /// Mono's TabControl fails to paint itself while its selected index still points past the
+        /// tabs that are left (after TabPages.Clear or Remove), so that paint is skipped; the
+        /// next one draws the tabs.
         /// </summary>
         protected override void WndProc(ref Message m)
         {
@@ -143,7 +144,7 @@ namespace System.Windows.Forms
             {
                 base.WndProc(ref m);
             }
-            catch (ArgumentOutOfRangeException) when (m.Msg == WM_PAINT && TabCount == 0)
+            catch (ArgumentOutOfRangeException) when (m.Msg == WM_PAINT)
             {
             }
         }

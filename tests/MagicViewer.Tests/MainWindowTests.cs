@@ -1,0 +1,200 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Reflection;
+using System.Windows.Forms;
+using MagicViewerCommon;
+using MagicViewerCommon.Forms;
+using MagicViewerCommon.Models;
+using MagicViewerCommon.Services;
+using Microsoft.Web.WebView2.Core;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace MagicViewer.Tests
+{
+    public class MainWindowTests
+    {
+        private const string Page = "textbook/curri_a/200001/000/index.html";
+
+        private static void InstallBook(Viewer viewer)
+        {
+            var dir = TestEnv.NewTempDir();
+            var sdb = Packages.WriteSdb(dir, "200001");
+            Packages.WriteProductJson(dir, "200001");
+            Packages.GrantInstallRight();
+            using (viewer.Answer(form => form is SelectTextbookPartForm select && Dialogs.Get<Button>(select, "ExecuteButton").Enabled && Dialogs.Click(select, "ExecuteButton")))
+            {
+                viewer.Ui(() => new TextbookService { isDoubleClickInstall = true }.InstallLocalTextbook(new User(), sdb));
+            }
+        }
+
+        private static void WaitLoaded(Viewer viewer)
+        {
+            Viewer.Wait(() => viewer.Ui(() => !viewer.Form.TabPages.Any(tab => tab.Text.Contains("Loading"))));
+        }
+
+        [Fact]
+        public void TabsOpenSwitchAndCloseAsThePageAsks()
+        {
+            TestEnv.UseFreshProfile();
+            using (var viewer = new Viewer())
+            {
+                var binder = viewer.Binder;
+                using (var dialogs = viewer.Answer())
+                {
+                    viewer.Ui(() => binder.openMainTab("book1", "200001", Page, "", "{\"page\":3}"));
+                    Assert.Equal(new[] { "リンク先の教材がインストールされていないか、利用権限がないため開けません。" }, dialogs.Messages);
+                }
+                Assert.Equal(new[] { "bookshelf:bookshelf" }, viewer.Tabs());
+
+                InstallBook(viewer);
+                viewer.Ui(() => binder.openMainTab("book1", "200001", Page, "", "{\"page\":3}"));
+                WaitLoaded(viewer);
+                Assert.Equal(new[] { "bookshelf:bookshelf", "main:book1" }, viewer.Tabs());
+                Assert.True(viewer.Ui(() => binder.isMainTabSelected()));
+                var info = JObject.Parse(viewer.Ui(() => binder.getTabInfo()));
+                Assert.Equal("main", info.Value<string>("type"));
+                Assert.Equal(3, info["option"].Value<int>("page"));
+                Assert.Equal("200001", viewer.Ui(() => viewer.Form.SelectedTab.Text).Trim('　'));
+                Assert.Single(JObject.Parse(viewer.Ui(() => binder.getTabList()))["mainTab"]);
+
+                // 教材のないサブタブは開かない
+                using (var dialogs = viewer.Answer())
+                {
+                    viewer.Ui(() => binder.openSubTab("book1", "200001", Page, "", ""));
+                    Assert.Single(dialogs.Messages);
+                }
+
+                // 別ウィンドウのリンク: ローカルのページは同じ教材の新しいタブ
+                viewer.Ui(() => viewer.Form.HandleBrowserBeforePopup(new Uri(Config.LocalRootUrl + "/" + Page)));
+                WaitLoaded(viewer);
+                Assert.Equal(new[] { "bookshelf:bookshelf", "main:book1", "main:newTab" }, viewer.Tabs());
+
+                viewer.Ui(() => binder.selectTab(0));
+                Assert.False(viewer.Ui(() => binder.isMainTabSelected()));
+                Assert.False(viewer.Ui(() => binder.isSubTabSelected()));
+
+                // 戻る・進む
+                viewer.Ui(() => binder.selectTab(1));
+                viewer.Ui(() => viewer.Form.ActiveBrowser.CoreWebView2.Navigate(Config.BookShelfUrl));
+                Viewer.Wait(() => viewer.Ui(() => viewer.Form.ActiveBrowser.CoreWebView2.Source) == Config.BookShelfUrl);
+                viewer.Ui(() => binder.goBack());
+                Viewer.Wait(() => viewer.Ui(() => viewer.Form.ActiveBrowser.CoreWebView2.Source).EndsWith(Page));
+                viewer.Ui(() => binder.goForward());
+                Viewer.Wait(() => viewer.Ui(() => viewer.Form.ActiveBrowser.CoreWebView2.Source) == Config.BookShelfUrl);
+
+                // タブの閉じるボタン
+                viewer.Ui(() =>
+                {
+                    var tabs = viewer.Form.Controls.Find("TabBrowser", true).OfType<CustomTabControl>().Single();
+                    var rect = tabs.GetTabRect(2);
+                    typeof(Control).GetMethod("OnMouseUp", BindingFlags.NonPublic | BindingFlags.Instance)
+                        .Invoke(tabs, new object[] { new MouseEventArgs(MouseButtons.Left, 1, rect.Right - 8, rect.Top + rect.Height / 2, 0) });
+                });
+                Assert.Equal(new[] { "bookshelf:bookshelf", "main:book1" }, viewer.Tabs());
+
+                viewer.Ui(() => binder.closeAllTabs());
+                WaitLoaded(viewer);
+                Assert.Equal(new[] { "bookshelf:bookshelf" }, viewer.Tabs());
+            }
+        }
+
+        [Fact]
+        public void TabLimitKeepsTheBookshelfSlot()
+        {
+            TestEnv.UseFreshProfile();
+            using (var viewer = new Viewer())
+            {
+                InstallBook(viewer);
+                var max = MagicViewerCommon.Properties.Settings.Default.MAX_TAB_COUNT;
+                for (int i = 1; i < max; i++)
+                {
+                    viewer.Ui(() => viewer.Binder.openMainTab("book" + i, "200001", Page, "", ""));
+                    WaitLoaded(viewer);
+                }
+                Assert.Equal(max, viewer.Tabs().Length);
+                Assert.Equal("bookshelf:bookshelf", viewer.Tabs()[0]);
+                using (var dialogs = viewer.Answer())
+                {
+                    viewer.Ui(() => viewer.Binder.openMainTab("one-more", "200001", Page, "", ""));
+                    Viewer.Wait(() => dialogs.Messages.Count > 0);
+                    Assert.Equal(new[] { "これ以上タブを開けません。" }, dialogs.Messages);
+                }
+                Assert.Equal(max, viewer.Tabs().Length);
+            }
+        }
+
+        [Fact]
+        public void ScreenShotIsSavedAsJpegInThePicturesFolder()
+        {
+            TestEnv.UseFreshProfile();
+            using (var viewer = new Viewer())
+            {
+                var before = Directory.Exists(Config.PicturePath) ? Directory.GetFiles(Config.PicturePath) : new string[0];
+                using (var dialogs = viewer.Answer())
+                {
+                    viewer.Ui(() => viewer.Binder.takeScreenShot());
+                    Viewer.Wait(() => dialogs.Messages.Count > 0);
+                    Assert.Equal(Config.PicturePath + " に保存しました。", dialogs.Messages.Single());
+                }
+                var shot = Directory.GetFiles(Config.PicturePath).Except(before).Single();
+                try
+                {
+                    Assert.Equal(".jpg", Path.GetExtension(shot));
+                    var bytes = File.ReadAllBytes(shot);
+                    Assert.Equal(new byte[] { 0xFF, 0xD8 }, bytes.Take(2).ToArray());
+                }
+                finally
+                {
+                    File.Delete(shot);
+                }
+            }
+        }
+
+        [Fact]
+        public void PageDownloadIsSavedUnderAFreeNameInTheDownloadsFolder()
+        {
+            TestEnv.UseFreshProfile();
+            using (new Server())
+            using (var viewer = new Viewer())
+            {
+                // 添付ファイルとして答えるURL（教材サーバの更新パッケージ）
+                var tokenRequest = new HttpRequestMessage(HttpMethod.Post, Server.Url + "/v1/books/token");
+                tokenRequest.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", "dev-secret-key");
+                var token = JObject.Parse(Viewer.Http.SendAsync(tokenRequest).Result.Content.ReadAsStringAsync().Result)["auth"].Value<string>("token");
+                var update = new HttpRequestMessage(HttpMethod.Post, Server.Url + "/v1/books/100001/update") { Content = new StringContent("{\"parts\":[\"000\"]}") };
+                update.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+                var url = Viewer.Http.SendAsync(update).Result.Headers.Location + "/file";
+
+                Directory.CreateDirectory(Config.DownloadPath);
+                var existing = Path.Combine(Config.DownloadPath, "books_diff.zip");
+                File.WriteAllText(existing, "old");
+                var before = Directory.GetFiles(Config.DownloadPath);
+                var expected = Utils.GetSequenceFilePath(existing);
+                try
+                {
+                    using (var dialogs = viewer.Answer())
+                    {
+                        viewer.Ui(() => viewer.Form.ActiveBrowser.CoreWebView2.Navigate(url));
+                        Viewer.Wait(() => dialogs.Messages.Count > 0);
+                        Assert.All(dialogs.Messages, message => Assert.StartsWith("ファイル保存が完了しました。", message));
+                    }
+                    var saved = Directory.GetFiles(Config.DownloadPath).Except(before).Single();
+                    Assert.Equal(expected, saved);
+                    using (var zip = new ICSharpCode.SharpZipLib.Zip.ZipFile(saved))
+                    {
+                        Assert.NotNull(zip.GetEntry("textbook.json"));
+                    }
+                    Assert.Equal("old", File.ReadAllText(existing));
+                    File.Delete(saved);
+                }
+                finally
+                {
+                    File.Delete(existing);
+                }
+            }
+        }
+    }
+}
