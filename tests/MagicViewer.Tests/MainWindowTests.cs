@@ -173,14 +173,14 @@ namespace MagicViewer.Tests
                 File.WriteAllText(existing, "old");
                 var before = Directory.GetFiles(Config.DownloadPath);
                 var expected = Utils.GetSequenceFilePath(existing);
+                // 保存の完了は BytesReceivedChanged と StateChanged の両方から伝えられるので、最後まで答え続ける
+                var dialogs = viewer.Answer();
                 try
                 {
-                    using (var dialogs = viewer.Answer())
-                    {
-                        viewer.Ui(() => viewer.Form.ActiveBrowser.CoreWebView2.Navigate(url));
-                        Viewer.Wait(() => dialogs.Messages.Count > 0);
-                        Assert.All(dialogs.Messages, message => Assert.StartsWith("ファイル保存が完了しました。", message));
-                    }
+                    viewer.Ui(() => viewer.Form.ActiveBrowser.CoreWebView2.Navigate(url));
+                    Viewer.Wait(() => dialogs.Messages.Count > 0 && !viewer.Ui(() => Application.OpenForms.OfType<ProgressForm>().Any()));
+                    System.Threading.Thread.Sleep(500);
+                    Assert.All(dialogs.Messages, message => Assert.StartsWith("ファイル保存が完了しました。", message));
                     var saved = Directory.GetFiles(Config.DownloadPath).Except(before).Single();
                     Assert.Equal(expected, saved);
                     using (var zip = new ICSharpCode.SharpZipLib.Zip.ZipFile(saved))
@@ -193,6 +193,7 @@ namespace MagicViewer.Tests
                 finally
                 {
                     File.Delete(existing);
+                    dialogs.Dispose();
                 }
             }
         }
