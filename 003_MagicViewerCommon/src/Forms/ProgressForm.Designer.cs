@@ -128,7 +128,7 @@ namespace MagicViewerCommon.Forms
             Name = "ProgressForm";
             StartPosition = System.Windows.Forms.FormStartPosition.CenterParent;
             Text = "エスビューア";
-            Shown += new System.EventHandler(ProgressForm_Load);
+            Load += new System.EventHandler(ProgressForm_Load);
             WhenDpiChangedSupported(() => DpiChanged += ProgressForm_DpiChanged);
             MainPanel.ResumeLayout(false);
             MainPanel.PerformLayout();

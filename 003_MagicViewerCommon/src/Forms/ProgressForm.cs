@@ -38,7 +38,7 @@ namespace MagicViewerCommon.Forms
             TitleLabel.Text = string.Empty;
         }
 
-        // フォーム表示後に実行する（表示前に完了して Close しても閉じない環境があるため Shown で開始する）
+        // フォームロード後に実行する
         private void ProgressForm_Load(object sender, EventArgs e)
         {
             // With no Action the form stays open until a Completed or Cancelled report arrives or
