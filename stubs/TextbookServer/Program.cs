@@ -5,7 +5,6 @@
 // signed, not stored.
 //   mono TextbookServer.exe [--port 8090] [--data <folder>]
 using System;
-using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Net;

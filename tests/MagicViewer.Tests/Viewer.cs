@@ -29,16 +29,7 @@ namespace MagicViewer.Tests
             var main = program.GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
             _ended = UiThread.Start(() => main.Invoke(null, null));
             Form = Wait(() => Application.OpenForms.OfType<MainForm>().FirstOrDefault(form => !form.IsDisposed && form.Visible), 30000);
-            try
-            {
-                Wait(() => Ui(() => Form.TabPages.Any() && !Form.TabPages.Any(tab => tab.Text.Contains("Loading"))));
-            }
-            catch (TimeoutException)
-            {
-                string answer;
-                try { answer = Http.GetStringAsync(MagicViewerCommon.Config.BookShelfUrl).Result; } catch (Exception ex) { answer = ex.ToString(); }
-                throw new TimeoutException(answer + string.Join(", ", Application.OpenForms.Cast<Form>().Select(form => form.GetType().Name + ":" + (form is MagicViewerCommon.Forms.MessageForm ? Dialogs.Get<Label>(form, "MessageLabel").Text : string.Join("/", ((MainForm)form).TabPages.Select(t => t.Text))))));
-            }
+            Wait(() => Ui(() => Form.TabPages.Any() && !Form.TabPages.Any(tab => tab.Text.Contains("Loading"))));
         }
 
         public static T Wait<T>(Func<T> get, int timeoutMs = 15000)

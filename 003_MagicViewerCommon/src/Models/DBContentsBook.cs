@@ -68,10 +68,10 @@ namespace MagicViewerCommon.Models
             if (InstallVersion < LatestVersion)
                 return true;
 
-            var service = new TextbookService();
+            var dbContentsJson = new TextbookService().LoadDBContentsJson(Curriculum);
             return partList.SelectMany(part => GetPartTitles(ContentsPart, ContentsList, part)).Any(title =>
             {
-                var content = service.GetInstalledCurriculumContent(Curriculum, title);
+                var content = dbContentsJson.GetDBCurriculumContent(title);
                 return content != null && content.InstallVersion < content.LatestVersion;
             });
         }
@@ -94,14 +94,14 @@ namespace MagicViewerCommon.Models
         /// </summary>
         public List<string> GetPartUpdateList(TextbookJson textbookJson, Textbook textbook)
         {
-            var service = new TextbookService();
+            var dbContentsJson = new TextbookService().LoadDBContentsJson(Curriculum);
             return HavePart
                 .Where(part => GetPartTitles(textbook.ContentsPart, textbook.ContentsList, part).Any(title =>
                 {
                     var content = textbookJson.GetContent(title);
                     if (content == null)
                         return false;
-                    var installed = service.GetInstalledCurriculumContent(Curriculum, title);
+                    var installed = dbContentsJson.GetDBCurriculumContent(title);
                     return installed == null || installed.InstallVersion < content.LatestVersion;
                 }))
                 .Concat(new[] { "000" })
