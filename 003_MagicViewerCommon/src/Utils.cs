@@ -355,8 +355,16 @@ namespace MagicViewerCommon
 
         #region プロセス
 
+        /// <summary>
+        /// ファイル・フォルダ・URLを既定のアプリで開く（Windows 以外ではデスクトップの xdg-open に渡す）
+        /// </summary>
         public static void StartProcess(string fileOrUrl)
         {
+            if (!IsWindows)
+            {
+                Process.Start(new ProcessStartInfo("xdg-open", "\"" + fileOrUrl.Replace("\"", "\\\"") + "\"") { UseShellExecute = false });
+                return;
+            }
             Process.Start(new ProcessStartInfo(fileOrUrl) { UseShellExecute = true });
         }
 

@@ -1,7 +1,8 @@
 // Small working replacement for the CustomTabControl library (System.Windows.Forms.CustomTabControl,
 // TabStyle, TabStyleProvider), written from the viewer's calls. Tabs are owner-drawn with a
-// closer ("×") when ShowTabCloser is on; a click on it raises TabClosing (cancellable) and,
-// unless cancelled, removes the tab and raises TabClosed.
+// closer ("×") when ShowTabCloser is on and the tab page's own ShowTabCloser (where it has one)
+// is true; a click on it raises TabClosing (cancellable) and, unless cancelled, removes the tab
+// and raises TabClosed.
 using System.Drawing;
 
 namespace System.Windows.Forms
@@ -89,6 +90,14 @@ namespace System.Windows.Forms
             ItemSize = new Size((int)(_baseItemSize.Width * dpi / 96), (int)(_baseItemSize.Height * dpi / 96));
         }
 
+        /// <summary>
+        /// Whether the tab has a closer: the global switch and the page's own ShowTabCloser property, if any.
+        /// </summary>
+        private bool HasCloser(TabPage page)
+        {
+            return DisplayStyleProvider.ShowTabCloser && page.GetType().GetProperty("ShowTabCloser")?.GetValue(page) as bool? != false;
+        }
+
         private Rectangle GetCloserRect(int index)
         {
             var tab = GetTabRect(index);
@@ -107,9 +116,10 @@ namespace System.Windows.Forms
                 ImageList.Draw(e.Graphics, left, bounds.Top + (bounds.Height - ImageList.ImageSize.Height) / 2, page.ImageIndex);
                 left += ImageList.ImageSize.Width + 2;
             }
-            var textRect = new Rectangle(left, bounds.Top, bounds.Right - left - (DisplayStyleProvider.ShowTabCloser ? CloserSize + 4 : 0), bounds.Height);
+            var hasCloser = HasCloser(page);
+            var textRect = new Rectangle(left, bounds.Top, bounds.Right - left - (hasCloser ? CloserSize + 4 : 0), bounds.Height);
             TextRenderer.DrawText(e.Graphics, page.Text, Font, textRect, selected ? DisplayStyleProvider.TextColorSelected : DisplayStyleProvider.TextColor, TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
-            if (DisplayStyleProvider.ShowTabCloser)
+            if (hasCloser)
             {
                 var closer = GetCloserRect(e.Index);
                 using (var pen = new Pen(selected ? DisplayStyleProvider.CloserColorActive : DisplayStyleProvider.CloserColor, 2))
@@ -158,7 +168,7 @@ namespace System.Windows.Forms
             }
             for (int i = 0; i < TabCount; i++)
             {
-                if (GetCloserRect(i).Contains(e.Location))
+                if (HasCloser(TabPages[i]) && GetCloserRect(i).Contains(e.Location))
                 {
                     var page = TabPages[i];
                     var args = new TabControlCancelEventArgs(page, i, false, TabControlAction.Deselecting);

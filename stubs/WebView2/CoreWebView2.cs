@@ -125,7 +125,8 @@ namespace Microsoft.Web.WebView2.Core
                 string body = null;
                 try
                 {
-                    var request = new HttpRequestMessage(HttpMethod.Get, uri);
+                    // A browser never sends the fragment.
+                    var request = new HttpRequestMessage(HttpMethod.Get, new Uri(uri).GetLeftPart(UriPartial.Query));
                     request.Headers.TryAddWithoutValidation("User-Agent", Settings.UserAgent);
                     request.Headers.ConnectionClose = true;
                     response = await Client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);

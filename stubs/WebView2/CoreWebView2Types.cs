@@ -157,6 +157,8 @@ namespace Microsoft.Web.WebView2.Core
             {
                 try
                 {
+                    // The browser makes the folder of the result file before it writes.
+                    Directory.CreateDirectory(Path.GetDirectoryName(ResultFilePath));
                     using (var source = await _response.Content.ReadAsStreamAsync())
                     using (var dest = File.Create(ResultFilePath))
                     {

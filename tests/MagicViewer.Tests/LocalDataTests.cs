@@ -80,6 +80,10 @@ namespace MagicViewer.Tests
                     Assert.Equal(file, viewer.Ui(() => viewer.Binder.getLocalFilePath()));
                     viewer.Ui(() => viewer.Binder.openLocalFile(file + ".missing"));
                     Assert.Equal(new[] { "ファイルは存在しません" }, dialogs.Messages);
+                    // 既存のファイルとスクリーンショットのフォルダはシステムで開く
+                    viewer.Ui(() => viewer.Binder.openLocalFile(file));
+                    viewer.Ui(() => viewer.Binder.openScreenShot());
+                    Assert.Single(dialogs.Messages);
                 }
             }
         }

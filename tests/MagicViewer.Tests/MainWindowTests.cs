@@ -85,19 +85,23 @@ namespace MagicViewer.Tests
                 viewer.Ui(() => binder.goForward());
                 Viewer.Wait(() => viewer.Ui(() => viewer.Form.ActiveBrowser.CoreWebView2.Source) == Config.BookShelfUrl);
 
-                // タブの閉じるボタン
-                viewer.Ui(() =>
+                // タブの閉じるボタン（本棚タブにはない）
+                foreach (var index in new[] { 0, 2 })
                 {
-                    var tabs = viewer.Form.Controls.Find("TabBrowser", true).OfType<CustomTabControl>().Single();
-                    var rect = tabs.GetTabRect(2);
-                    typeof(Control).GetMethod("OnMouseUp", BindingFlags.NonPublic | BindingFlags.Instance)
-                        .Invoke(tabs, new object[] { new MouseEventArgs(MouseButtons.Left, 1, rect.Right - 8, rect.Top + rect.Height / 2, 0) });
-                });
+                    viewer.Ui(() =>
+                    {
+                        var tabs = viewer.Form.Controls.Find("TabBrowser", true).OfType<CustomTabControl>().Single();
+                        var rect = tabs.GetTabRect(index);
+                        typeof(Control).GetMethod("OnMouseUp", BindingFlags.NonPublic | BindingFlags.Instance)
+                            .Invoke(tabs, new object[] { new MouseEventArgs(MouseButtons.Left, 1, rect.Right - 8, rect.Top + rect.Height / 2, 0) });
+                    });
+                }
                 Assert.Equal(new[] { "bookshelf:bookshelf", "main:book1" }, viewer.Tabs());
 
                 viewer.Ui(() => binder.closeAllTabs());
                 WaitLoaded(viewer);
                 Assert.Equal(new[] { "bookshelf:bookshelf" }, viewer.Tabs());
+                Assert.Equal("本棚", viewer.Ui(() => viewer.Form.SelectedTab.Text.Trim('　')));
             }
         }
 
@@ -168,31 +172,35 @@ namespace MagicViewer.Tests
                 update.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
                 var url = Viewer.Http.SendAsync(update).Result.Headers.Location + "/file";
 
-                Directory.CreateDirectory(Config.DownloadPath);
-                var existing = Path.Combine(Config.DownloadPath, "books_diff.zip");
-                File.WriteAllText(existing, "old");
-                var before = Directory.GetFiles(Config.DownloadPath);
-                var expected = Utils.GetSequenceFilePath(existing);
+                // 新しいユーザーにはまだダウンロードフォルダがない（空なら消しておく）
+                if (Directory.Exists(Config.DownloadPath) && !Directory.EnumerateFileSystemEntries(Config.DownloadPath).Any())
+                {
+                    Directory.Delete(Config.DownloadPath);
+                }
+                var saved = new[] { Path.Combine(Config.DownloadPath, "books_diff.zip"), null };
                 // 保存の完了は BytesReceivedChanged と StateChanged の両方から伝えられるので、最後まで答え続ける
                 var dialogs = viewer.Answer();
                 try
                 {
-                    viewer.Ui(() => viewer.Form.ActiveBrowser.CoreWebView2.Navigate(url));
-                    Viewer.Wait(() => dialogs.Messages.Count > 0 && !viewer.Ui(() => Application.OpenForms.OfType<ProgressForm>().Any()));
-                    System.Threading.Thread.Sleep(500);
-                    Assert.All(dialogs.Messages, message => Assert.StartsWith("ファイル保存が完了しました。", message));
-                    var saved = Directory.GetFiles(Config.DownloadPath).Except(before).Single();
-                    Assert.Equal(expected, saved);
-                    using (var zip = new ICSharpCode.SharpZipLib.Zip.ZipFile(saved))
+                    // 二度目は同じ名前を上書きせず、連番の名前で保存する
+                    for (int i = 0; i < 2; i++)
                     {
-                        Assert.NotNull(zip.GetEntry("textbook.json"));
+                        saved[i] = saved[i] ?? Utils.GetSequenceFilePath(saved[0]);
+                        var count = dialogs.Messages.Count;
+                        viewer.Ui(() => viewer.Form.ActiveBrowser.CoreWebView2.Navigate(url));
+                        Viewer.Wait(() => dialogs.Messages.Count > count && File.Exists(saved[i]) && !viewer.Ui(() => Application.OpenForms.OfType<ProgressForm>().Any()));
+                        System.Threading.Thread.Sleep(500);
+                        using (var zip = new ICSharpCode.SharpZipLib.Zip.ZipFile(saved[i]))
+                        {
+                            Assert.NotNull(zip.GetEntry("textbook.json"));
+                        }
                     }
-                    Assert.Equal("old", File.ReadAllText(existing));
-                    File.Delete(saved);
+                    Assert.All(dialogs.Messages, message => Assert.StartsWith("ファイル保存が完了しました。", message));
+                    Assert.NotEqual(saved[0], saved[1]);
                 }
                 finally
                 {
-                    File.Delete(existing);
+                    Array.ForEach(saved, path => File.Delete(path ?? saved[0]));
                     dialogs.Dispose();
                 }
             }
