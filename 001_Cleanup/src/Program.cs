@@ -19,7 +19,7 @@ namespace Cleanup
                 // profiles be processed.
                 try
                 {
-                    Utils.SafeDeleteDirectory(Path.Combine(sysDir, "AppData", "Roaming", Config.AppBasePath), true);
+                    Utils.SafeDeleteDirectory(Path.Combine(sysDir, Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData).Substring(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile).Length).TrimStart(Path.DirectorySeparatorChar), Config.AppBasePath), true);
                 }
                 catch (Exception) { }
             }

@@ -369,14 +369,10 @@ namespace MagicViewerCommon
         }
 
         /// <summary>
-        /// 管理者権限で実行しているか（Windows 以外では root か）
+        /// 管理者権限で実行しているか（Mono ではプロセスのユーザーIDが root か）
         /// </summary>
         public static bool IsAdmin()
         {
-            if (!IsWindows)
-            {
-                return Environment.UserName == "root";
-            }
             using (var identity = WindowsIdentity.GetCurrent())
             {
                 return new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator);
@@ -384,12 +380,12 @@ namespace MagicViewerCommon
         }
 
         /// <summary>
-        /// パソコン全体で一つだけ実行する。実行中なら mutexErrorMessage を表示する
-        /// （プロセス間で効くようにロックファイルの排他ロックを使う）
+        /// ユーザーごとに一つだけ実行する（Global\ のない名前付きミューテックスと同じ）。実行中なら mutexErrorMessage を表示する
+        /// （プロセス間で効くように、ユーザー名を付けたロックファイルの排他ロックを使う）
         /// </summary>
         public static void WithMutexLock(Action action, string mutexErrorMessage)
         {
-            var lockPath = Path.Combine(Path.GetTempPath(), "MagicViewer.lock");
+            var lockPath = Path.Combine(Path.GetTempPath(), "MagicViewer." + Environment.UserName + ".lock");
             using (var lockFile = new FileStream(lockPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite))
             {
                 try

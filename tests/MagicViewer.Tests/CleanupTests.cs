@@ -13,7 +13,8 @@ namespace MagicViewer.Tests
         {
             var parent = TestEnv.NewTempDir();
             var home = Path.Combine(parent, "me");
-            other = Path.Combine(parent, "other", "AppData", "Roaming", Config.AppBasePath);
+            // ApplicationData はプロフィールの下の同じ場所（Windows は AppData\Roaming、Mono は XDG_CONFIG_HOME の .config）
+            other = Path.Combine(parent, "other", ".config", Config.AppBasePath);
             Directory.CreateDirectory(home);
             Directory.CreateDirectory(other);
             File.WriteAllText(Path.Combine(other, "user_info.json"), "{}");

@@ -149,11 +149,17 @@ namespace MagicViewer.Tests
                     Assert.Equal(new[] { "-10～10の範囲で指定してください" }, dialogs.Messages);
                 }
                 viewer.Ui(() => binder.speech("こんにちは。これは読み上げのテストです。", 0));
+                // 音声デバイスで実時間に読み上げている間
+                System.Threading.Thread.Sleep(1000);
+                Assert.Equal("speaking", binder.getSpeechState());
                 viewer.Ui(() => binder.pauseSpeech());
+                System.Threading.Thread.Sleep(1000);
+                Assert.Equal("paused", binder.getSpeechState());
                 viewer.Ui(() => binder.resumeSpeech());
+                Assert.Equal("speaking", binder.getSpeechState());
                 viewer.Ui(() => binder.changeSpeechRate(3));
                 viewer.Ui(() => binder.stopSpeech());
-                Viewer.Wait(() => binder.getSpeechState() == "ready");
+                Assert.Equal("ready", binder.getSpeechState());
             }
         }
     }

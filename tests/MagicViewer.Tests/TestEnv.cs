@@ -88,7 +88,10 @@ namespace MagicViewer.Tests
             }
         }
 
-        public static Process StartExe(string exeName, string args, string home)
+        /// <summary>
+        /// user を渡すと、そのユーザー名（USER）で起動する
+        /// </summary>
+        public static Process StartExe(string exeName, string args, string home, string user = null)
         {
             var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exeName);
             var psi = new ProcessStartInfo("mono", "\"" + exe + "\" " + args)
@@ -100,6 +103,10 @@ namespace MagicViewer.Tests
             psi.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(home, ".config");
             psi.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(home, ".local", "share");
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+            if (user != null)
+            {
+                psi.EnvironmentVariables["USER"] = user;
+            }
             return Process.Start(psi);
         }
     }

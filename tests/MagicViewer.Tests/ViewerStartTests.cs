@@ -50,6 +50,34 @@ namespace MagicViewer.Tests
         }
 
         [Fact]
+        public void AnotherUsersRunningViewerDoesNotStopThisUsersStart()
+        {
+            var home = TestEnv.UseFreshProfile();
+            using (var other = TestEnv.StartExe("MagicViewerApp.exe", "", home, "mvtest_other"))
+            {
+                try
+                {
+                    // 別のユーザーのビューアが起動し（ローカルWebサーバが答える）、ロックを持っている
+                    Viewer.Wait(() => Viewer.Http.GetAsync(Config.BookShelfUrl).ContinueWith(task => task.Status == System.Threading.Tasks.TaskStatus.RanToCompletion).Result, 30000);
+                    var ran = UiThread.Run(() =>
+                    {
+                        using (var dialogs = new Dialogs())
+                        {
+                            var started = false;
+                            Utils.WithMutexLock(() => started = true, "起動中");
+                            return started;
+                        }
+                    });
+                    Assert.True(ran);
+                }
+                finally
+                {
+                    other.Kill();
+                }
+            }
+        }
+
+        [Fact]
         public void EmptyUserInfoIsRestoredFromItsBackup()
         {
             TestEnv.UseFreshProfile();
