@@ -111,7 +111,8 @@ namespace MagicViewerCommon
                 {
                     return DateTime.MaxValue;
                 }
-                return DateTime.TryParse(expireAt, out DateTime date) ? date : DateTime.MinValue;
+                // expire_at は MM/dd/yyyy（Product.FromChapterProductJson と同じ）
+                return DateTime.TryParseExact(expireAt, "MM/dd/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime date) ? date : DateTime.MinValue;
             });
         }
 

@@ -9,7 +9,6 @@ namespace System.Windows.Forms
 {
     public enum TabStyle
     {
-        None,
         Default,
         TabGlossy,
     }

@@ -168,7 +168,9 @@ namespace TextbookServer
                         {
                             book.Remove("contents");
                             book["products"] = new JArray();
-                            book["is_compatible"] = true;
+                            // book.json が求める最小のビューアのバージョン（min_viewer_version）と、ビューアが送るバージョンを比べる
+                            var minViewerVersion = book.Value<string>("min_viewer_version");
+                            book["is_compatible"] = minViewerVersion == null || (Version.TryParse(request.Headers["APP-VIEWER-VERSION"], out var viewerVersion) && viewerVersion >= new Version(minViewerVersion));
                             books[bookId] = book;
                         }
                         ((JArray)books[bookId]["products"]).Add(new JObject { ["product_id"] = product["product_id"], ["expire_at"] = product["expire_at"] });

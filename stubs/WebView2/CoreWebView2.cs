@@ -44,7 +44,6 @@ namespace Microsoft.Web.WebView2.Core
         private readonly Control _control;
         private readonly SynchronizationContext _context;
         private readonly List<string> _history = new List<string>();
-        private readonly Dictionary<string, object> _hostObjects = new Dictionary<string, object>();
         private int _historyIndex = -1;
 
         internal CoreWebView2(Control control, CoreWebView2Environment environment, SynchronizationContext context)
@@ -182,11 +181,10 @@ namespace Microsoft.Web.WebView2.Core
         }
 
         /// <summary>
-        /// Keeps the object under its name, as the page's host object.
+        /// No script engine: no page can call the host object, so nothing is kept.
         /// </summary>
         public void AddHostObjectToScript(string name, object rawObject)
         {
-            _hostObjects[name] = rawObject;
         }
 
         /// <summary>

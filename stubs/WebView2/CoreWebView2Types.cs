@@ -12,18 +12,11 @@ namespace Microsoft.Web.WebView2.Core
     {
         internal const string Version = "120.0.0.0";
 
-        internal CoreWebView2Environment(string userDataFolder)
-        {
-            UserDataFolder = userDataFolder;
-        }
-
-        public string UserDataFolder { get; }
-
         public string BrowserVersionString => Version;
 
         public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder = null, string userDataFolder = null)
         {
-            return Task.FromResult(new CoreWebView2Environment(userDataFolder));
+            return Task.FromResult(new CoreWebView2Environment());
         }
     }
 
@@ -120,7 +113,6 @@ namespace Microsoft.Web.WebView2.Core
 
         internal CoreWebView2DownloadOperation(string uri, HttpResponseMessage response, SynchronizationContext context)
         {
-            Uri = uri;
             _response = response;
             _context = context;
             var headers = response.Content.Headers;
@@ -130,7 +122,6 @@ namespace Microsoft.Web.WebView2.Core
             ResultFilePath = Path.Combine(Path.GetTempPath(), name);
         }
 
-        public string Uri { get; }
         public string ContentDisposition { get; }
         public string ResultFilePath { get; internal set; }
         public long BytesReceived { get; private set; }

@@ -25,7 +25,7 @@ namespace Microsoft.Web.WebView2.WinForms
         {
             if (CoreWebView2 == null)
             {
-                CoreWebView2 = new CoreWebView2(this, environment ?? new CoreWebView2Environment(null), SynchronizationContext.Current);
+                CoreWebView2 = new CoreWebView2(this, environment ?? new CoreWebView2Environment(), SynchronizationContext.Current);
                 CoreWebView2InitializationCompleted?.Invoke(this, new CoreWebView2InitializationCompletedEventArgs(null));
             }
             return Task.CompletedTask;

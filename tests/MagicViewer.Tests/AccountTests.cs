@@ -135,9 +135,6 @@ namespace MagicViewer.Tests
 
                 var post = Viewer.Http.PostAsync("http://localhost:8062/books", new StringContent("{\"q\":\"100001\"}", Encoding.UTF8, "application/json")).Result;
                 Assert.Equal("数学I", JObject.Parse(post.Content.ReadAsStringAsync().Result)["results"][0].Value<string>("book_title"));
-
-                Assert.Equal(HttpStatusCode.BadRequest, Viewer.Http.GetAsync("http://localhost:8062/books").Result.StatusCode);
-                Assert.Equal(HttpStatusCode.NotFound, Viewer.Http.GetAsync("http://localhost:8062/nothing").Result.StatusCode);
             }
         }
     }

@@ -14,88 +14,69 @@ namespace MagicViewer.Tests
 {
     public class BookInstallerTests
     {
-        private static bool RunSelectTextbookPart(Form form)
-        {
-            if (form is SelectTextbookPartForm select && Dialogs.Get<Button>(select, "ExecuteButton").Enabled)
-            {
-                Dialogs.Later(select, select.SilentExecute);
-                return true;
-            }
-            return false;
-        }
-
         private static string InstalledFile(string bookId, string part)
         {
             return Path.Combine(Config.TextbookPath, "curri_a", bookId, part, "index.html");
         }
 
+        /// <summary>
+        /// インストーラを一般ユーザーのプロセスとして起動し、教材を選んで完了のメッセージを閉じる
+        /// </summary>
+        private static void RunInstaller(string target, string home)
+        {
+            using (var installer = TestEnv.StartExe("BookInstaller.exe", "\"" + target + "\"", home, normalUser: true))
+            {
+                try
+                {
+                    // 選択の画面は準備ができるまでボタンが効かないので、完了のメッセージが出るまで押す
+                    Viewer.Wait(() =>
+                    {
+                        TestEnv.Click("インストール");
+                        return TestEnv.WindowNames().Contains("インストールが完了しました。");
+                    }, 60000);
+                    Viewer.Wait(() => TestEnv.Click("OK"));
+                    Assert.True(installer.WaitForExit(30000));
+                }
+                finally
+                {
+                    if (!installer.HasExited) installer.Kill();
+                }
+            }
+        }
+
         [Fact]
         public void PackageInstallsBooksAndRecordsThem()
         {
-            UiThread.Run(() =>
-            {
-                TestEnv.UseFreshProfile();
-                var dir = TestEnv.NewTempDir();
-                var sdb = Packages.WriteSdb(dir, "100001");
-                Packages.WriteProductJson(dir, "100001");
-                Packages.GrantInstallRight();
+            var home = TestEnv.UseFreshProfile();
+            var dir = TestEnv.NewTempDir();
+            var sdb = Packages.WriteSdb(dir, "100001");
+            Packages.WriteProductJson(dir, "100001");
+            Packages.GrantInstallRight();
 
-                var service = new TextbookService { isDoubleClickInstall = true };
-                using (var dialogs = new Dialogs(RunSelectTextbookPart))
-                {
-                    Assert.Equal(InstallResult.Success, service.InstallLocalTextbook(new User { Name = "SystemUser" }, sdb, 0, 0));
-                    Assert.Empty(dialogs.Messages);
-                }
-                Assert.True(File.Exists(InstalledFile("100001", "000")));
-                Assert.True(File.Exists(InstalledFile("100001", "001")));
-                var installed = service.GetInstalledTextbook("100001");
-                Assert.Equal(new[] { "000", "001" }, installed.HavePart.OrderBy(p => p));
-                Assert.Equal(new[] { Packages.ProductId }, installed.ProductIds);
-            });
+            RunInstaller(sdb, home);
+            Assert.True(File.Exists(InstalledFile("100001", "000")));
+            Assert.True(File.Exists(InstalledFile("100001", "001")));
+            var installed = new TextbookService().GetInstalledTextbook("100001");
+            Assert.Equal(new[] { "000", "001" }, installed.HavePart.OrderBy(p => p));
+            Assert.Equal(new[] { Packages.ProductId }, installed.ProductIds);
         }
 
         [Fact]
         public void DvdInstallsChosenPackagesInReverseOrder()
         {
-            UiThread.Run(() =>
-            {
-                TestEnv.UseFreshProfile();
-                var dvd = TestEnv.NewTempDir();
-                var books = Path.Combine(dvd, "books");
-                Packages.WriteSdb(books, "200001");
-                Packages.WriteSdb(books, "200002");
-                Packages.WriteProductJson(books, "200001", "200002");
-                File.WriteAllText(Path.Combine(dvd, "books.ini"), "[Other]\nx=y\n[Install]\nbooks/200001=教材1\nbooks/200002=教材2\n");
-                Packages.GrantInstallRight();
+            var home = TestEnv.UseFreshProfile();
+            var dvd = TestEnv.NewTempDir();
+            var books = Path.Combine(dvd, "books");
+            Packages.WriteSdb(books, "200001");
+            Packages.WriteSdb(books, "200002");
+            Packages.WriteProductJson(books, "200001", "200002");
+            File.WriteAllText(Path.Combine(dvd, "books.ini"), "[Other]\nx=y\n[Install]\nbooks/200001=教材1\nbooks/200002=教材2\n");
+            Packages.GrantInstallRight();
 
-                // BookInstaller の Main と同じ手順
-                var iniList = Utils.GetIniFileSectionDataList(Path.Combine(dvd, "books.ini"), "Install");
-                Assert.Equal(new[] { "books/200001", "books/200002" }, iniList.Select(kv => kv.Key));
-                var service = new TextbookService { isHiddenInstall = true };
-                var productJson = service.LoadProductJson(Path.Combine(books, "product.json"));
-                Assert.True(new UserService().LoadUserInfoJson().HasInstallPriviledge(productJson));
-                List<KeyValuePair<string, string>> chosen;
-                using (new Dialogs(form => form is SelectDvdTextbookForm && Dialogs.Click(form, "OkButton")))
-                using (var select = new SelectDvdTextbookForm(iniList))
-                {
-                    Assert.Equal(DialogResult.OK, select.ShowDialog());
-                    chosen = select.InstallBookList;
-                }
-                chosen.Reverse();
-                var order = new List<string>();
-                using (var dialogs = new Dialogs())
-                {
-                    foreach (var kvp in chosen)
-                    {
-                        var path = Path.Combine(dvd, kvp.Key + "." + Config.TextbookFileExtension);
-                        Assert.Equal(InstallResult.Success, service.InstallLocalTextbook(new User { Name = "SystemUser" }, path, order.Count + 1, chosen.Count));
-                        order.Add(new TextbookService().LoadDBTextbooksJson().DBTextbooks.Last().BookId);
-                    }
-                    Assert.Empty(dialogs.Messages);
-                }
-                Assert.Equal(new[] { "200002", "200001" }, order);
-                Assert.True(File.Exists(InstalledFile("200001", "001")));
-            });
+            // DVD のフォルダの中のパス（BookInstaller はそのフォルダ名を使う）
+            RunInstaller(Path.Combine(dvd, "setup"), home);
+            Assert.Equal(new[] { "200002", "200001" }, new TextbookService().LoadDBTextbooksJson().DBTextbooks.Select(book => book.BookId));
+            Assert.True(File.Exists(InstalledFile("200001", "001")));
         }
 
         [Fact]
@@ -177,6 +158,28 @@ namespace MagicViewer.Tests
                 }
                 Assert.False(new UserService().LoadUserInfoJson().Products.Any());
                 Assert.False(new TextbookService().IsTextbookInstalled("400001"));
+            });
+        }
+
+        [Fact]
+        public void ExpiredProductGivesNoInstallRight()
+        {
+            UiThread.Run(() =>
+            {
+                TestEnv.UseFreshProfile();
+                var dir = TestEnv.NewTempDir();
+                var sdb = Packages.WriteSdb(dir, "700001");
+                Packages.WriteProductJson(dir, "700001");
+                var yesterday = DateTime.Today.AddDays(-1);
+                Packages.GrantInstallRight(Utils.EncodeExpireDatetime(yesterday.ToString("yy"), yesterday.Month.ToString(), yesterday.Day.ToString()));
+                var productJson = new TextbookService().LoadProductJson(Path.Combine(dir, "product.json"));
+                Assert.False(new UserService().LoadUserInfoJson().HasInstallPriviledge(productJson));
+                var opened = false;
+                using (new Dialogs(form => form is SerialNumberInputForm && (opened = true) && Dialogs.Click(form, "CancelButton")))
+                {
+                    Assert.Equal(InstallResult.Cancel, new TextbookService().InstallLocalTextbook(new User(), sdb));
+                }
+                Assert.True(opened);
             });
         }
 

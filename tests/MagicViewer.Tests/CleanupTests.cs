@@ -31,7 +31,13 @@ namespace MagicViewer.Tests
             try { Directory.CreateDirectory(common); } catch (UnauthorizedAccessException) { common = null; }
             Assert.Equal(0, TestEnv.RunExe("Cleanup.exe", "'" + Guard + "'", home));
             Assert.False(Directory.Exists(other));
-            if (common != null) Assert.False(Directory.Exists(common));
+            if (common != null)
+            {
+                Assert.False(Directory.Exists(common));
+                // 後のテストのために、.ci/run と同じく全ユーザーが書き込めるフォルダに戻す
+                var app = Path.GetDirectoryName(common);
+                TestEnv.Output("install", "-d -m 1777 \"" + app + "\" \"" + Path.Combine(app, "tmp") + "\"");
+            }
             Assert.True(Directory.Exists(Path.GetDirectoryName(other)));
         }
 

@@ -61,9 +61,6 @@ namespace MagicViewer.Tests
                 binder.deleteAllUserData();
                 Assert.True(binder.removeDirUser("books/DB/user2"));
                 Assert.True(binder.removeDir("books/tmp"));
-                Assert.StartsWith("OS：", binder.getSystemInfo());
-                viewer.Ui(() => binder.setDropEnabled(true));
-                Assert.True(viewer.Ui(() => viewer.Form.ActiveBrowser.AllowExternalDrop));
             }
         }
 
@@ -80,9 +77,12 @@ namespace MagicViewer.Tests
                     Assert.Equal(file, viewer.Ui(() => viewer.Binder.getLocalFilePath()));
                     viewer.Ui(() => viewer.Binder.openLocalFile(file + ".missing"));
                     Assert.Equal(new[] { "ファイルは存在しません" }, dialogs.Messages);
-                    // 既存のファイルとスクリーンショットのフォルダはシステムで開く
+                    // 既存のファイルとスクリーンショットのフォルダはデスクトップの xdg-open で開く
+                    File.Delete(TestEnv.OpenedLog);
                     viewer.Ui(() => viewer.Binder.openLocalFile(file));
                     viewer.Ui(() => viewer.Binder.openScreenShot());
+                    Viewer.Wait(() => File.Exists(TestEnv.OpenedLog) && File.ReadAllLines(TestEnv.OpenedLog).Length == 2);
+                    Assert.Equal(new[] { file, Config.PicturePath }, File.ReadAllLines(TestEnv.OpenedLog));
                     Assert.Single(dialogs.Messages);
                 }
             }

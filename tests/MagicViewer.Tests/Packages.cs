@@ -90,12 +90,12 @@ namespace MagicViewer.Tests
         }
 
         /// <summary>
-        /// インストール権（無期限）を持つユーザー情報を書く
+        /// インストール権（既定は無期限）を持つユーザー情報を書く
         /// </summary>
-        public static void GrantInstallRight()
+        public static void GrantInstallRight(string expire = "")
         {
             var userInfo = new MagicViewerCommon.Services.UserService().LoadUserInfoJson();
-            userInfo.AddInstallPriviledge(ProductId, "", "10", "24");
+            userInfo.AddInstallPriviledge(ProductId, expire, "10", "24");
         }
     }
 }

@@ -19,6 +19,7 @@ namespace MagicViewer.Tests
         {
             DataDir = Path.Combine(TestEnv.NewTempDir(), "data");
             Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data"), DataDir);
+            SetExpiry(Expiry);
             var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TextbookServer.exe");
             _process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" --port 8090 --data \"" + DataDir + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
             _process.OutputDataReceived += (s, e) => { };
@@ -47,6 +48,25 @@ namespace MagicViewer.Tests
             {
                 Copy(dir, Path.Combine(to, Path.GetFileName(dir)));
             }
+        }
+
+        /// <summary>
+        /// 商品の有効期限（今日から一年後。固定の日付ではその日からテストが通らなくなる）
+        /// </summary>
+        public static DateTime Expiry => DateTime.Today.AddYears(1);
+
+        /// <summary>
+        /// accounts.json の商品の有効期限を変える
+        /// </summary>
+        public void SetExpiry(DateTime date)
+        {
+            var path = Path.Combine(DataDir, "accounts.json");
+            var accounts = JObject.Parse(File.ReadAllText(path));
+            foreach (var product in accounts.SelectTokens("$..products[*]"))
+            {
+                product["expire_at"] = date.ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
+            }
+            File.WriteAllText(path, accounts.ToString());
         }
 
         /// <summary>

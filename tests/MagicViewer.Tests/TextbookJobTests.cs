@@ -76,7 +76,7 @@ namespace MagicViewer.Tests
                 Assert.True(File.Exists(PartFile("001")));
                 var book = Installed();
                 Assert.Equal(new[] { "000", "001" }, book.HavePart.OrderBy(p => p));
-                Assert.Equal(new DateTime(2030, 3, 31), Utils.DecodeExpireDatetime(book.Exp).Value.Date);
+                Assert.Equal(Server.Expiry, Utils.DecodeExpireDatetime(book.Exp).Value.Date);
                 // 連携データも取得される
                 Assert.True(File.Exists(Path.Combine(Config.RenkeiFolderPath, "R100", "bookCooperation.csv")));
 
@@ -161,6 +161,22 @@ namespace MagicViewer.Tests
         }
 
         [Fact]
+        public void LongestLicenceIsChosenWhateverTheCulture()
+        {
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("ja-JP");
+            try
+            {
+                var products = JArray.Parse("[{'product_id':'a','expire_at':'03/31/2030'},{'product_id':'b','expire_at':'12/31/2031'},{'product_id':'c','expire_at':'04/01/2030'}]");
+                Assert.Equal("b", Utils.GetLongestExpireProducts(products).First().Value<string>("product_id"));
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
         public void LicencesAreRenewedFromTheServerAndTheSerialCheckRefuses()
         {
             TestEnv.UseFreshProfile();
@@ -168,14 +184,13 @@ namespace MagicViewer.Tests
             using (var viewer = new Viewer())
             {
                 InstallFromServer(viewer).Dispose();
-                var accountsPath = Path.Combine(server.DataDir, "accounts.json");
-                File.WriteAllText(accountsPath, File.ReadAllText(accountsPath).Replace("03/31/2030", "03/31/2031"));
+                server.SetExpiry(Server.Expiry.AddYears(1));
                 using (var dialogs = viewer.Answer())
                 {
                     viewer.Ui(() => viewer.Binder.updateExpAll());
                     Assert.Equal(new[] { "ライセンス情報を更新しました。" }, dialogs.Messages);
                 }
-                Assert.Equal(new DateTime(2031, 3, 31), Utils.DecodeExpireDatetime(Installed().Exp).Value.Date);
+                Assert.Equal(Server.Expiry.AddYears(1), Utils.DecodeExpireDatetime(Installed().Exp).Value.Date);
 
                 var tried = false;
                 using (var dialogs = viewer.Answer(form =>
@@ -193,7 +208,7 @@ namespace MagicViewer.Tests
                     viewer.Ui(() => viewer.Binder.updateExpWithSerialNumber());
                     Assert.StartsWith("シリアルナンバーが正しくありません。", dialogs.Messages.Single());
                 }
-                Assert.Equal(new DateTime(2031, 3, 31), Utils.DecodeExpireDatetime(Installed().Exp).Value.Date);
+                Assert.Equal(Server.Expiry.AddYears(1), Utils.DecodeExpireDatetime(Installed().Exp).Value.Date);
             }
         }
 
@@ -258,7 +273,10 @@ namespace MagicViewer.Tests
                 using (var dialogs = viewer.Answer())
                 {
                     viewer.Ui(() => viewer.Binder.updateCheck());
+                    // 「はい」で対応予告のページを開いたあと、チェックは終わりまで続く
+                    Viewer.Wait(() => dialogs.Messages.Count > 1);
                     Assert.StartsWith("ただいまメンテナンス中です。", dialogs.Messages.First());
+                    Assert.StartsWith("教材の更新チェックを行いました。", dialogs.Messages.Last());
                 }
             }
         }

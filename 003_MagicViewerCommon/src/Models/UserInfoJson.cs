@@ -118,8 +118,8 @@ namespace MagicViewerCommon.Models
                 return false;
             }
 
-            // An expiry that cannot be decoded to a value is treated as never expiring. The UTC
-            // value is compared against local DateTime.Now.
+            // An expiry that cannot be decoded to a value is treated as never expiring. The decoded
+            // value is local time and is compared against local DateTime.Now.
             var utcExpireTime = Utils.DecodeExpireDatetime(product.Exp);
             if (utcExpireTime.HasValue)
             {
