@@ -77,12 +77,13 @@ namespace MagicViewer.Tests
                     Assert.Equal(file, viewer.Ui(() => viewer.Binder.getLocalFilePath()));
                     viewer.Ui(() => viewer.Binder.openLocalFile(file + ".missing"));
                     Assert.Equal(new[] { "ファイルは存在しません" }, dialogs.Messages);
-                    // 既存のファイルとスクリーンショットのフォルダはデスクトップの xdg-open で開く
+                    // 既存のファイル、スクリーンショットのフォルダ、外部のリンクはデスクトップの xdg-open で開く
                     File.Delete(TestEnv.OpenedLog);
                     viewer.Ui(() => viewer.Binder.openLocalFile(file));
                     viewer.Ui(() => viewer.Binder.openScreenShot());
-                    Viewer.Wait(() => File.Exists(TestEnv.OpenedLog) && File.ReadAllLines(TestEnv.OpenedLog).Length == 2);
-                    Assert.Equal(new[] { file, Config.PicturePath }, File.ReadAllLines(TestEnv.OpenedLog));
+                    viewer.Ui(() => viewer.Form.HandleBrowserBeforePopup(new Uri("https://example.org/page")));
+                    Viewer.Wait(() => File.Exists(TestEnv.OpenedLog) && File.ReadAllLines(TestEnv.OpenedLog).Length == 3);
+                    Assert.Equal(new[] { file, Config.PicturePath, "https://example.org/page" }, File.ReadAllLines(TestEnv.OpenedLog));
                     Assert.Single(dialogs.Messages);
                 }
             }
