@@ -52,9 +52,8 @@ namespace BookInstaller
                 var service = new TextbookService();
                 var installTypeService = new InstallTypeService();
                 installTypeService.LoadInstallType();
-                // EndsWith is case-sensitive, so a file whose extension differs only in case goes
-                // down the DVD branch.
-                if (targetPath.EndsWith(Config.TextbookFileExtension))
+                // The extension is matched in any case, as Windows names files.
+                if (targetPath.EndsWith(Config.TextbookFileExtension, StringComparison.OrdinalIgnoreCase))
                 {
                     // ローカル教材（.figファイル）が指定された場合
                     try

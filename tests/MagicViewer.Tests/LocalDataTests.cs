@@ -58,6 +58,15 @@ namespace MagicViewer.Tests
                 Assert.True(binder.removeUser("default"));
                 Assert.DoesNotContain("\"default\"", JObject.Parse(binder.getUserInfo())["users"].ToString());
 
+                // 基のフォルダの外は消さない
+                var outside = Path.Combine(Path.GetDirectoryName(Config.AppDataPath), "mv_outside");
+                Directory.CreateDirectory(outside);
+                Assert.False(binder.removeDir("../mv_outside"));
+                Assert.False(binder.removeDirUser("../mv_outside"));
+                Assert.False(binder.removeUser("../../../mv_outside"));
+                Assert.True(Directory.Exists(outside));
+                Directory.Delete(outside);
+
                 binder.deleteAllUserData();
                 Assert.True(binder.removeDirUser("books/DB/user2"));
                 Assert.True(binder.removeDir("books/tmp"));

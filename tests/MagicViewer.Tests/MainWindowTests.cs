@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
 using System.Reflection;
 using System.Windows.Forms;
@@ -28,6 +29,26 @@ namespace MagicViewer.Tests
             {
                 viewer.Ui(() => new TextbookService { isDoubleClickInstall = true }.InstallLocalTextbook(new User(), sdb));
             }
+        }
+
+        /// <summary>
+        /// 一度だけ answer で答える HTTP サーバを立て、その URL を返す
+        /// </summary>
+        private static string ServeOnce(Action<HttpListenerResponse> answer)
+        {
+            var free = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            var url = "http://localhost:" + ((IPEndPoint)free.LocalEndpoint).Port + "/";
+            free.Stop();
+            var listener = new HttpListener();
+            listener.Prefixes.Add(url);
+            listener.Start();
+            listener.BeginGetContext(result =>
+            {
+                answer(listener.EndGetContext(result).Response);
+                listener.Close();
+            }, null);
+            return url + "file";
         }
 
         private static void WaitLoaded(Viewer viewer)
@@ -86,18 +107,30 @@ namespace MagicViewer.Tests
                 Viewer.Wait(() => viewer.Ui(() => viewer.Form.ActiveBrowser.CoreWebView2.Source) == Config.BookShelfUrl);
 
                 // タブの閉じるボタン（本棚タブにはない）
-                foreach (var index in new[] { 0, 2 })
+                Action<int> clickCloser = index => viewer.Ui(() =>
                 {
-                    viewer.Ui(() =>
-                    {
-                        var tabs = viewer.Form.Controls.Find("TabBrowser", true).OfType<CustomTabControl>().Single();
-                        var rect = tabs.GetTabRect(index);
-                        typeof(Control).GetMethod("OnMouseUp", BindingFlags.NonPublic | BindingFlags.Instance)
-                            .Invoke(tabs, new object[] { new MouseEventArgs(MouseButtons.Left, 1, rect.Right - 8, rect.Top + rect.Height / 2, 0) });
-                    });
-                }
+                    var tabs = viewer.Form.Controls.Find("TabBrowser", true).OfType<CustomTabControl>().Single();
+                    var rect = tabs.GetTabRect(index);
+                    typeof(Control).GetMethod("OnMouseUp", BindingFlags.NonPublic | BindingFlags.Instance)
+                        .Invoke(tabs, new object[] { new MouseEventArgs(MouseButtons.Left, 1, rect.Right - 8, rect.Top + rect.Height / 2, 0) });
+                });
+                clickCloser(0);
+                clickCloser(2);
                 Assert.Equal(new[] { "bookshelf:bookshelf", "main:book1" }, viewer.Tabs());
 
+                // onTabSelecting を定義しているページのタブは、通知してからブラウザごと閉じる
+                viewer.Ui(() => binder.selectTab(1));
+                var browser = viewer.Ui(() =>
+                {
+                    viewer.Form.SelectedTab.TabInfo.HasTabSelectingEvent = true;
+                    return viewer.Form.ActiveBrowser;
+                });
+                clickCloser(1);
+                Viewer.Wait(() => viewer.Ui(() => browser.IsDisposed));
+                Assert.Equal(new[] { "bookshelf:bookshelf" }, viewer.Tabs());
+
+                viewer.Ui(() => binder.openMainTab("book1", "200001", Page, "", ""));
+                WaitLoaded(viewer);
                 viewer.Ui(() => binder.closeAllTabs());
                 WaitLoaded(viewer);
                 Assert.Equal(new[] { "bookshelf:bookshelf" }, viewer.Tabs());
@@ -202,6 +235,58 @@ namespace MagicViewer.Tests
                 {
                     Array.ForEach(saved, path => File.Delete(path ?? saved[0]));
                     dialogs.Dispose();
+                }
+            }
+        }
+
+        [Fact]
+        public void PageDownloadStaysInTheDownloadsFolderAndACutTransferIsNotReportedAsSaved()
+        {
+            TestEnv.UseFreshProfile();
+            using (var viewer = new Viewer())
+            using (var dialogs = viewer.Answer())
+            {
+                // サーバが付けた名前のフォルダ部分は使わない
+                var named = ServeOnce(response =>
+                {
+                    response.AddHeader("Content-Disposition", "attachment; filename=\"../mv_named.txt\"");
+                    var body = Packages.Text("abc");
+                    response.OutputStream.Write(body, 0, body.Length);
+                    response.Close();
+                });
+                var saved = Path.Combine(Config.DownloadPath, "mv_named.txt");
+                var outside = Path.Combine(Path.GetDirectoryName(Config.DownloadPath), "mv_named.txt");
+                try
+                {
+                    viewer.Ui(() => viewer.Form.ActiveBrowser.CoreWebView2.Navigate(named));
+                    Viewer.Wait(() => dialogs.Messages.Count > 0 && (File.Exists(saved) || File.Exists(outside)));
+                    Assert.True(File.Exists(saved));
+                }
+                finally
+                {
+                    File.Delete(saved);
+                    File.Delete(outside);
+                }
+
+                // 途中で切れた転送は完了と伝えない
+                var cut = ServeOnce(response =>
+                {
+                    response.AddHeader("Content-Disposition", "attachment; filename=\"mv_cut.txt\"");
+                    response.ContentLength64 = 100000;
+                    response.OutputStream.Write(new byte[10], 0, 10);
+                    response.OutputStream.Flush();
+                    response.Abort();
+                });
+                var count = dialogs.Messages.Count;
+                try
+                {
+                    viewer.Ui(() => viewer.Form.ActiveBrowser.CoreWebView2.Navigate(cut));
+                    Viewer.Wait(() => dialogs.Messages.Count > count);
+                    Assert.StartsWith("ファイル保存が中断されました。", dialogs.Messages.Last());
+                }
+                finally
+                {
+                    File.Delete(Path.Combine(Config.DownloadPath, "mv_cut.txt"));
                 }
             }
         }

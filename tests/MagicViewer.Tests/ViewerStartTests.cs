@@ -113,6 +113,11 @@ namespace MagicViewer.Tests
 
                 var missing = Viewer.Http.GetAsync(Config.LocalRootUrl + "/nothing.html").Result;
                 Assert.Empty(missing.Content.ReadAsByteArrayAsync().Result);
+
+                // 公開するフォルダの外のファイルは答えない
+                File.WriteAllText(Path.Combine(Config.AppDataPath, "outside.txt"), "x");
+                var outside = Viewer.Http.GetAsync(Config.LocalRootUrl + "/%2e%2e%2foutside.txt").Result;
+                Assert.Empty(outside.Content.ReadAsByteArrayAsync().Result);
             }
         }
     }

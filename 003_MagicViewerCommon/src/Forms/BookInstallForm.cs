@@ -110,6 +110,7 @@ namespace MagicViewerCommon.Forms
                     if (_context.SdbFile.ContainsEntry(partFileName))
                     {
                         var dest = Path.Combine(_tmpdir, _textbook.BookId, destFileName);
+                        State = ProgressState.Fetching;
                         if (!await _installService.FetchFileAsync(_context.SdbFile, partFileName, dest)) throw new InstallAbortException();
                         if (!await UnzipFileAsync(dest)) throw new InstallAbortException();
 
@@ -189,6 +190,7 @@ namespace MagicViewerCommon.Forms
                                         if (!unzippedPartList.Contains(part))
                                         {
                                             // 教材パート(P0-P8)がまだダウンロードされていない場合はダウンロード
+                                            State = ProgressState.Fetching;
                                             if (!await _installService.FetchFileAsync(_context.SdbFile, partFileName, dest)) throw new InstallAbortException();
                                             if (!await UnzipFileAsync(dest)) throw new InstallAbortException();
 
@@ -339,6 +341,7 @@ namespace MagicViewerCommon.Forms
             // Each unzip call replaces the token source. A cancel from the Quit button therefore
             // reaches the current unzip and the copy that follows it.
             _cancelSource = new CancellationTokenSource();
+            State = ProgressState.Extracting;
             ZipFile zip;
             try
             {
@@ -382,9 +385,7 @@ namespace MagicViewerCommon.Forms
                     {
                         Utils.ShowErrorMessage("パスワードが異なります", "エラー");
                     }
-                    // This runs even after the cancel or password branch above, so a second
-                    // message can follow the first one.
-                    if (Utils.IsDiskFullError(ex))
+                    else if (Utils.IsDiskFullError(ex))
                     {
                         var size = (_context.SdbFile.GetUncompressedFileSizeInGigaByte() * 2).ToString("F1");
                         Utils.ShowWarningMessage("端末の空き容量が不足しているため教材のインストールが完了しませんでした。" + Environment.NewLine + "不要なファイルやアプリケーションを削除して" + size + "GB以上の空き容量を確保したのち、再度教材のインストールを行ってください。", "警告");
@@ -412,6 +413,7 @@ namespace MagicViewerCommon.Forms
 
         private async Task<bool> InstallFilesAsync(string source, string dest)
         {
+            State = ProgressState.Applying;
             try
             {
                 // Removing "_diff" keeps diff content going to the same target path as a full
@@ -429,7 +431,7 @@ namespace MagicViewerCommon.Forms
                         InstallRet = InstallResult.Cancel;
                         Utils.ShowWarningMessage("キャンセルしました", "キャンセル");
                     }
-                    if (Utils.IsDiskFullError(ex))
+                    else if (Utils.IsDiskFullError(ex))
                     {
                         var size = (_context.SdbFile.GetUncompressedFileSizeInGigaByte() * 2).ToString("F1");
                         Utils.ShowWarningMessage("端末の空き容量が不足しているため教材のインストールが完了しませんでした。" + Environment.NewLine + "不要なファイルやアプリケーションを削除して" + size + "GB以上の空き容量を確保したのち、再度教材のインストールを行ってください。", "警告");

@@ -149,9 +149,9 @@ namespace MagicViewerCommon.Forms
                 {
                     foreach (Textbook book in _textbooks)
                     {
-                        // A checkbox is checked either because the part is installed or because
-                        // the user selected it. Checked alone therefore does not mean installed.
-                        if (GetPartCheckboxkes(book.BookId).Any(checkbox => !checkbox.Checked))
+                        // An installed part's checkbox is disabled; a checked one that is still
+                        // enabled is only the user's selection.
+                        if (GetPartCheckboxkes(book.BookId).Any(checkbox => checkbox.Enabled))
                         {
                             isAllPartInstalled = false;
                             return;

@@ -271,7 +271,7 @@ namespace MagicViewerCommon.Services
             {
                 request.Content = new StringContent(body);
             }
-            response = ApiClient.SendAsync(request, option).GetAwaiter().GetResult();
+            response = ApiClient.SendAsync(request, option, cancellationToken).GetAwaiter().GetResult();
             if (!response.IsSuccessStatusCode)
             {
                 // 再送でも成功しない場合
@@ -504,9 +504,9 @@ namespace MagicViewerCommon.Services
                     {
                         byte[] buffer = new byte[BufferSize];
                         // Progress is split into 60 steps of total/60 bytes; for a 6,000,000-byte
-                        // file each step is 100,000 bytes. When the length is under 60 bytes,
-                        // progPart is 0 and Value rises by one per read.
-                        long progPart = (long)total / 60;
+                        // file each step is 100,000 bytes. When the length is under 60 bytes or not
+                        // sent, progPart is 0 and Value rises by one per read.
+                        long progPart = (total ?? 0) / 60;
                         long done = 0;
                         int read;
                         while ((read = source.Read(buffer, 0, buffer.Length)) > 0)
@@ -680,7 +680,7 @@ namespace MagicViewerCommon.Services
                     using (FileStream dest = new FileStream(tmpFile, FileMode.Create, FileAccess.Write, FileShare.None))
                     {
                         byte[] buffer = new byte[BufferSize];
-                        long progPart = (long)total / 60;
+                        long progPart = (total ?? 0) / 60;
                         long done = 0;
                         int read;
                         while ((read = source.Read(buffer, 0, buffer.Length)) > 0)
@@ -782,7 +782,7 @@ namespace MagicViewerCommon.Services
             {
                 // A separate client is used so the caller's timeout applies without changing the
                 // 60-second timeout of the shared client.
-                var ApiClient = new HttpClient()
+                using var ApiClient = new HttpClient()
                 {
                     Timeout = TimeSpan.FromMilliseconds(timeoutMs)
                 };

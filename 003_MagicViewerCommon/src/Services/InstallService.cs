@@ -72,7 +72,10 @@ namespace MagicViewerCommon.Services
                 _transferredSize = 0;
                 var fileInfo = new FileInfo(source);
                 _totalFileSize = fileInfo.Length;
-                await CopyFileAsync(File.OpenRead(fileInfo.FullName), dest, _cancelSource.Token).ConfigureAwait(false);
+                using (var reader = File.OpenRead(fileInfo.FullName))
+                {
+                    await CopyFileAsync(reader, dest, _cancelSource.Token).ConfigureAwait(false);
+                }
             }
             catch (Exception ex)
             {

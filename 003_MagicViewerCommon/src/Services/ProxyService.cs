@@ -15,7 +15,7 @@ namespace MagicViewerCommon.Services
 
         /// <summary>
         /// async void: Start returns to the caller at the first await, and the accept loop keeps
-        /// running in the background until Stop.
+        /// running in the background until Stop, which ends it quietly.
         /// </summary>
         public async void Start()
         {
@@ -30,7 +30,14 @@ namespace MagicViewerCommon.Services
             while (listener.IsListening) {
                 // Each request is handed to the thread pool without waiting, so a slow backend
                 // call does not block new connections. Faults are handled inside the handler.
-                var context = await listener.GetContextAsync();
+                HttpListenerContext context;
+                try {
+                    context = await listener.GetContextAsync();
+                }
+                catch (Exception e) when (e is HttpListenerException || e is ObjectDisposedException) {
+                    // Stop で待ち受けが閉じられた
+                    return;
+                }
                 Task.Run(() => HandleRequestAsync(context));
             }
         }
@@ -41,8 +48,7 @@ namespace MagicViewerCommon.Services
                 return;
             }
 
-            // Stop makes the pending GetContextAsync in Start throw, and that exception surfaces
-            // on the async void Start, not here.
+            // Stop makes the pending GetContextAsync in Start throw, and Start then returns.
             listener.Stop();
             listener.Close();
 
@@ -105,6 +111,7 @@ namespace MagicViewerCommon.Services
             }
             catch (WebException e) when (e.Response is HttpWebResponse errorResp) {
                 context.Response.StatusCode = (int)errorResp.StatusCode;
+                context.Response.ContentType = errorResp.ContentType;
                 using (var clientStream = errorResp.GetResponseStream()) {
                     if (clientStream != null) {
                         await clientStream.CopyToAsync(context.Response.OutputStream);
@@ -167,9 +174,8 @@ namespace MagicViewerCommon.Services
 
             for (int i = 0; i < request.Headers.Count; ++i) {
                 string key = request.Headers.GetKey(i).ToLower();
-                // Every value is lowercased before it is forwarded, including Referer, User-Agent
-                // and Content-Type.
-                string val = request.Headers.Get(i).ToLower();
+                // Only the name is lowercased for the switch; each value is forwarded as sent.
+                string val = request.Headers.Get(i);
                 switch (key) {
                 case "host":
                     break;
@@ -261,7 +267,7 @@ namespace MagicViewerCommon.Services
 
             for (int i = 0; i < clientResp.Headers.Count; ++i) {
                 string key = clientResp.Headers.GetKey(i).ToLower();
-                string val = clientResp.Headers.Get(i).ToLower();
+                string val = clientResp.Headers.Get(i);
                 switch (key) {
                 case "keep-alive":
                     break;
@@ -271,7 +277,7 @@ namespace MagicViewerCommon.Services
                 case "transfer-encoding":
                     // Chunked encoding is requested from the listener, not copied as a raw header,
                     // because the listener does the chunking itself.
-                    response.SendChunked = val.IndexOf("chunked") >= 0 ? true : false;
+                    response.SendChunked = val.IndexOf("chunked", StringComparison.OrdinalIgnoreCase) >= 0 ? true : false;
                     break;
                 default:
                     try { response.Headers.Set(key, val); } catch { }

@@ -1196,7 +1196,7 @@ namespace MagicViewerCommon.Services
                     return viewerVersion.Major < textbook.LatestVersion.Major || (viewerVersion.Major == textbook.LatestVersion.Major && viewerVersion.Minor < textbook.LatestVersion.Minor);
                 }))
                 {
-                    Utils.ShowWarningMessage(string.Join(Environment.NewLine, ViewerVersionErrorMsgs), "警告");
+                    Utils.ShowWarningMessage(string.Join(Environment.NewLine, LocalViewerVersionErrorMsgs), "警告");
                     return InstallResult.Skip;
                 }
                 var needUpdate = textbookJson.Textbooks.Any((textbook) =>
@@ -1945,7 +1945,10 @@ namespace MagicViewerCommon.Services
                                     installContext.ProcessType = InstallContext.ProcessTypeEnum.Update;
                                     using (var form = new BookInstallForm(installContext, 0, 0, 1))
                                     {
-                                        form.ShowDialog();
+                                        progressForm.InvokeIfRequired(() =>
+                                        {
+                                            form.ShowDialog(progressForm);
+                                        });
                                     }
                                     //教材と連携するデータがあればインストールする
                                     var renkeiId = textbookJson.Textbooks[0].RenkeiId;
@@ -2273,9 +2276,9 @@ namespace MagicViewerCommon.Services
             foreach (var contentTitle in dbContentsBook.ContentsList.Values.ToList())
             {
                 CurriculumContent newContent = textbookJson.GetContent(contentTitle);
-                //ローカルDBContentsからコンテンツを取得する
-                DBCurriculumContent dbContent = dbContentsJson.GetDBCurriculumContent(newContent.Title);
-                if (dbContent != null)
+                //ローカルDBContentsからコンテンツを取得する（新しい教材データにないコンテンツはそのまま）
+                DBCurriculumContent dbContent = dbContentsJson.GetDBCurriculumContent(contentTitle);
+                if (dbContent != null && newContent != null)
                 {
                     dbContent.UpdateLatestVersion(newContent.LatestVersion);
                 }
@@ -2595,7 +2598,7 @@ namespace MagicViewerCommon.Services
                 case "textbook":
                 case "other":
                     break;
-                case "contents":
+                case "contentsbook":
                 case "set":
                 case "otherset":
                     // Contents-bearing packages must carry at least one content, or loading fails.

@@ -63,7 +63,7 @@ namespace DrasaVo.Http
 
         /// <summary>
         /// Maps the requested URL to a local file path.
-        /// Returns null if the file does not exist.
+        /// Returns null if the file does not exist or lies outside the served root.
         /// </summary>
         /// <param name="request"></param>
         public string SendResponse(HttpListenerRequest request)
@@ -72,8 +72,9 @@ namespace DrasaVo.Http
             tempPath = HttpUtility.UrlDecode(request.RawUrl).Replace("/", "\\");
             tempPath = Regex.Replace(tempPath, "\\?.*$", "");
             string path = PATH + tempPath;
+            string root = Path.GetFullPath(PATH.Replace('\\', Path.DirectorySeparatorChar)).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
 
-            if (System.IO.File.Exists(path))
+            if (System.IO.File.Exists(path) && Path.GetFullPath(path.Replace('\\', Path.DirectorySeparatorChar)).StartsWith(root, StringComparison.OrdinalIgnoreCase))
             {
                 return path;
             }
@@ -109,51 +110,51 @@ namespace DrasaVo.Http
                                 string Path = _responderMethod(context.Request);
                                 string fileExtension = System.IO.Path.GetExtension(Path?.ToLower());
 
-                                int? Start = null;
-                                int? End = null;
+                                long? Start = null;
+                                long? End = null;
                                 if (Path != null)
                                 {
-                                    if (Path.ToLower().Contains(".css"))
+                                    if (fileExtension == ".css")
                                     {
                                         context.Response.Headers[HttpResponseHeader.ContentType] = "text/css";
                                     }
-                                    else if (Path.ToLower().Contains(".js"))
+                                    else if (fileExtension == ".js")
                                     {
                                         context.Response.Headers[HttpResponseHeader.ContentType] = "text/javascript";
                                     }
-                                    else if (Path.ToLower().Contains(".png"))
+                                    else if (fileExtension == ".png")
                                     {
                                         context.Response.Headers[HttpResponseHeader.ContentType] = "image/png";
                                     }
-                                    else if (Path.ToLower().Contains(".gif"))
+                                    else if (fileExtension == ".gif")
                                     {
                                         context.Response.Headers[HttpResponseHeader.ContentType] = "image/gif";
                                     }
-                                    else if (Path.ToLower().Contains(".jpg"))
+                                    else if (fileExtension == ".jpg")
                                     {
                                         context.Response.Headers[HttpResponseHeader.ContentType] = "image/jpg";
                                     }
-                                    else if (Path.ToLower().Contains(".svg"))
+                                    else if (fileExtension == ".svg")
                                     {
                                         context.Response.Headers[HttpResponseHeader.ContentType] = "image/svg+xml";
                                     }
-                                    else if (Path.ToLower().Contains(".xhtml"))
+                                    else if (fileExtension == ".xhtml")
                                     {
                                         context.Response.Headers[HttpResponseHeader.ContentType] = "text/html";
                                     }
-                                    else if (Path.ToLower().Contains(".csv"))
+                                    else if (fileExtension == ".csv")
                                     {
                                         context.Response.Headers[HttpResponseHeader.ContentType] = "text/csv";
                                     }
-                                    else if (Path.ToLower().Contains(".dat"))
+                                    else if (fileExtension == ".dat")
                                     {
                                         context.Response.Headers[HttpResponseHeader.ContentType] = "text/plain";
                                     }
-                                    else if (Path.ToLower().Contains(".html"))
+                                    else if (fileExtension == ".html")
                                     {
                                         context.Response.Headers[HttpResponseHeader.ContentType] = "text/html";
                                     }
-                                    else if (Path.ToLower().Contains(".pdf"))
+                                    else if (fileExtension == ".pdf")
                                     {
                                         context.Response.Headers[HttpResponseHeader.ContentType] = "application/pdf";
                                     }
@@ -168,7 +169,7 @@ namespace DrasaVo.Http
                                         //如果请求头包含Range属性，则将Range属性按照格式取出需要的具体值（Start坐标）
                                         if (headers.AllKeys.Any(key => key == "Range"))
                                         {
-                                            if (int.TryParse(headers.GetValues("Range")[0].Substring("bytes=".Length).Split('-')[0], out var _start))
+                                            if (long.TryParse(headers.GetValues("Range")[0].Substring("bytes=".Length).Split('-')[0], out var _start))
                                             {
                                                 Start = _start;
                                             }
@@ -187,9 +188,9 @@ namespace DrasaVo.Http
                                     {//如果是多媒体
                                         FileInfo fileInfo = new FileInfo(Path);
 
-                                        End = Math.Min((int)Start + BufferSize * 5, (int)(fileInfo.Length - 1));
+                                        End = Math.Min((long)Start + BufferSize * 5, fileInfo.Length - 1);
 
-                                        int contentLength = (int)End - (int)Start + 1;
+                                        long contentLength = (long)End - (long)Start + 1;
 
                                         String contentRange = string.Format("bytes {0}-{1}/{2}", Start, End, fileInfo.Length);
 
@@ -203,13 +204,13 @@ namespace DrasaVo.Http
                                             context.Response.Headers[HttpResponseHeader.ContentRange] = contentRange;
 
                                             var remaining = contentLength;
-                                            fileStream.Position = (int)Start;
+                                            fileStream.Position = (long)Start;
                                             while (remaining > 0 && context.Response.OutputStream.CanWrite)
                                             {
-                                                int toRead = Math.Min(remaining, BufferSize);
+                                                int toRead = (int)Math.Min(remaining, BufferSize);
                                                 int len = fileStream.Read(Buffer, 0, toRead);
                                                 context.Response.OutputStream.Write(Buffer, 0, len);
-                                                remaining = ((int)End - (int)fileStream.Position + 1);
+                                                remaining = ((long)End - fileStream.Position + 1);
                                             }
                                         }
                                     }
@@ -235,6 +236,8 @@ namespace DrasaVo.Http
                             catch (Exception ex1)
                             {
                                 System.Console.WriteLine("Webserver Exception catch..." + ex1.Message);
+                                // A response that failed part way is aborted, so the client is not left waiting.
+                                context?.Response.Abort();
                             }
                         }, _listener.GetContext());
                     }

@@ -26,7 +26,18 @@ namespace MagicViewerApp.Extensions
             }));
             // Built even when GetDC fails, so the caller then gets a blank bitmap of the client
             // size rather than null.
-            Bitmap clientSnapShot = new(width, height, PixelFormat.Format32bppRgb);
+            Bitmap clientSnapShot;
+            try
+            {
+                clientSnapShot = new(width, height, PixelFormat.Format32bppRgb);
+            }
+            catch (System.ArgumentException)
+            {
+                // A zero width or height (a minimized window) cannot make a bitmap; the DC is
+                // still released before the error goes on.
+                NativeMethods.ReleaseDC(hwnd, dc);
+                throw;
+            }
             if (dc != System.IntPtr.Zero)
             {
                 try

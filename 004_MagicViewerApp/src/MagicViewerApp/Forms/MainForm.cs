@@ -941,7 +941,7 @@ namespace MagicViewerApp.Forms
             var match = Regex.Match(downloadNow.ContentDisposition, @"attachment; filename=""([^""]+)""");
             if (match.Success)
             {
-                fileName = match.Groups[1].Value;
+                fileName = Path.GetFileName(match.Groups[1].Value);
                 Console.WriteLine(fileName);
             }
 
@@ -1071,10 +1071,10 @@ namespace MagicViewerApp.Forms
                 bool closeDialog = false;
                 bool showExplorer = false;
 
-                if (progressForm.IsCancelled)
+                if (progressForm.IsCancelled || downloadSender.State == CoreWebView2DownloadState.Interrupted)
                 {
                     // The cancel message includes InterruptReason so the user sees why the save
-                    // stopped.
+                    // stopped (a network failure is reported the same way).
                     downloadSender.Cancel();
                     progressInfo.State = ProgressInfo.ProgressState.Cancelled;
                     progressInfo.Message = $"ファイル保存が中断されました。({downloadSender.InterruptReason})\n失敗が続く場合は、時間をあけるか端末を再起動してお試しください。";
@@ -1360,11 +1360,11 @@ namespace MagicViewerApp.Forms
             // never points at a removed page.
             HandleTabClosing(e.TabPage as TabPageEx);
             // When the close was cancelled above for a page with onTabSelecting, the tab is still
-            // removed here by hand.
+            // closed here by hand, its browser released like any other closed tab.
             if(e.Cancel)
             {
                 // e.Cancel で抑止
-                TabBrowser.TabPages.Remove(e.TabPage);
+                CloseTab(e.TabPage as TabPageEx);
             }
             // Reset after the close handling so later ordinary tab switches go back through
             // onTabSelecting.
@@ -1477,7 +1477,7 @@ namespace MagicViewerApp.Forms
                     return true; // F5キーを完全に無効化
                 }
                 // Ctrl+F5の場合はリロード実行
-                else if ((keyData & Keys.Control) == Keys.Control && (keyData & Keys.F5) == Keys.F5)
+                else if ((keyData & Keys.Control) == Keys.Control && (keyData & Keys.KeyCode) == Keys.F5)
                 {
                     if (ActiveBrowser?.CoreWebView2 != null)
                     {

@@ -870,18 +870,31 @@ namespace MagicViewerApp.JsBinders
         }
         public bool removeUser(string name)
         {
+            if (!IsInsideBasePath(Config.UserAppDBPath, Path.Combine(Config.UserAppDBPath, name)))
+            {
+                return false;
+            }
             Utils.SafeDeleteDirectory(Path.Combine(Config.UserAppDBPath, name), true);
             var userInfo = this._userService.LoadUserInfoJson();
             return userInfo.RemoveUser(name);
         }
         public bool removeDir(string path)
         {
+            if (!IsInsideBasePath(Config.AppDataPath, Path.Combine(Config.AppDataPath, path)))
+            {
+                return false;
+            }
             Utils.SafeDeleteDirectory(Path.Combine(Config.AppDataPath, path), true);
             return true;
         }
         public bool removeDirUser(string path)
         {
-            Utils.SafeDeleteDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Config.AppBasePath, path), true);
+            string userBase = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Config.AppBasePath);
+            if (!IsInsideBasePath(userBase, Path.Combine(userBase, path)))
+            {
+                return false;
+            }
+            Utils.SafeDeleteDirectory(Path.Combine(userBase, path), true);
             return true;
         }
         public bool removeFile(string path)
@@ -1228,6 +1241,7 @@ namespace MagicViewerApp.JsBinders
             );
             if (voice == null)
             {
+                synthesizer.Dispose();
                 return null;
             }
             synthesizer.SelectVoice(voice.VoiceInfo.Name);
