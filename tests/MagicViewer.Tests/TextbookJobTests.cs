@@ -161,6 +161,53 @@ namespace MagicViewer.Tests
         }
 
         [Fact]
+        public void SetBookUpdateShowsItsInstallDialogOnTheUiThreadAndDropsARemovedContent()
+        {
+            TestEnv.UseFreshProfile();
+            using (var server = new Server())
+            using (var viewer = new Viewer())
+            {
+                // 教材と演習（コンテンツ）のセット
+                var path = Path.Combine(server.DataDir, "books", BookId, "book.json");
+                var book = JObject.Parse(File.ReadAllText(path));
+                book["type"] = "set";
+                book["contents_list"] = new JObject { ["1"] = "c1" };
+                book["contents_name"] = new JObject { ["1"] = "演習1" };
+                book["contents_part"] = new JObject { ["001"] = "1" };
+                book["contents"] = new JObject { ["c1"] = new JObject { ["latest_version"] = "1.0" } };
+                File.WriteAllText(path, book.ToString());
+                InstallFromServer(viewer).Dispose();
+                Assert.NotNull(Installed());
+
+                // 新しい版では演習 c1 が c2 に替わる
+                Publish(server, "1.1");
+                book = JObject.Parse(File.ReadAllText(path));
+                book["contents_list"] = new JObject { ["1"] = "c2" };
+                book["contents"] = new JObject { ["c2"] = new JObject { ["latest_version"] = "1.1" } };
+                File.WriteAllText(path, book.ToString());
+                using (var dialogs = viewer.Answer())
+                {
+                    viewer.Ui(() => viewer.Binder.updateCheck());
+                    Viewer.Wait(() => dialogs.Messages.Count > 0);
+                }
+                // インストール画面が見えている間に確かめられるよう、更新する単元を大きくする
+                File.WriteAllBytes(Path.Combine(server.DataDir, "books", BookId, "parts", "001", "textbook", "curri_a", BookId, "001", "padding.bin"), new byte[64 * 1024 * 1024]);
+                var shownOnUi = false;
+                using (var dialogs = viewer.Answer(form =>
+                {
+                    shownOnUi |= form is BookInstallForm && !form.InvokeRequired;
+                    return false;
+                }))
+                {
+                    viewer.Ui(() => viewer.Binder.updateBook(BookId));
+                    Assert.Empty(dialogs.Messages);
+                }
+                Assert.True(shownOnUi);
+                Assert.Equal(new Version(1, 1), Installed().InstallVersion);
+            }
+        }
+
+        [Fact]
         public void LongestLicenceIsChosenWhateverTheCulture()
         {
             var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
