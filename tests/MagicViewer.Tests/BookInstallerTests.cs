@@ -196,7 +196,7 @@ namespace MagicViewer.Tests
                 using (var dialogs = new Dialogs())
                 {
                     Assert.Equal(InstallResult.Skip, new TextbookService().InstallLocalTextbook(new User(), sdb));
-                    Assert.StartsWith("お使いのエスビューアのバージョンが古いため", dialogs.Messages.Single());
+                    Assert.StartsWith("お使いのエスビューアのバージョンでは、インストールができない教材があります。", dialogs.Messages.Single());
                 }
                 Assert.False(new TextbookService().IsTextbookInstalled("500001"));
             });
