@@ -137,21 +137,7 @@ namespace MagicViewer.Tests
                 var sdb = Packages.WriteSdb(dir, "400001");
                 Packages.WriteProductJson(dir, "400001");
 
-                var tried = false;
-                using (var dialogs = new Dialogs(form =>
-                {
-                    if (!(form is SerialNumberInputForm)) return false;
-                    if (!tried)
-                    {
-                        tried = true;
-                        Dialogs.Get<TextBox>(form, "SerialNumberText1").Text = "1024AB";
-                        Dialogs.Get<TextBox>(form, "SerialNumberText2").Text = "12341231";
-                        Dialogs.Get<TextBox>(form, "SerialNumberText3").Text = "ZZZZ";
-                        Dialogs.Click(form, "OkButton");
-                        return false;
-                    }
-                    return Dialogs.Click(form, "CancelButton");
-                }))
+                using (var dialogs = new Dialogs(Dialogs.WrongSerialThenCancel<SerialNumberInputForm>()))
                 {
                     Assert.Equal(InstallResult.Cancel, new TextbookService().InstallLocalTextbook(new User(), sdb));
                     Assert.StartsWith("シリアルナンバーが正しくありません。", dialogs.Messages.Single());

@@ -69,6 +69,25 @@ namespace MagicViewer.Tests
             return true;
         }
 
+        /// <summary>
+        /// シリアルナンバーの画面（TForm）に、一度目は正しくない番号を入れて OK を押し、二度目はキャンセルする
+        /// </summary>
+        public static Func<Form, bool> WrongSerialThenCancel<TForm>() where TForm : Form
+        {
+            var tried = false;
+            return form =>
+            {
+                if (!(form is TForm)) return false;
+                if (tried) return Click(form, "CancelButton");
+                tried = true;
+                Get<TextBox>(form, "SerialNumberText1").Text = "1024AB";
+                Get<TextBox>(form, "SerialNumberText2").Text = "12341231";
+                Get<TextBox>(form, "SerialNumberText3").Text = "ZZZZ";
+                Click(form, "OkButton");
+                return false;
+            };
+        }
+
         public static T Get<T>(object target, string name)
         {
             for (var type = target.GetType(); type != null; type = type.BaseType)

@@ -239,18 +239,7 @@ namespace MagicViewer.Tests
                 }
                 Assert.Equal(Server.Expiry.AddYears(1), Utils.DecodeExpireDatetime(Installed().Exp).Value.Date);
 
-                var tried = false;
-                using (var dialogs = viewer.Answer(form =>
-                {
-                    if (!(form is SerialNumberUpdateForm)) return false;
-                    if (tried) return Dialogs.Click(form, "CancelButton");
-                    tried = true;
-                    Dialogs.Get<TextBox>(form, "SerialNumberText1").Text = "1024AB";
-                    Dialogs.Get<TextBox>(form, "SerialNumberText2").Text = "12341231";
-                    Dialogs.Get<TextBox>(form, "SerialNumberText3").Text = "ZZZZ";
-                    Dialogs.Click(form, "OkButton");
-                    return false;
-                }))
+                using (var dialogs = viewer.Answer(Dialogs.WrongSerialThenCancel<SerialNumberUpdateForm>()))
                 {
                     viewer.Ui(() => viewer.Binder.updateExpWithSerialNumber());
                     Assert.StartsWith("シリアルナンバーが正しくありません。", dialogs.Messages.Single());

@@ -870,31 +870,34 @@ namespace MagicViewerApp.JsBinders
         }
         public bool removeUser(string name)
         {
-            if (!IsInsideBasePath(Config.UserAppDBPath, Path.Combine(Config.UserAppDBPath, name)))
+            string target = Path.Combine(Config.UserAppDBPath, name);
+            if (!IsInsideBasePath(Config.UserAppDBPath, target))
             {
                 return false;
             }
-            Utils.SafeDeleteDirectory(Path.Combine(Config.UserAppDBPath, name), true);
+            Utils.SafeDeleteDirectory(target, true);
             var userInfo = this._userService.LoadUserInfoJson();
             return userInfo.RemoveUser(name);
         }
         public bool removeDir(string path)
         {
-            if (!IsInsideBasePath(Config.AppDataPath, Path.Combine(Config.AppDataPath, path)))
+            string target = Path.Combine(Config.AppDataPath, path);
+            if (!IsInsideBasePath(Config.AppDataPath, target))
             {
                 return false;
             }
-            Utils.SafeDeleteDirectory(Path.Combine(Config.AppDataPath, path), true);
+            Utils.SafeDeleteDirectory(target, true);
             return true;
         }
         public bool removeDirUser(string path)
         {
             string userBase = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Config.AppBasePath);
-            if (!IsInsideBasePath(userBase, Path.Combine(userBase, path)))
+            string target = Path.Combine(userBase, path);
+            if (!IsInsideBasePath(userBase, target))
             {
                 return false;
             }
-            Utils.SafeDeleteDirectory(Path.Combine(userBase, path), true);
+            Utils.SafeDeleteDirectory(target, true);
             return true;
         }
         public bool removeFile(string path)
