@@ -13,13 +13,13 @@ namespace Cleanup
             if (args.Length == 0 || args[0] != "$~!$t7cREfKZ")
                 return;
             // remove the application's folder and saved settings from all users' AppData
-            foreach (var sysDir in Directory.GetDirectories(Directory.GetParent(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)).FullName))
+            foreach (var userProfileDir in Directory.GetDirectories(Directory.GetParent(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)).FullName))
             {
                 // Each profile is tried separately, so one failure still lets the remaining
                 // profiles be processed.
                 try
                 {
-                    Utils.SafeDeleteDirectory(Path.Combine(sysDir, Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData).Substring(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile).Length).TrimStart(Path.DirectorySeparatorChar), Config.AppBasePath), true);
+                    Utils.SafeDeleteDirectory(Path.Combine(userProfileDir, Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData).Substring(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile).Length).TrimStart(Path.DirectorySeparatorChar), Config.AppBasePath), true);
                 }
                 catch (Exception) { }
             }
