@@ -43,7 +43,7 @@ namespace BookInstaller
                         ;
             // The whole install runs under the mutex; if it cannot be taken, the message above is
             // shown instead.
-            Utils.WithMutexLock((Action)(() =>
+            Utils.WithMutexLock(() =>
             {
                 User user = new User { Name = "SystemUser" };
                 // With no argument, the exe's own path is used, so the DVD branch reads books.ini
@@ -55,7 +55,7 @@ namespace BookInstaller
                 // The extension is matched in any case, as Windows names files.
                 if (targetPath.EndsWith(Config.TextbookFileExtension, StringComparison.OrdinalIgnoreCase))
                 {
-                    // ローカル教材（.figファイル）が指定された場合
+                    // ローカル教材（.sdbファイル）が指定された場合
                     try
                     {
                         service.isDoubleClickInstall = true;
@@ -91,7 +91,7 @@ namespace BookInstaller
                         service.isHiddenInstall = true;
                         // The Install section is stored in a static property before product.json
                         // is checked; the selection form below reads it from there.
-                        MagicViewerCommon.Models.IniFile.InstallSectionDataList = Utils.GetIniFileSectionDataList(iniFilePath, "Install");
+                        IniFile.InstallSectionDataList = Utils.GetIniFileSectionDataList(iniFilePath, "Install");
 
                         // product.jsonの存在チェック
                         String productJsonPath = Path.Combine(currentDir, "books", "product.json");
@@ -101,7 +101,7 @@ namespace BookInstaller
                         }
 
                         //product.json解析
-                        MagicViewerCommon.Models.ProductJson productJson = service.LoadProductJson(productJsonPath);
+                        ProductJson productJson = service.LoadProductJson(productJsonPath);
 
                         // インストール権情報を取得
                         var userService = new UserService();
@@ -124,7 +124,7 @@ namespace BookInstaller
 
                         // インストール対象の教材一覧フォームを開く
                         var installBookList = new List<KeyValuePair<string, string>>();
-                        using (var selectDvdTextbookForm = new MagicViewerCommon.Forms.SelectDvdTextbookForm(MagicViewerCommon.Models.IniFile.InstallSectionDataList))
+                        using (var selectDvdTextbookForm = new MagicViewerCommon.Forms.SelectDvdTextbookForm(IniFile.InstallSectionDataList))
                         {
                             if (selectDvdTextbookForm.ShowDialog() == DialogResult.Cancel)
                             {
@@ -141,8 +141,7 @@ namespace BookInstaller
                         foreach (KeyValuePair<string, string> kvp in installBookList)
                         {
                             index += 1;
-                            // This is Combine with a name plus "." plus the extension constant; if
-                            // that constant already starts with a dot, the name gets two dots.
+                            // 拡張子の定数はドット無しのため "." を挟んで連結する
                             targetPath = Path.Combine(currentDir, kvp.Key + "." + Config.TextbookFileExtension);
                             MagicViewerCommon.Enum.InstallResult installResult = service.InstallLocalTextbook(user, targetPath, index, installBookList.Count);
                             // キャンセルまたは中断の場合は処理中止
@@ -165,7 +164,7 @@ namespace BookInstaller
                         Utils.ShowErrorMessage(ex.Message, "エラー");
                     }
                 }
-            }),
+            },
             mutexErrorMessage
             );
         }
