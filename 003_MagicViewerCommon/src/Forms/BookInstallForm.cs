@@ -554,7 +554,7 @@ namespace MagicViewerCommon.Forms
                     if (resultData == null) return;
 
                     var folder = new string[] { ExercisePath, (string)exerciseId, "exercise_common.json" };
-                    var localFilePath = Path.Combine(folder.ToArray());
+                    var localFilePath = Path.Combine(folder);
                     if (!IsWithinDirectory(folder[0], localFilePath)) return;
                     if (!File.Exists(localFilePath))
                     {

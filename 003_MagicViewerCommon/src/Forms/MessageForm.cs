@@ -58,11 +58,11 @@ namespace MagicViewerCommon.Forms
             if (delta > 0)
             {
                 // ラベルが2行以上のときはフォームを上下に伸ばす
-                Size = new Size(Width, Height + (delta));
+                Size = new Size(Width, Height + delta);
             }
 
             // アイコンコントロール設定
-            IconPicture.Image = (Image)Utils.GetIconImage(imageresPath, (int)iconType, true).ToBitmap();
+            IconPicture.Image = Utils.GetIconImage(imageresPath, (int)iconType, true).ToBitmap();
 
             // ボタン
             if (type == DialogType.Alert)

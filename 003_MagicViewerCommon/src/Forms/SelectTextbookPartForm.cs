@@ -151,7 +151,7 @@ namespace MagicViewerCommon.Forms
                     {
                         // An installed part's checkbox is disabled; a checked one that is still
                         // enabled is only the user's selection.
-                        if (GetPartCheckboxkes(book.BookId).Any(checkbox => checkbox.Enabled))
+                        if (GetPartCheckboxes(book.BookId).Any(checkbox => checkbox.Enabled))
                         {
                             isAllPartInstalled = false;
                             return;
@@ -181,7 +181,7 @@ namespace MagicViewerCommon.Forms
         /// </summary>
         /// <param name="bookId">教科書ID</param>
         /// <returns></returns>
-        private List<SelectPartCheckBox> GetPartCheckboxkes(string bookId)
+        private List<SelectPartCheckBox> GetPartCheckboxes(string bookId)
         {
             List<SelectPartCheckBox> partCheckboxes = null;
 
@@ -204,7 +204,7 @@ namespace MagicViewerCommon.Forms
         /// <returns></returns>
         private List<string> GetCheckedPartList(string bookId)
         {
-            List<SelectPartCheckBox> partCheckboxes = this.GetPartCheckboxkes(bookId);
+            List<SelectPartCheckBox> partCheckboxes = this.GetPartCheckboxes(bookId);
 
             // チェックされたパートを配列
             List<string> checkedPartList = null;
@@ -631,7 +631,7 @@ namespace MagicViewerCommon.Forms
             // The first pass counts the books with at least one part chosen. The installer gets a
             // 1-based index and this total, for example 2 of 3.
             int selectedTextbookCount = 0;
-            int insocessedTextbookCount = 0;
+            int processedTextbookCount = 0;
 
             foreach (var book in _textbooks)
             {
@@ -659,12 +659,12 @@ namespace MagicViewerCommon.Forms
                     }
                     // The index is increased before the call, so the first book installed receives
                     // 1.
-                    insocessedTextbookCount++;
+                    processedTextbookCount++;
 
                     try
                     {
                         // パートを指定して教材のインストールを実行します
-                        InstallRet = _install(this, book, partList, insocessedTextbookCount, selectedTextbookCount);
+                        InstallRet = _install(this, book, partList, processedTextbookCount, selectedTextbookCount);
                     }
                     catch (LoginSessionExpiredException ex)
                     {
@@ -705,7 +705,7 @@ namespace MagicViewerCommon.Forms
                                 // ダウンロード完了後のチェックボックスの表示を実情に合わせる
                                 if (dBTextbook != null)
                                 {
-                                    foreach (var checkbox in this.GetPartCheckboxkes(book.BookId))
+                                    foreach (var checkbox in this.GetPartCheckboxes(book.BookId))
                                     {
                                         checkbox.Checked = dBTextbook.HavePart.Contains(checkbox.Part);
                                         // After a refresh, installed parts are locked and any part
@@ -723,7 +723,7 @@ namespace MagicViewerCommon.Forms
                                 // ダウンロード完了後のチェックボックスの表示を実情に合わせる
                                 if (dBContentsBook != null)
                                 {
-                                    foreach (var checkbox in this.GetPartCheckboxkes(book.BookId))
+                                    foreach (var checkbox in this.GetPartCheckboxes(book.BookId))
                                     {
                                         checkbox.Checked = dBContentsBook.HavePart.Contains(checkbox.Part);
                                         checkbox.Enabled = !checkbox.Checked;
@@ -741,7 +741,7 @@ namespace MagicViewerCommon.Forms
                                 // ダウンロード完了後のチェックボックスの表示を実情に合わせる
                                 if (dBTextbook != null && dBContentsBook != null)
                                 {
-                                    foreach (var checkbox in this.GetPartCheckboxkes(book.BookId))
+                                    foreach (var checkbox in this.GetPartCheckboxes(book.BookId))
                                     {
                                         // A set part counts as installed only when the textbook
                                         // has it and, if the part also has contents, the contents

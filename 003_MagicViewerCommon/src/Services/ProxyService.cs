@@ -277,7 +277,7 @@ namespace MagicViewerCommon.Services
                 case "transfer-encoding":
                     // Chunked encoding is requested from the listener, not copied as a raw header,
                     // because the listener does the chunking itself.
-                    response.SendChunked = val.IndexOf("chunked", StringComparison.OrdinalIgnoreCase) >= 0 ? true : false;
+                    response.SendChunked = val.IndexOf("chunked", StringComparison.OrdinalIgnoreCase) >= 0;
                     break;
                 default:
                     try { response.Headers.Set(key, val); } catch { }

@@ -618,10 +618,10 @@ namespace MagicViewerCommon.Services
                 }
 
                 //有効期限が最も長い商品を使用する
-                var longestExpproduct = Utils.GetLongestExpireProducts(chapterBooks["products"]).First();
+                var longestExpProduct = Utils.GetLongestExpireProducts(chapterBooks["products"]).First();
 
                 //リクエストボディ構築
-                var productId = longestExpproduct.Value<string>("product_id");
+                var productId = longestExpProduct.Value<string>("product_id");
 
                 JObject body = new JObject();
                 // "parts" is always sent empty for a fresh install. The selected parts all go in
@@ -812,7 +812,7 @@ namespace MagicViewerCommon.Services
             }
 
             //更新バーが進む処理
-            var stepValue = (int)Math.Floor((double)(100 / totalCount));
+            var stepValue = 100 / totalCount;
 
             using (ProgressForm progressForm = new ProgressForm("更新チェック処理"))
             {
@@ -1150,13 +1150,13 @@ namespace MagicViewerCommon.Services
             using (ZipFile sdbFile = new ZipFile(sdbFilePath))
             {
                 sdbFile.Password = Config.SdbPassword;
-                var textbookJsonCon = sdbFile.ExtractTextbookJson();
-                if (textbookJsonCon is null)
+                var textbookJsonData = sdbFile.ExtractTextbookJson();
+                if (textbookJsonData is null)
                 {
                     throw new Exception("textbook.jsonが不正です。");
                 }
 
-                var textbookJson = LoadTextbookJson(textbookJsonCon);
+                var textbookJson = LoadTextbookJson(textbookJsonData);
                 // Every book in the package must be listed in product.json. Otherwise the package
                 // is rejected.
                 if (textbookJson.Textbooks.All((textbook) =>
@@ -1792,15 +1792,15 @@ namespace MagicViewerCommon.Services
                     }
 
                     var dbContentsJson = LoadDBContentsJson(curriculum);
-                    JObject CBody = new JObject();
+                    JObject contentsBody = new JObject();
 
                     //更新が必要なパーツのみ取得
-                    JArray CParts = new JArray();
+                    JArray contentsParts = new JArray();
 
                     //本体が更新されている場合
                     if (dbContentsBook.InstallVersion < dbContentsBook.LatestVersion)
                     {
-                        CParts.Add("000");
+                        contentsParts.Add("000");
                     }
 
                     //単元ごとに連携コンテンツのバージョンを比較する
@@ -1822,28 +1822,28 @@ namespace MagicViewerCommon.Services
                                 {
                                     // 更新対象のパーツコード（key）を取得
                                     var newPartCode = contentPart.Key;
-                                    if (!CParts.Contains(newPartCode))
-                                        CParts.Add(newPartCode);
+                                    if (!contentsParts.Contains(newPartCode))
+                                        contentsParts.Add(newPartCode);
                                 }
                             }
                         }
                     }
-                    CBody["parts"] = CParts;
+                    contentsBody["parts"] = contentsParts;
 
-                    string dlCFilePath = string.Empty;
+                    string dlContentsFilePath = string.Empty;
                     using (ProgressForm progressForm = new ProgressForm("更新処理"))
                     {
                         progressForm.Action = (progressInfo) =>
                         {
                             progressInfo.Message = "更新処理";
                             //更新ファイル取得API呼び出し
-                            var task = api.DownloadUpdateFile(textbook.BookId, textbook.BookTitle, CBody.ToString(),
+                            var task = api.DownloadUpdateFile(textbook.BookId, textbook.BookTitle, contentsBody.ToString(),
                                 progressForm);
                             task.Wait();
-                            dlCFilePath = task.Result.Data as string;
-                            if (!string.IsNullOrEmpty(dlCFilePath))
+                            dlContentsFilePath = task.Result.Data as string;
+                            if (!string.IsNullOrEmpty(dlContentsFilePath))
                             {
-                                using (ZipFile sdbFile = new ZipFile(dlCFilePath))
+                                using (ZipFile sdbFile = new ZipFile(dlContentsFilePath))
                                 {
                                     var installContext = new InstallContext()
                                     {
@@ -1855,7 +1855,7 @@ namespace MagicViewerCommon.Services
                                     };
                                     // The contents update installs exactly the parts requested
                                     // from the server, including "000".
-                                    installContext.ContentPartList = CParts.Values<string>().ToList();
+                                    installContext.ContentPartList = contentsParts.Values<string>().ToList();
                                     installContext.ProcessType = InstallContext.ProcessTypeEnum.Update;
                                     using (var form = new BookInstallForm(installContext, 0, 0, 1))
                                     {
@@ -1874,7 +1874,7 @@ namespace MagicViewerCommon.Services
 
                         progressForm.AutoClose = true;
                         progressForm.ShowDialog();
-                        Utils.SafeDeleteDirectoryByFile(dlCFilePath, true);
+                        Utils.SafeDeleteDirectoryByFile(dlContentsFilePath, true);
                         if (progressForm.WasErrorOccurred)
                         {
                             if (progressForm.Exception is TaskCanceledException)
@@ -1887,9 +1887,9 @@ namespace MagicViewerCommon.Services
                     break;
                 case "set":
                 case "otherset":
-                    var dbBTextbook = dbTextbookJson.GetInstalledDBTextbook(bookId);
+                    var dbSetTextbook = dbTextbookJson.GetInstalledDBTextbook(bookId);
                     var nowSet = DateTime.Now;
-                    var expSet = Utils.DecodeExpireDatetime(dbBTextbook.Exp);
+                    var expSet = Utils.DecodeExpireDatetime(dbSetTextbook.Exp);
                     if (expSet < nowSet)
                     {
                         Utils.ShowWarningMessage("有効期限切れです。", "警告");
@@ -1900,15 +1900,15 @@ namespace MagicViewerCommon.Services
                     //更新が必要なパーツのみ取得
                     JArray setTextbookParts = new JArray();
                     //本体が更新されている場合
-                    if (dbBTextbook.InstallVersion < dbBTextbook.LatestVersion)
+                    if (dbSetTextbook.InstallVersion < dbSetTextbook.LatestVersion)
                     {
                         setTextbookParts.Add("000");
                     }
                     foreach (KeyValuePair<string, string> entry in textbook.DividedLatestVer)
                     {
                         //　ローカル・JSONバージョン比較
-                        if (dbBTextbook.DividedVer.ContainsKey(entry.Key) &&
-                            new Version(dbBTextbook.DividedVer[entry.Key]) < new Version(entry.Value))
+                        if (dbSetTextbook.DividedVer.ContainsKey(entry.Key) &&
+                            new Version(dbSetTextbook.DividedVer[entry.Key]) < new Version(entry.Value))
                         {
                             setTextbookParts.Add(entry.Key);
                         }
@@ -1940,7 +1940,7 @@ namespace MagicViewerCommon.Services
                                         TextbookJson = textbookJson
                                     };
 
-                                    installContext.TextbookPartList = dbBTextbook.GetPartUpdateList(textbook);
+                                    installContext.TextbookPartList = dbSetTextbook.GetPartUpdateList(textbook);
                                     installContext.ContentPartList = dbTextbookJson.GetContentsUpdatePartList(textbookJson, textbook);
                                     installContext.ProcessType = InstallContext.ProcessTypeEnum.Update;
                                     using (var form = new BookInstallForm(installContext, 0, 0, 1))

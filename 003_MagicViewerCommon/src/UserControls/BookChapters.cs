@@ -51,7 +51,7 @@ namespace MagicViewerCommon.UserControls
             }
         }
         public bool IsChecked {
-            get { return BookTitleCheck.CheckState == CheckState.Checked ? true : false; }
+            get { return BookTitleCheck.CheckState == CheckState.Checked; }
         }
 
         public List<SelectPartCheckBox> PartCheckboxes
@@ -127,7 +127,7 @@ namespace MagicViewerCommon.UserControls
                 // so listeners get one event. Disabled chapters keep their state.
                 foreach (var p in this.PartCheckboxes)
                 {
-                    if (p.Enabled == true)
+                    if (p.Enabled)
                         p.Checked = this.BookTitleCheck.Checked;
                 }
                 CheckedChanged?.Invoke(sender, e);
@@ -142,7 +142,7 @@ namespace MagicViewerCommon.UserControls
         {
             // A mixed box already reads as Checked, so setting true alone changes nothing; going
             // through unchecked forces the change and the push to chapters.
-            if ( BookTitleCheck.CheckState == CheckState.Indeterminate && check == true)
+            if ( BookTitleCheck.CheckState == CheckState.Indeterminate && check)
             {
                 BookTitleCheck.Checked = !check;
             }
