@@ -535,7 +535,7 @@ namespace MagicViewerCommon.Forms
         private void GetWebExerciseCommon()
         {
             // テキストブックのlearningjsonのle_ques_config.json
-            var path = Path.Combine(new string[] { TextbookPath, _textbook.Curriculum, _textbook.BookId, "000", "learningjson", "le_ques_config.json" }.ToArray());
+            var path = Path.Combine(new string[] { TextbookPath, _textbook.Curriculum, _textbook.BookId, "000", "learningjson", "le_ques_config.json" });
             var newVersion = false;
             if (File.Exists(path))
             {
@@ -553,7 +553,7 @@ namespace MagicViewerCommon.Forms
                     var resultData = result.Data as JObject;
                     if (resultData == null) return;
 
-                    var folder = new string[] { ExercisePath, (string)exerciseId, "exercise_common.json" };
+                    var folder = new string[] { ExercisePath, (string)exerciseId, ExerciseCommonJsonFileName };
                     var localFilePath = Path.Combine(folder);
                     if (!IsWithinDirectory(folder[0], localFilePath)) return;
                     if (!File.Exists(localFilePath))

@@ -3,13 +3,13 @@ using System.Collections.Generic;
 namespace MagicViewerCommon.Models
 {
     /// <summary>
-    /// classicProject.iniに使うファイルを扱うクラス
+    /// books.iniに使うファイルを扱うクラス
     /// 
     /// </summary>
     public static class IniFile
     {
         /// <summary>
-        /// classicProject.iniの情報を
+        /// books.iniの情報を
         /// Key -> 値
         /// Value -> 行番号とかそういう
         /// に格納していったリスト
