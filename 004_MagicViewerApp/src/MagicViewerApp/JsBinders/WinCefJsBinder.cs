@@ -1309,7 +1309,7 @@ namespace MagicViewerApp.JsBinders
             try
             {
                 var exerciseDir = Path.Combine(Config.ExercisePath, id);
-                var exerciseCommonPath = Path.Combine(exerciseDir, "exercise_common.json");
+                var exerciseCommonPath = Path.Combine(exerciseDir, Config.ExerciseCommonJsonFileName);
                 var commonUpdated = false;
                 if (!Directory.Exists(exerciseDir))
                 {
@@ -1327,7 +1327,7 @@ namespace MagicViewerApp.JsBinders
                     return ;
                 }
 
-                string[] paths = new string[] { Config.ExercisePath, id, "exercise_common.json" };
+                string[] paths = new string[] { Config.ExercisePath, id, Config.ExerciseCommonJsonFileName };
 
                 var oldDataPath = Path.Combine(paths.ToArray());
                 if (File.Exists(oldDataPath))
