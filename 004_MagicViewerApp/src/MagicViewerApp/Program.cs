@@ -59,7 +59,7 @@ namespace MagicViewerApp
                     Utils.SafeDeleteDirectory(Path.Combine(Config.AppBooksPath, "cache", "Cache"), true);
                     Utils.SafeDeleteDirectory(Path.Combine(Config.AppBooksPath, "cache", "Code Cache"), true);
                     MigrateWebViewData().GetAwaiter().GetResult();
-                    Utils.SafeDeleteDirectory(Path.Combine(Config.AppCachePath), true);
+                    Utils.SafeDeleteDirectory(Config.AppCachePath, true);
 
                     // 教員用機能の編集用フォルダを削除
                     Utils.SafeDeleteDirectory(Path.Combine(Config.AppBooksPath, "editbook"), true);
@@ -108,7 +108,7 @@ namespace MagicViewerApp
         private static async Task MigrateWebViewData()
         {
             var directoryService = new DirectoryService();
-            var source = new System.Threading.CancellationTokenSource();
+            var source = new CancellationTokenSource();
 
             var cacheDirectoryPath = Path.Combine(Config.AppBooksPath, "cache");
             var defaultDirectoryPath = Path.Combine(Config.WebView2LocalPath, "EBWebView", "Default");
@@ -149,7 +149,6 @@ namespace MagicViewerApp
                     "エラーが発生しました、アプリを終了します。",
                     "エラー"
                 );
-                var exception = (Exception)e.ExceptionObject;
             }
             catch
             {
@@ -231,7 +230,7 @@ namespace MagicViewerApp
         {
             var isAppDataExists = Directory.Exists(Config.AppBooksPath);
             var isOverWrite = false;
-            var appRootDir = Assembly.GetExecutingAssembly().Location;
+            var appExePath = Assembly.GetExecutingAssembly().Location;
 
             if (isAppDataExists)
             {
@@ -249,23 +248,23 @@ namespace MagicViewerApp
                         if (userInfo == null || !userInfo.HasValues)
                         {
                             // user_info_bk.json ファイルをチェック
-                            var isUserInfoFileEmpty = true;
+                            var hasUserInfoBackup = true;
                             JToken userInfoBk = null;
                             if (!File.Exists(Config.DBUserInfoBkJsonFilePath))
                             {
-                                isUserInfoFileEmpty = false;
+                                hasUserInfoBackup = false;
                             }
                             else
                             {
                                 userInfoBk = Utils.LoadJsonFile(Config.DBUserInfoBkJsonFilePath);
                                 if (userInfoBk == null || !userInfoBk.HasValues)
                                 {
-                                    isUserInfoFileEmpty = false;
+                                    hasUserInfoBackup = false;
                                 }
                             }
 
                             // ユーザー情報ファイル初期化
-                            if (!isUserInfoFileEmpty)
+                            if (!hasUserInfoBackup)
                             {
                                 Utils.CreateDefaultUserInfoJson();
                                 userInfo = Utils.LoadJsonFile(Config.DBUserInfoJsonFilePath);
@@ -296,7 +295,7 @@ namespace MagicViewerApp
                     {
                         var installVersion = new Version(userInfo["system_version"].Value<string>("install_version"));
                         var fileVersion =
-                            new Version(FileVersionInfo.GetVersionInfo(appRootDir).ProductVersion);
+                            new Version(FileVersionInfo.GetVersionInfo(appExePath).ProductVersion);
 
                         if (installVersion.CompareTo(fileVersion) < 0)
                         {
@@ -316,7 +315,7 @@ namespace MagicViewerApp
             {
                 try
                 {
-                    var zipPath = Path.Combine(Path.GetDirectoryName(appRootDir), "books.zip");
+                    var zipPath = Path.Combine(Path.GetDirectoryName(appExePath), "books.zip");
                     //zipの存在チェック
                     if (!File.Exists(zipPath))
                     {

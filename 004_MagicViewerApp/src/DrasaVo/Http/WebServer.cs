@@ -68,8 +68,7 @@ namespace DrasaVo.Http
         /// <param name="request"></param>
         public string SendResponse(HttpListenerRequest request)
         {
-            string tempPath = "";
-            tempPath = HttpUtility.UrlDecode(request.RawUrl).Replace("/", "\\");
+            string tempPath = HttpUtility.UrlDecode(request.RawUrl).Replace("/", "\\");
             tempPath = Regex.Replace(tempPath, "\\?.*$", "");
             string path = PATH + tempPath;
             string root = Path.GetFullPath(PATH.Replace('\\', Path.DirectorySeparatorChar)).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
@@ -107,12 +106,12 @@ namespace DrasaVo.Http
                             var context = c as HttpListenerContext;
                             try
                             {
-                                string Path = _responderMethod(context.Request);
-                                string fileExtension = System.IO.Path.GetExtension(Path?.ToLower());
+                                string filePath = _responderMethod(context.Request);
+                                string fileExtension = System.IO.Path.GetExtension(filePath?.ToLower());
 
-                                long? Start = null;
-                                long? End = null;
-                                if (Path != null)
+                                long? start = null;
+                                long? end = null;
+                                if (filePath != null)
                                 {
                                     if (fileExtension == ".css")
                                     {
@@ -169,9 +168,9 @@ namespace DrasaVo.Http
                                         //如果请求头包含Range属性，则将Range属性按照格式取出需要的具体值（Start坐标）
                                         if (headers.AllKeys.Any(key => key == "Range"))
                                         {
-                                            if (long.TryParse(headers.GetValues("Range")[0].Substring("bytes=".Length).Split('-')[0], out var _start))
+                                            if (long.TryParse(headers.GetValues("Range")[0].Substring("bytes=".Length).Split('-')[0], out var rangeStart))
                                             {
-                                                Start = _start;
+                                                start = rangeStart;
                                             }
                                         }
                                     }
@@ -184,19 +183,19 @@ namespace DrasaVo.Http
                                     context.Response.Headers[HttpResponseHeader.Expires] = ((DateTime.Now.AddHours(1).ToLocalTime()).ToUniversalTime()).ToString("r");
 
                                     //编辑返回的文件
-                                    if (Start != null)
+                                    if (start != null)
                                     {//如果是多媒体
-                                        FileInfo fileInfo = new FileInfo(Path);
+                                        FileInfo fileInfo = new FileInfo(filePath);
 
-                                        End = Math.Min((long)Start + BufferSize * 5, fileInfo.Length - 1);
+                                        end = Math.Min((long)start + BufferSize * 5, fileInfo.Length - 1);
 
-                                        long contentLength = (long)End - (long)Start + 1;
+                                        long contentLength = (long)end - (long)start + 1;
 
-                                        String contentRange = string.Format("bytes {0}-{1}/{2}", Start, End, fileInfo.Length);
+                                        String contentRange = string.Format("bytes {0}-{1}/{2}", start, end, fileInfo.Length);
 
-                                        byte[] Buffer = new byte[BufferSize];
+                                        byte[] rangeBuffer = new byte[BufferSize];
 
-                                        using (FileStream fileStream = File.OpenRead(Path))
+                                        using (FileStream fileStream = File.OpenRead(filePath))
                                         {
                                             context.Response.StatusCode = 206;
                                             context.Response.ContentLength64 = contentLength;
@@ -204,19 +203,19 @@ namespace DrasaVo.Http
                                             context.Response.Headers[HttpResponseHeader.ContentRange] = contentRange;
 
                                             var remaining = contentLength;
-                                            fileStream.Position = (long)Start;
+                                            fileStream.Position = (long)start;
                                             while (remaining > 0 && context.Response.OutputStream.CanWrite)
                                             {
                                                 int toRead = (int)Math.Min(remaining, BufferSize);
-                                                int len = fileStream.Read(Buffer, 0, toRead);
-                                                context.Response.OutputStream.Write(Buffer, 0, len);
-                                                remaining = ((long)End - fileStream.Position + 1);
+                                                int len = fileStream.Read(rangeBuffer, 0, toRead);
+                                                context.Response.OutputStream.Write(rangeBuffer, 0, len);
+                                                remaining = ((long)end - fileStream.Position + 1);
                                             }
                                         }
                                     }
                                     else
                                     {//其他文件
-                                        byte[] buffer = System.IO.File.ReadAllBytes(Path);
+                                        byte[] buffer = System.IO.File.ReadAllBytes(filePath);
                                         //设置返回的内容长度
                                         context.Response.ContentLength64 = buffer.Length;
 

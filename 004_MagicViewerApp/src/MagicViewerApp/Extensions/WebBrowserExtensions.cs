@@ -29,9 +29,9 @@ namespace MagicViewerApp.Extensions
 
             DateTime datetime = DateTime.Now;
             // Date and time text follow the current culture, so the name's shape varies by locale.
-            string handle = $"{datetime.ToShortDateString()}_{datetime.ToLongTimeString()}";
+            string dateTimeText = $"{datetime.ToShortDateString()}_{datetime.ToLongTimeString()}";
             // Slashes and colons are removed because they are not allowed in Windows file names.
-            string filename = $"FILE_{handle.Replace("/", "").Replace(":", "")}";
+            string filename = $"FILE_{dateTimeText.Replace("/", "").Replace(":", "")}";
             // Two shots within the same second share a base name, so the sequence helper chooses
             // the final path.
             var filepath = Utils.GetSequenceFilePath(Path.Combine(dir, $"{filename}.jpg"));

@@ -954,7 +954,7 @@ namespace MagicViewerApp.Forms
             downloadNow.StateChanged += (EventHandler<object>)((downloadSender, args) =>
             {
                 var op = downloadSender as CoreWebView2DownloadOperation;
-                ProccessDownloaded(form, op, fileName);
+                ProcessDownloaded(form, op, fileName);
             });
             this.InvokeIfRequired(() =>
             {
@@ -1033,13 +1033,13 @@ namespace MagicViewerApp.Forms
                     // form has no hold on the download itself.
                     if (progressForm.IsCancelled)
                     {
-                        // #10438 ファイルダウンロード中止 --> ProccessDownloaded を通すように修正 ダウンロードを中止した場合 ResultFilePath を取得できないのでここで行う
-                        ProccessDownloaded(progressForm, op, fileName);
+                        // #10438 ファイルダウンロード中止 --> ProcessDownloaded を通すように修正 ダウンロードを中止した場合 ResultFilePath を取得できないのでここで行う
+                        ProcessDownloaded(progressForm, op, fileName);
                     }
                     else if (op.BytesReceived >= (long)op.TotalBytesToReceive.Value)
                     {
                         // #10438 ダウンロード(ネット経由 --> PC への)が終了した時の処理
-                        ProccessDownloaded(progressForm, op, fileName);
+                        ProcessDownloaded(progressForm, op, fileName);
                     }
                 }
                 catch (ObjectDisposedException)
@@ -1056,7 +1056,7 @@ namespace MagicViewerApp.Forms
         /// <summary>
         /// #10438 ダウンロードイベントのダウンロードプログレス(ネット経由 --> PC への )終了時の処理(BytesReceivedChanged イベントから呼ばれる )
         /// </summary>
-        private void ProccessDownloaded(ProgressForm progressForm, CoreWebView2DownloadOperation downloadSender, string fileName)
+        private void ProcessDownloaded(ProgressForm progressForm, CoreWebView2DownloadOperation downloadSender, string fileName)
         {
             try
             {
@@ -1083,7 +1083,7 @@ namespace MagicViewerApp.Forms
                 else
                 {
                     progressInfo.State = ProgressInfo.ProgressState.Completed;
-                    string msg = $"ファイル保存が完了しました。";
+                    string msg = "ファイル保存が完了しました。";
                     // The installer check uses the final file name, since the user may have
                     // renamed it in the save dialog.
                     if (string.Compare(Config.UpdateExeFileName, Path.GetFileName(downloadSender.ResultFilePath), true) == 0)

@@ -550,10 +550,10 @@ namespace MagicViewerApp.JsBinders
                     //////////////////////インストール処理
                     int no = 0;
                     this._textbookService.isHiddenInstall = true;
-                    foreach (var sections in installBookList)
+                    foreach (var section in installBookList)
                     {
                         no++;
-                        var bookPath = Path.Combine(_folderPath, sections.Key + "." + Config.TextbookFileExtension);
+                        var bookPath = Path.Combine(_folderPath, section.Key + "." + Config.TextbookFileExtension);
                         var user = _userService.GetSelectedUser();
                         var result = this._textbookService.InstallLocalTextbook(user, bookPath, no, installBookList.Count);
                         if (result == MagicViewerCommon.Enum.InstallResult.Cancel || result == MagicViewerCommon.Enum.InstallResult.Error)
@@ -561,7 +561,7 @@ namespace MagicViewerApp.JsBinders
                             break;
                         }
 
-                        if (installBookList.LastOrDefault().Equals(sections))
+                        if (installBookList.LastOrDefault().Equals(section))
                         {
                             Utils.ShowInfoMessage("インストールが完了しました。");
                         }
@@ -1287,11 +1287,11 @@ namespace MagicViewerApp.JsBinders
         }
         public string getSystemInfo()
         {
-            Version ov = Environment.OSVersion.Version;
-            if (ov.Major == 10)
+            Version osVersion = Environment.OSVersion.Version;
+            if (osVersion.Major == 10)
             {
                 string os = "Windows ";
-                if (ov.Build >= 22000)
+                if (osVersion.Build >= 22000)
                 {
                     //11
                     os += "11";
@@ -1300,7 +1300,7 @@ namespace MagicViewerApp.JsBinders
                 {
                     os += "10";
                 }
-                return "OS：" + os + "（" + ov.ToString() + "）";
+                return "OS：" + os + "（" + osVersion.ToString() + "）";
             }
             return "OS：" + Environment.OSVersion.VersionString;
         }
@@ -1440,8 +1440,7 @@ namespace MagicViewerApp.JsBinders
                 {
                     var indexName = i.ToString("D4", CultureInfo.InvariantCulture);
                     storeData.Add(indexName, new List<Object>());
-                    var storeinfo2 = i.ToString("D4", CultureInfo.InvariantCulture);
-                    storeinfo.Append("{\"name\":\"" + storeinfo2 + "\",\"src\":\"path\"}");
+                    storeinfo.Append("{\"name\":\"" + indexName + "\",\"src\":\"path\"}");
                     if (i < 30) storeinfo.Append(",");
                 }
                 dbsdatas.Add(storeName_index, storeData);
