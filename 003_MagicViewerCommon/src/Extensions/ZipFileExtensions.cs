@@ -109,7 +109,7 @@ namespace MagicViewerCommon.Extensions
         /// <summary>
         /// 連携ファイルを教材ファイルから連携フォルダにコピーする
         /// </summary>
-        public static void downloadRenkeiFiles(this ZipFile zip)
+        public static void DownloadRenkeiFiles(this ZipFile zip)
         {
             var versionEntry = zip.FindEntry(Config.RenkeiVersionJsonFileName);
             var id = zip.ReadJson(versionEntry).Value<string>("ID");

@@ -388,21 +388,18 @@ namespace MagicViewerCommon.Services
 
         public async Task<ApiResult> DownloadInstallFile(User user, string productId, string bookId, string bookTitle, string body,  ProgressForm progressForm, int textbookCount=0, int totalCount=0)
         {
-            string caption = "教材インストール";
-            string message = bookTitle;
             string message2 = null;
             if (textbookCount > 0 && totalCount > 0)
             {
                 message2 = string.Format("（全{0}教材中{1}教材目）", totalCount, textbookCount);
             }
-            string details = "教材追加準備中";
 
             var progressInfo = new ProgressInfo()
             {
-                Title = caption,
-                Message = message,
+                Title = "教材インストール",
+                Message = bookTitle,
                 Message2 = message2,
-                Details = details,
+                Details = "教材追加準備中",
             };
             progressForm.Report(progressInfo);
             var request = new HttpRequestMessage();
@@ -607,14 +604,11 @@ namespace MagicViewerCommon.Services
         /// </summary>
         public async Task<ApiResult> DownloadUpdateFile(string bookId, string bookTitle, string body, ProgressForm progressForm)
         {
-            string caption = "教材インストール";
-            string details = "教材追加準備中";
-
             var progressInfo = new ProgressInfo()
             {
-                Title = caption,
+                Title = "教材インストール",
                 Message = bookTitle,
-                Details = details,
+                Details = "教材追加準備中",
             };
             progressForm.Report(progressInfo);
             var request = new HttpRequestMessage();
@@ -782,11 +776,11 @@ namespace MagicViewerCommon.Services
             {
                 // A separate client is used so the caller's timeout applies without changing the
                 // 60-second timeout of the shared client.
-                using var ApiClient = new HttpClient()
+                using var testClient = new HttpClient()
                 {
                     Timeout = TimeSpan.FromMilliseconds(timeoutMs)
                 };
-                var response = ApiClient.SendAsync(request).GetAwaiter().GetResult();
+                var response = testClient.SendAsync(request).GetAwaiter().GetResult();
                 var responseStr = response.Content.ReadAsString();
                 var json = Utils.StringToJson(responseStr);
                 if (json == null)

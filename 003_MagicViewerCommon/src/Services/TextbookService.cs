@@ -259,8 +259,8 @@ namespace MagicViewerCommon.Services
             {
                 return productIds[index];
             }
-            List<string> mathBbookIds = new string[] { "S21MJK1B_tc", "S21MJK2B_tc", "S21MJK3B_tc" }.ToList();
-            index = mathBbookIds.IndexOf(bookId);
+            List<string> mathBBookIds = new string[] { "S21MJK1B_tc", "S21MJK2B_tc", "S21MJK3B_tc" }.ToList();
+            index = mathBBookIds.IndexOf(bookId);
             return productIds[index];
         }
 
@@ -404,7 +404,7 @@ namespace MagicViewerCommon.Services
                 var isExpEmpty = products.Any(product => product.Value<string>("expire_at") == "");
                 //有効期限空文字がない場合は降順でソートをかけて、先頭のデータを有効期限とする
                 var expireDate = DateTime.MinValue;
-                if ((isExpEmpty) == false)
+                if (isExpEmpty == false)
                 {
                     // Otherwise the latest date wins. Unparseable values count as MinValue, so
                     // they never win over a real date; if every value is unparseable, no update
@@ -426,10 +426,9 @@ namespace MagicViewerCommon.Services
                     }
                     else if (expireDate != DateTime.MinValue && dbTextbook.Exp != "")
                     {
-                        var newExp = expireDate;
                         var exp = Utils.DecodeExpireDatetime(dbTextbook.Exp);
                         //有効期限が新しいなら、値をエンコードして設定
-                        if (newExp > exp)
+                        if (expireDate > exp)
                         {
                             var expDateString = expireDate.ToString("yyyyMMdd");
                             // The year is passed as two digits. For example, 2025-03-31 gives
@@ -449,10 +448,9 @@ namespace MagicViewerCommon.Services
                     }
                     else if (expireDate != DateTime.MinValue && dbContentsBook.Exp != "")
                     {
-                        var newExp = expireDate;
                         var exp = Utils.DecodeExpireDatetime(dbContentsBook.Exp);
                         //有効期限が新しいなら、値をエンコードして設定
-                        if (newExp > exp)
+                        if (expireDate > exp)
                         {
                             var expDateString = expireDate.ToString("yyyyMMdd");
                             dbContentsBook.Exp = Utils.EncodeExpireDatetime(expDateString.Substring(2, 2), expDateString.Substring(4, 2), expDateString.Substring(6, 2));
@@ -517,17 +515,10 @@ namespace MagicViewerCommon.Services
                         context.InstallUser = user;
                         context.DBTextbooksJson = dbTextbookJson;
 
-                        var bookIdList = new List<string>();
-                        foreach (var book in bookChapters["books"])
-                        {
-                            bookIdList.Add(book.First.Value<string>("book_id"));
-                        }
-
                         //教材リストループ
                         var totalStepValue = (100 - progressInfo.Value) / booksCount;
                         foreach (var chapter in bookChapters["books"])
                         {
-                            var bookId = chapter.First.Value<string>("book_id");
                             if (progressForm.IsCancelled)
                             {
                                 throw new OperationCanceledException("キャンセルしました。");
@@ -602,7 +593,7 @@ namespace MagicViewerCommon.Services
                     }
                     //更新が必要な単元をインストール対象に追加する
                     var updateParts = context.DBTextbooksJson.GetPartUpdateList(textbookJson, target);
-                    partList.AddRange(updateParts.ToArray());
+                    partList.AddRange(updateParts);
                 }
 
                 //教材のバージョンがビューアのバージョンより新しい場合は処理しない(対象をスキップ リストに追加する)
@@ -687,18 +678,11 @@ namespace MagicViewerCommon.Services
                                 //教材と連携するデータがあればインストールする
                                 if (target.RenkeiId != null && target.RenkeiId.Length > 0)
                                 {
-                                    bool isExist = false;
-
                                     var renkeiJson = sdbFile.ExtractRenkeiJson();
-                                    if (renkeiJson != null)
-                                    {
-                                        isExist = true;
-                                    }
-
-                                    if (isExist && IsNeedUpdateRenkei(renkeiJson))
+                                    if (renkeiJson != null && IsNeedUpdateRenkei(renkeiJson))
                                     {
                                         //連携ファイルが最新ではなかったら、DLからダウンロード
-                                        sdbFile.downloadRenkeiFiles();
+                                        sdbFile.DownloadRenkeiFiles();
                                     }
 
                                     GetRenkeiData(target.RenkeiId);
@@ -921,11 +905,11 @@ namespace MagicViewerCommon.Services
 
                                 var dbContentsJson = LoadDBContentsJson(dbContentsBook.Curriculum);
                                 //各コンテンツを取得して、新しかったら、ローカルのコンテンツの公開バージョンを更新する
-                                foreach (var parts in dbContentsBook.ContentsList)
+                                foreach (var contentsEntry in dbContentsBook.ContentsList)
                                 {
-                                    var newContent = textbookJson.GetContent(parts.Value);
+                                    var newContent = textbookJson.GetContent(contentsEntry.Value);
                                     //コンテンツ名からコンテンツ情報を取得する
-                                    DBCurriculumContent dbContent = dbContentsJson.GetDBCurriculumContent(parts.Value);
+                                    DBCurriculumContent dbContent = dbContentsJson.GetDBCurriculumContent(contentsEntry.Value);
                                     if (dbContent != null && newContent != null)
                                     {
                                         if (dbContent.LatestVersion < newContent.LatestVersion)
@@ -1101,11 +1085,11 @@ namespace MagicViewerCommon.Services
 
                         var dbContentsJson = LoadDBContentsJson(dbContentsBook.Curriculum);
                         //各コンテンツを取得して、新しかったら、ローカルのコンテンツの公開バージョンを更新する
-                        foreach (var parts in dbContentsBook.ContentsList)
+                        foreach (var contentsEntry in dbContentsBook.ContentsList)
                         {
-                            var newContent = textbookJson.GetContent(parts.Value);
+                            var newContent = textbookJson.GetContent(contentsEntry.Value);
                             //コンテンツ名からコンテンツ情報を取得する
-                            DBCurriculumContent dbContent = dbContentsJson.GetDBCurriculumContent(parts.Value);
+                            DBCurriculumContent dbContent = dbContentsJson.GetDBCurriculumContent(contentsEntry.Value);
                             if (dbContent != null && newContent != null)
                             {
                                 if (dbContent.LatestVersion < newContent.LatestVersion)
@@ -1340,18 +1324,11 @@ namespace MagicViewerCommon.Services
                 var renkeiId = textbookJson.Textbooks[0].RenkeiId;
                 if (renkeiId != null && renkeiId.Length > 0)
                 {
-                    bool isExist = false;
-
                     var renkeiJson = sdbFile.ExtractRenkeiJson();
-                    if (renkeiJson != null)
-                    {
-                        isExist = true;
-                    }
-
-                    if (isExist && IsNeedUpdateRenkei(renkeiJson))
+                    if (renkeiJson != null && IsNeedUpdateRenkei(renkeiJson))
                     {
                         //連携ファイルが最新ではなかったら、SDB教材の中からコピー
-                        sdbFile.downloadRenkeiFiles();
+                        sdbFile.DownloadRenkeiFiles();
                     }
                 }
 
@@ -1647,8 +1624,8 @@ namespace MagicViewerCommon.Services
                     return InstallResult.Cancel;
                 }
 
-                var tPartList = dbTextbook.GetPartUpdateList(textbook);
-                var cPartList = dbTextbookJson.GetContentsUpdatePartList(textbookJson, textbook);
+                var textbookPartList = dbTextbook.GetPartUpdateList(textbook);
+                var contentPartList = dbTextbookJson.GetContentsUpdatePartList(textbookJson, textbook);
                 using (var form = new BookInstallForm(new InstallContext()
                 {
                     BookType = InstallContext.BookTypeEnum.Set,
@@ -1656,8 +1633,8 @@ namespace MagicViewerCommon.Services
                     SdbFile = sdb,
                     DBTextbooksJson = dbTextbookJson,
                     TextbookJson = textbookJson,
-                    TextbookPartList = tPartList,
-                    ContentPartList = cPartList,
+                    TextbookPartList = textbookPartList,
+                    ContentPartList = contentPartList,
                     ProcessType = InstallContext.ProcessTypeEnum.Update
                 }, 0, 0, 0))
                 {
@@ -1954,18 +1931,11 @@ namespace MagicViewerCommon.Services
                                     var renkeiId = textbookJson.Textbooks[0].RenkeiId;
                                     if (renkeiId != null && renkeiId.Length > 0)
                                     {
-                                        bool isExist = false;
-
                                         var renkeiJson = sdbFile.ExtractRenkeiJson();
-                                        if (renkeiJson != null)
-                                        {
-                                            isExist = true;
-                                        }
-
-                                        if (isExist && IsNeedUpdateRenkei(renkeiJson))
+                                        if (renkeiJson != null && IsNeedUpdateRenkei(renkeiJson))
                                         {
                                             //連携ファイルが最新ではなかったら、DLからダウンロード
-                                            sdbFile.downloadRenkeiFiles();
+                                            sdbFile.DownloadRenkeiFiles();
                                         }
                                     }
                                 }
@@ -2285,7 +2255,6 @@ namespace MagicViewerCommon.Services
             }
             dbTextbookJson.SaveToFile();
             dbContentsJson.SaveToFile();
-            return;
         }
 
         /// <summary>
