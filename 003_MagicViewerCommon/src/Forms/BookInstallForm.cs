@@ -98,9 +98,8 @@ namespace MagicViewerCommon.Forms
                 int partCount = 0;
                 DisplayInstallPartStart();
 
-                foreach (var item in _textbookPartList)
+                foreach (var part in _textbookPartList)
                 {
-                    string part = item;
                     string partFileName = _textbook.BookId + "_" + part + ".zip";
                     string destFileName = partFileName;
                     if (isDiff)
@@ -140,9 +139,8 @@ namespace MagicViewerCommon.Forms
                     GetWebExerciseCommon();
                 }
 
-                foreach (var item in _contentPartList)
+                foreach (var part in _contentPartList)
                 {
-                    string part = item;
                     if (_textbook.ContentsPart.ContainsKey(part))
                     {
                         if (string.IsNullOrEmpty(_textbook.ContentsPart[part]))
@@ -252,9 +250,7 @@ namespace MagicViewerCommon.Forms
 
                 foreach (var updatedPart in updatedContentsPartList)
                 {
-                    string part = updatedPart.Key;
-                    CurriculumContent c = updatedPart.Value;
-                    _textbookService.UpdateDBContentsPart(_textbook, c, part);
+                    _textbookService.UpdateDBContentsPart(_textbook, updatedPart.Value, updatedPart.Key);
                 }
                 // データベースの書込が完了したら
                 if (_textbookService.IsContentsBookInstalled(_textbook.BookId))

@@ -122,32 +122,32 @@ namespace MagicViewerCommon.Forms
                         // title present, which pushes everything below the title.
                         if (progress.Title == null && progress.Message2 == null)
                         {
-                            ProgressLabel.Location = getPointWithDpi(13, 16, dpi);
-                            DetailsLabel.Location = getPointWithDpi(13, 41, dpi);
-                            ProgressBar.Location = getPointWithDpi(15, 67, dpi);
+                            ProgressLabel.Location = GetPointWithDpi(13, 16, dpi);
+                            DetailsLabel.Location = GetPointWithDpi(13, 41, dpi);
+                            ProgressBar.Location = GetPointWithDpi(15, 67, dpi);
                         }
                         else if (progress.Title == null && progress.Message2 != null)
                         {
-                            ProgressLabel.Location = getPointWithDpi(13, 9, dpi);
-                            ProgressLabel2.Location = getPointWithDpi(13, 29, dpi);
-                            DetailsLabel.Location = getPointWithDpi(13, 47, dpi);
-                            ProgressBar.Location = getPointWithDpi(15, 73, dpi);
+                            ProgressLabel.Location = GetPointWithDpi(13, 9, dpi);
+                            ProgressLabel2.Location = GetPointWithDpi(13, 29, dpi);
+                            DetailsLabel.Location = GetPointWithDpi(13, 47, dpi);
+                            ProgressBar.Location = GetPointWithDpi(15, 73, dpi);
                         } else
                         {
-                            ProgressLabel.Location = getPointWithDpi(13, 39, dpi);
-                            ProgressLabel2.Location = getPointWithDpi(13, 59, dpi);
-                            DetailsLabel.Location = getPointWithDpi(13, 80, dpi);
-                            ProgressBar.Location = getPointWithDpi(15, 103, dpi);
+                            ProgressLabel.Location = GetPointWithDpi(13, 39, dpi);
+                            ProgressLabel2.Location = GetPointWithDpi(13, 59, dpi);
+                            DetailsLabel.Location = GetPointWithDpi(13, 80, dpi);
+                            ProgressBar.Location = GetPointWithDpi(15, 103, dpi);
                         }
                         break;
                 }
             });
         }
 
-        private Point getPointWithDpi(int x, int y, double dpi)
+        private Point GetPointWithDpi(int x, int y, double dpi)
         {
             // The cast truncates. For example, 15 at 120 DPI gives 18.75, which becomes 18.
-            return new System.Drawing.Point((int) (x * dpi / 96), (int)(y * dpi / 96));
+            return new Point((int)(x * dpi / 96), (int)(y * dpi / 96));
 
         }
 

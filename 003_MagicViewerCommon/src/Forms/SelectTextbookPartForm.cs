@@ -257,7 +257,7 @@ namespace MagicViewerCommon.Forms
                 // When the context holds exactly one book, that book starts expanded.
                 if (ChaptersPanel.Controls.Count == 1)
                 {
-                   ((ChaptersPanel.Controls[0] as BookChapters)).SetBookOpen(true);
+                   (ChaptersPanel.Controls[0] as BookChapters).SetBookOpen(true);
                 }
             }
         }
@@ -386,7 +386,7 @@ namespace MagicViewerCommon.Forms
         /// <returns>作成した登録書のチェックボックスを配置したコントロール</returns>
         BookChapters CreateTextbookCheckboxes(Textbook textbook)
         {
-            DBTextbook dBTextbook = _context.DBTextbooksJson.GetInstalledDBTextbook(textbook.BookId);
+            DBTextbook dbTextbook = _context.DBTextbooksJson.GetInstalledDBTextbook(textbook.BookId);
 
             BookChapters bookChapters = new BookChapters();
             bookChapters.BookTitle = textbook.BookTitle == null ? "" : textbook.BookTitle;
@@ -404,7 +404,7 @@ namespace MagicViewerCommon.Forms
                 checkbox.Part = part.Key;
                 // A part is selectable unless the installed record already holds it. When there is
                 // no record at all, every part is selectable.
-                checkbox.Enabled = (dBTextbook == null || !dBTextbook.HavePart.Contains(part.Key));
+                checkbox.Enabled = (dbTextbook == null || !dbTextbook.HavePart.Contains(part.Key));
                 // Installed parts show as checked and disabled. The other parts start checked only
                 // when defaultCheck is true.
                 checkbox.Checked = (!checkbox.Enabled || _defaultCheck);
@@ -423,7 +423,7 @@ namespace MagicViewerCommon.Forms
         /// <returns>作成したコンテンツのチェックボックスを配置したコントロール</returns>
         BookChapters CreateContentsCheckboxes(Textbook textbook)
         {
-            DBContentsBook dBContentsBook = _context.DBTextbooksJson.GetInstalledDBContentsBook(textbook.BookId);
+            DBContentsBook dbContentsBook = _context.DBTextbooksJson.GetInstalledDBContentsBook(textbook.BookId);
 
             BookChapters bookChapters = new BookChapters();
             bookChapters.BookTitle = textbook.BookTitle == null ? "" : textbook.BookTitle;
@@ -441,7 +441,7 @@ namespace MagicViewerCommon.Forms
                 // set builders look it up by the key. Both indexers throw if the entry is missing.
                 checkbox.DividedName = textbook.ContentsName[contentsPart.Value];
                 checkbox.Part = contentsPart.Key;
-                checkbox.Enabled = (dBContentsBook == null || !dBContentsBook.HavePart.Contains(contentsPart.Key));
+                checkbox.Enabled = (dbContentsBook == null || !dbContentsBook.HavePart.Contains(contentsPart.Key));
                 checkbox.Checked = (!checkbox.Enabled || _defaultCheck);
                 bookChapters.AddCheckbox(checkbox);
             }
@@ -459,8 +459,8 @@ namespace MagicViewerCommon.Forms
         /// <returns>作成したセットのチェックボックスを配置したコントロール</returns>
         BookChapters CreateSetCheckboxes(Textbook textbook)
         {
-            DBTextbook dBTextbook = _context.DBTextbooksJson.GetInstalledDBTextbook(textbook.BookId);
-            DBContentsBook dBContentsBook = _context.DBTextbooksJson.GetInstalledDBContentsBook(textbook.BookId);
+            DBTextbook dbTextbook = _context.DBTextbooksJson.GetInstalledDBTextbook(textbook.BookId);
+            DBContentsBook dbContentsBook = _context.DBTextbooksJson.GetInstalledDBContentsBook(textbook.BookId);
 
             BookChapters bookChapters = new BookChapters();
             bookChapters.BookTitle = textbook.BookTitle == null ? "" : textbook.BookTitle;
@@ -479,9 +479,9 @@ namespace MagicViewerCommon.Forms
                 // A set part stays selectable when the textbook side lacks it, or when the part
                 // also has contents and the contents side lacks it. The && binds tighter than ||,
                 // so the contents test only matters once the textbook already has the part.
-                checkbox.Enabled = (dBTextbook == null ||
-                    !dBTextbook.HavePart.Contains(dividedPart.Key) ||
-                    textbook.ContainsContentPart(dividedPart.Key) && (dBContentsBook == null || !dBContentsBook.HavePart.Contains(dividedPart.Key)));
+                checkbox.Enabled = (dbTextbook == null ||
+                    !dbTextbook.HavePart.Contains(dividedPart.Key) ||
+                    textbook.ContainsContentPart(dividedPart.Key) && (dbContentsBook == null || !dbContentsBook.HavePart.Contains(dividedPart.Key)));
                 checkbox.Checked = (!checkbox.Enabled || _defaultCheck);
                 bookChapters.AddCheckbox(checkbox);
             }
@@ -644,14 +644,14 @@ namespace MagicViewerCommon.Forms
 
             foreach (var book in _textbooks)
             {
-                DBTextbook dBTextbook = _context.DBTextbooksJson.GetInstalledDBTextbook(book.BookId);
+                DBTextbook dbTextbook = _context.DBTextbooksJson.GetInstalledDBTextbook(book.BookId);
 
                 List<string> partList = GetCheckedPartList(book.BookId);
                 if (partList.Count != 0)
                 {
                     // 000パートはチェックマークが表示されずチェック対象とされない
                     // 000パートをdownloadListに再び入れます
-                    if (_context.ProcessType == InstallContext.ProcessTypeEnum.Update || dBTextbook == null || !dBTextbook.HavePart.Contains("000"))
+                    if (_context.ProcessType == InstallContext.ProcessTypeEnum.Update || dbTextbook == null || !dbTextbook.HavePart.Contains("000"))
                     {
                         // Inserting at index 0 keeps "000" ahead of the chosen parts in the list
                         // passed to the installer.
@@ -700,14 +700,14 @@ namespace MagicViewerCommon.Forms
                                 // The installed state is read again from the service instead of
                                 // the context, because the context snapshot was taken before this
                                 // install.
-                                dBTextbook = _textbookService.GetInstalledTextbook(book.BookId);
+                                dbTextbook = _textbookService.GetInstalledTextbook(book.BookId);
 
                                 // ダウンロード完了後のチェックボックスの表示を実情に合わせる
-                                if (dBTextbook != null)
+                                if (dbTextbook != null)
                                 {
                                     foreach (var checkbox in this.GetPartCheckboxes(book.BookId))
                                     {
-                                        checkbox.Checked = dBTextbook.HavePart.Contains(checkbox.Part);
+                                        checkbox.Checked = dbTextbook.HavePart.Contains(checkbox.Part);
                                         // After a refresh, installed parts are locked and any part
                                         // that is still missing can be selected again.
                                         checkbox.Enabled = !checkbox.Checked;
@@ -718,14 +718,14 @@ namespace MagicViewerCommon.Forms
 
                         case "contentsbook":
                             {
-                                DBContentsBook dBContentsBook = _textbookService.GetInstalledContentsBook(book.BookId);
+                                DBContentsBook dbContentsBook = _textbookService.GetInstalledContentsBook(book.BookId);
 
                                 // ダウンロード完了後のチェックボックスの表示を実情に合わせる
-                                if (dBContentsBook != null)
+                                if (dbContentsBook != null)
                                 {
                                     foreach (var checkbox in this.GetPartCheckboxes(book.BookId))
                                     {
-                                        checkbox.Checked = dBContentsBook.HavePart.Contains(checkbox.Part);
+                                        checkbox.Checked = dbContentsBook.HavePart.Contains(checkbox.Part);
                                         checkbox.Enabled = !checkbox.Checked;
                                     }
                                 }
@@ -735,11 +735,11 @@ namespace MagicViewerCommon.Forms
                         case "set":
                         case "otherset":
                             {
-                                dBTextbook = _textbookService.GetInstalledTextbook(book.BookId);
-                                DBContentsBook dBContentsBook = _textbookService.GetInstalledContentsBook(book.BookId);
+                                dbTextbook = _textbookService.GetInstalledTextbook(book.BookId);
+                                DBContentsBook dbContentsBook = _textbookService.GetInstalledContentsBook(book.BookId);
 
                                 // ダウンロード完了後のチェックボックスの表示を実情に合わせる
-                                if (dBTextbook != null && dBContentsBook != null)
+                                if (dbTextbook != null && dbContentsBook != null)
                                 {
                                     foreach (var checkbox in this.GetPartCheckboxes(book.BookId))
                                     {
@@ -747,8 +747,8 @@ namespace MagicViewerCommon.Forms
                                         // has it and, if the part also has contents, the contents
                                         // book has it too. This mirrors the Enabled rule used when
                                         // the checkboxes are built.
-                                        checkbox.Checked = dBTextbook.HavePart.Contains(checkbox.Part) &&
-                                                       ((!book.ContainsContentPart(checkbox.Part) || dBContentsBook.HavePart.Contains(checkbox.Part)));
+                                        checkbox.Checked = dbTextbook.HavePart.Contains(checkbox.Part) &&
+                                                       ((!book.ContainsContentPart(checkbox.Part) || dbContentsBook.HavePart.Contains(checkbox.Part)));
                                         checkbox.Enabled = !checkbox.Checked;
                                     }
                                 }

@@ -77,15 +77,15 @@ namespace MagicViewerCommon.Models
                 return dict;
             }
 
-            int num = 0;
+            int index = 0;
             foreach (var token in tokens)
             {
                 // Checks the runtime type name, so subclasses of JValue such as JRaw fall through
                 // and are dropped.
                 if (token.GetType().Name == "JValue")
                 {
-                    dict.Add(num.ToString(), token.ToString());
-                    num++;
+                    dict.Add(index.ToString(), token.ToString());
+                    index++;
                 }
                 if (token.GetType().Name == "JProperty")
                 {

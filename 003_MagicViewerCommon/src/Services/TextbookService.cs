@@ -352,13 +352,13 @@ namespace MagicViewerCommon.Services
                 if (IsSpecificMathTextbookInstalled(dbTextbook))
                 {
                     var productId = GetSpecificProductIdByMathTextbookId(dbTextbook.BookId);
-                    DBProduct dBProduct = userInfoJson.GetDBProduct(productId);
-                    if (dBProduct != null && dbTextbook != null)
+                    DBProduct dbProduct = userInfoJson.GetDBProduct(productId);
+                    if (dbProduct != null && dbTextbook != null)
                     {
                         //空だったら上書き
                         if (dbTextbook.Exp == "")
                         {
-                            dbTextbook.Exp = dBProduct.Exp;
+                            dbTextbook.Exp = dbProduct.Exp;
                         }
                     }
                 }
@@ -369,13 +369,13 @@ namespace MagicViewerCommon.Services
                 if (IsSpecificMathContentsBookInstalled(dbContentsBook))
                 {
                     var productId = GetSpecificProductIdByMathTextbookId(dbContentsBook.BookId);
-                    DBProduct dBProduct = userInfoJson.GetDBProduct(productId);
-                    if (dBProduct != null && dbContentsBook != null)
+                    DBProduct dbProduct = userInfoJson.GetDBProduct(productId);
+                    if (dbProduct != null && dbContentsBook != null)
                     {
                         //空だったら上書き
                         if (dbContentsBook.Exp == "")
                         {
-                            dbContentsBook.Exp = dBProduct.Exp;
+                            dbContentsBook.Exp = dbProduct.Exp;
                         }
                     }
                 }
@@ -1169,10 +1169,10 @@ namespace MagicViewerCommon.Services
                     }
                 }
                 //ローカルインストールの場合は、installedProductsのexpの値でproduct.jsonのexpを上書きする
-                var dBProduct = userInfoJson.GetDBProduct(productJson.Product.Id);
+                var dbProduct = userInfoJson.GetDBProduct(productJson.Product.Id);
                 // The expiry recorded for the user overrides the one in product.json for local
                 // installs.
-                productJson.Product.Exp = dBProduct.Exp;
+                productJson.Product.Exp = dbProduct.Exp;
 
                 // Unlike the web install, one book that is too new skips the whole package.
                 if (textbookJson.Textbooks.Any((textbook) =>
