@@ -766,7 +766,7 @@ namespace MagicViewerCommon.Services
         /// element proves the server answered, so it counts as connected. Timeouts and other
         /// exceptions give false.
         /// </summary>
-        public bool connectionTestDts(int timeoutMs)
+        public bool ConnectionTestDts(int timeoutMs)
         {
             var request = new HttpRequestMessage();
             // アカウントトークンのパスを利用して接続確認を行い、エラー応答が戻れば接続できていると判断する
@@ -803,7 +803,7 @@ namespace MagicViewerCommon.Services
         /// Downloads the URL fully into a temporary folder to prove it can be fetched, then deletes
         /// the folder on every path.
         /// </summary>
-        public async Task<bool> checkZipDownload(string url)
+        public async Task<bool> CheckZipDownload(string url)
         {
             var tmpPath = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),

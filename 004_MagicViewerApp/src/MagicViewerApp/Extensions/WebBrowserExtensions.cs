@@ -120,7 +120,7 @@ namespace MagicViewerApp.Extensions
 
         public static async void ClearLocalStorage(this WebView2 browser)
         {
-            string script = $"localStorage.clear();";
+            string script = "localStorage.clear();";
             await browser.CoreWebView2.ExecuteScriptAsync(script);
         }
     }

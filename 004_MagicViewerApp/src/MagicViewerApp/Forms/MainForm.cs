@@ -428,9 +428,9 @@ namespace MagicViewerApp.Forms
             {
                 // 全 WebView2 を Dispose して CoreWebView2 の終了を待つ
                 // WebView2 可能プロセスが残存して exe が起動できなくなる事象の対策
-                foreach (TabPageEx dcef in TabBrowser.TabPages)
+                foreach (TabPageEx tabPage in TabBrowser.TabPages)
                 {
-                    var webView = dcef.GetBrowser();
+                    var webView = tabPage.GetBrowser();
                     try
                     {
                         webView?.Dispose();
@@ -527,12 +527,12 @@ namespace MagicViewerApp.Forms
                         TabPageEx tab = null;
                         // The tab is found by matching its CoreWebView2, because the event sender
                         // is the core object, not the WebView2 control.
-                        foreach (TabPageEx dc in TabBrowser.TabPages)
+                        foreach (TabPageEx tabPage in TabBrowser.TabPages)
                         {
-                            WebView2 browser = dc.GetBrowser();
+                            WebView2 browser = tabPage.GetBrowser();
                             if (browser != null && webView == browser.CoreWebView2)
                             {
-                                tab = dc;
+                                tab = tabPage;
                                 break;
                             }
                         }
@@ -817,12 +817,12 @@ namespace MagicViewerApp.Forms
             var webView = sender as CoreWebView2;
             TabPageEx tab = null;
             // そのWebView上のタブ検索
-            foreach (TabPageEx dc in TabBrowser.TabPages)
+            foreach (TabPageEx tabPage in TabBrowser.TabPages)
             {
-                WebView2 browser = dc.GetBrowser();
+                WebView2 browser = tabPage.GetBrowser();
                 if (browser != null && webView == browser.CoreWebView2)
                 {
-                    tab = dc;
+                    tab = tabPage;
                     break;
                 }
             }
@@ -923,10 +923,10 @@ namespace MagicViewerApp.Forms
 
         private void CoreWebView2_DownloadStarting(object sender, CoreWebView2DownloadStartingEventArgs e)
         {
-            var downloadNow = e.DownloadOperation;
+            var downloadOperation = e.DownloadOperation;
 
             //WebResourceはWebView2に任せる
-            var extension = Path.GetExtension(downloadNow.ResultFilePath);
+            var extension = Path.GetExtension(downloadOperation.ResultFilePath);
             // Extensions in WebResourceFileExtensions are cancelled and skip the progress dialog.
             if (Config.WebResourceFileExtensions.Contains(extension?.ToLower()))
             {
@@ -936,9 +936,9 @@ namespace MagicViewerApp.Forms
             }
 
             //ファイル名取得
-            var fileName = Path.GetFileName(downloadNow.ResultFilePath);
+            var fileName = Path.GetFileName(downloadOperation.ResultFilePath);
             //強制で名前を指定している場合に取得できるため
-            var match = Regex.Match(downloadNow.ContentDisposition, @"attachment; filename=""([^""]+)""");
+            var match = Regex.Match(downloadOperation.ContentDisposition, @"attachment; filename=""([^""]+)""");
             if (match.Success)
             {
                 fileName = Path.GetFileName(match.Groups[1].Value);
@@ -949,13 +949,13 @@ namespace MagicViewerApp.Forms
             var form = new ProgressForm("ファイル保存中 ...");
 
             //EventHandler実践
-            downloadNow.BytesReceivedChanged += (EventHandler<object>)((downloadSender, args) =>
-                DownloadOperation_BytesReceivedChanged(downloadSender, fileName, form));
-            downloadNow.StateChanged += (EventHandler<object>)((downloadSender, args) =>
+            downloadOperation.BytesReceivedChanged += (downloadSender, args) =>
+                DownloadOperation_BytesReceivedChanged(downloadSender, fileName, form);
+            downloadOperation.StateChanged += (downloadSender, args) =>
             {
                 var op = downloadSender as CoreWebView2DownloadOperation;
                 ProcessDownloaded(form, op, fileName);
-            });
+            };
             this.InvokeIfRequired(() =>
             {
                 string savePath;
@@ -1292,7 +1292,7 @@ namespace MagicViewerApp.Forms
         }
 
         /// <summary>
-        /// Creates the web 2 asynchronous.
+        /// Creates the WebView2 asynchronously.
         /// </summary>
         /// <returns></returns>
         private async Task<WebView2> CreateWebView2Async(string url)

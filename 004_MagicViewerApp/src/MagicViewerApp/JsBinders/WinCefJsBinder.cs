@@ -159,7 +159,7 @@ namespace MagicViewerApp.JsBinders
             _form.InvokeIfRequired(() =>
             {
                 var tab = this._form.SelectedTab;
-                jsonString = getTabInfoJson(tab).ToString();
+                jsonString = GetTabInfoJson(tab).ToString();
             });
             return jsonString;
         }
@@ -171,23 +171,23 @@ namespace MagicViewerApp.JsBinders
                 JObject json = new JObject();
                 var mainTabs = this._form.TabPages.Where(tab => tab.TabType == PrivoroViewerTabType.TAB_TEXTBOOK);
                 var subTabs = this._form.TabPages.Where(tab => tab.TabType == PrivoroViewerTabType.TAB_SUBTAB);
-                json["mainTab"] = new JArray(mainTabs.Select(tab => getTabInfoJson(tab)).ToList<JObject>());
-                json["subTab"] = new JArray(subTabs.Select(tab => getTabInfoJson(tab)).ToList<JObject>());
+                json["mainTab"] = new JArray(mainTabs.Select(tab => GetTabInfoJson(tab)).ToList<JObject>());
+                json["subTab"] = new JArray(subTabs.Select(tab => GetTabInfoJson(tab)).ToList<JObject>());
                 jsonString = json.ToString();
             });
             return jsonString;
         }
-        private JObject getTabInfoJson(TabPageEx tab)
+        private JObject GetTabInfoJson(TabPageEx tab)
         {
             JObject json = new JObject();
-            var _optionString = tab.TabInfo.Option;
+            var optionString = tab.TabInfo.Option;
             try
             {
-                json["option"] = JObject.Parse(_optionString);
+                json["option"] = JObject.Parse(optionString);
             }
             catch (Exception)
             {
-                json["option"] = _optionString;
+                json["option"] = optionString;
             }
             json["type"] = tab.TabType.GetName();
             json["tabName"] = tab.TabInfo.TabName;
@@ -379,7 +379,7 @@ namespace MagicViewerApp.JsBinders
                 }
             });
         }
-        bool checkBooksIni(string bookIniFilePath, bool showMessage = true)
+        bool CheckBooksIni(string bookIniFilePath, bool showMessage = true)
         {
             if (!File.Exists(bookIniFilePath))
             {
@@ -404,7 +404,7 @@ namespace MagicViewerApp.JsBinders
             List<string> productList = new List<string>();
             foreach (var book in books)
             {
-                string bookSDBFilePath = Path.Combine(new FileInfo(bookIniFilePath).Directory.FullName, book.Key + ".sdb");
+                string bookSDBFilePath = Path.Combine(new FileInfo(bookIniFilePath).Directory.FullName, book.Key + "." + Config.TextbookFileExtension);
                 if (!new FileInfo(bookSDBFilePath).Directory.Exists)
                 {
                     if (showMessage)
@@ -438,7 +438,7 @@ namespace MagicViewerApp.JsBinders
             }
             return true;
         }
-        List<string> getBookIniFromDVDDrive(Form form)
+        List<string> GetBookIniFromDVDDrive(Form form)
         {
             List<String> iniFiles = new List<string>();
 
@@ -455,7 +455,7 @@ namespace MagicViewerApp.JsBinders
                             if (files != null && files.Any())
                             {
                                 var path = files.First().FullName;
-                                if (checkBooksIni(path, false))
+                                if (CheckBooksIni(path, false))
                                 {
                                     iniFiles.Add(path);
                                 }
@@ -478,15 +478,15 @@ namespace MagicViewerApp.JsBinders
                 {
                     string bookIniFilePath = null;
 
-                    var dvdDrives = getBookIniFromDVDDrive(_form);
-                    if (dvdDrives.Count == 1)
+                    var dvdBookIniFiles = GetBookIniFromDVDDrive(_form);
+                    if (dvdBookIniFiles.Count == 1)
                     {
-                        bookIniFilePath = dvdDrives[0];
+                        bookIniFilePath = dvdBookIniFiles[0];
                     }
 
                     if (bookIniFilePath == null)
                     {
-                        if (dvdDrives.Count > 1)
+                        if (dvdBookIniFiles.Count > 1)
                         {
                             Utils.ShowInfoMessage("複数のインストール用ディスクが見つかりました。\n追加したい教材のディスク内の教材管理ファイル（books.ini）を選択してください。");
                         }
@@ -503,7 +503,7 @@ namespace MagicViewerApp.JsBinders
                             return;
                         }
 
-                        if (!checkBooksIni(bookIniFilePath))
+                        if (!CheckBooksIni(bookIniFilePath))
                         {
                             return;
                         }
@@ -518,8 +518,8 @@ namespace MagicViewerApp.JsBinders
                         return;
                     }
 
-                    var _folderPath = Path.GetDirectoryName(bookIniFilePath);
-                    string productJsonPath = Path.Combine(_folderPath, "books", "product.json");
+                    var folderPath = Path.GetDirectoryName(bookIniFilePath);
+                    string productJsonPath = Path.Combine(folderPath, "books", "product.json");
                     ProductJson productJson = this._textbookService.LoadProductJson(productJsonPath);
                     UserInfoJson userInfoJson = new UserService().LoadUserInfoJson();
                     if (!userInfoJson.HasInstallPriviledge(productJson))
@@ -548,14 +548,14 @@ namespace MagicViewerApp.JsBinders
 
                     installBookList.Reverse();
                     //////////////////////インストール処理
-                    int no = 0;
+                    int index = 0;
                     this._textbookService.isHiddenInstall = true;
                     foreach (var section in installBookList)
                     {
-                        no++;
-                        var bookPath = Path.Combine(_folderPath, section.Key + "." + Config.TextbookFileExtension);
+                        index++;
+                        var bookPath = Path.Combine(folderPath, section.Key + "." + Config.TextbookFileExtension);
                         var user = _userService.GetSelectedUser();
-                        var result = this._textbookService.InstallLocalTextbook(user, bookPath, no, installBookList.Count);
+                        var result = this._textbookService.InstallLocalTextbook(user, bookPath, index, installBookList.Count);
                         if (result == MagicViewerCommon.Enum.InstallResult.Cancel || result == MagicViewerCommon.Enum.InstallResult.Error)
                         {
                             break;
@@ -973,7 +973,7 @@ namespace MagicViewerApp.JsBinders
             string folder = Config.GetEditBookPath(tabId);
             if (!string.IsNullOrEmpty(b64data))
             {
-                return this.importOriginalBookStdbSearch(b64data);
+                return this.ImportOriginalBookStdbSearch(b64data);
             }
             JObject obj = new JObject();
             obj["error"] = false;
@@ -1058,7 +1058,7 @@ namespace MagicViewerApp.JsBinders
 
             return obj.ToString();
         }
-        string importOriginalBookStdbSearch(string b64data)
+        string ImportOriginalBookStdbSearch(string b64data)
         {
             string folder = Config.GetEditBookPath(_form.SelectedTab.Tag as string);
             JObject obj = new JObject();
@@ -1329,10 +1329,10 @@ namespace MagicViewerApp.JsBinders
 
                 string[] paths = new string[] { Config.ExercisePath, id, Config.ExerciseCommonJsonFileName };
 
-                var oldDataPath = Path.Combine(paths.ToArray());
+                var oldDataPath = Path.Combine(paths);
                 if (File.Exists(oldDataPath))
                 {
-                    var oldData = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(oldDataPath));
+                    var oldData = JObject.Parse(File.ReadAllText(oldDataPath));
                     long newVer = data["ver"]?.Value<long>() ?? 0;
                     long oldVer = oldData["ver"]?.Value<long>() ?? 0;
                     if (newVer > oldVer)
@@ -1355,14 +1355,12 @@ namespace MagicViewerApp.JsBinders
             catch (Exception)
             {
             }
-            return;
         }
         public string getExportData()
         {
             var dbsinfos = new Dictionary<string, Object>();
             var dbsdatas = new Dictionary<string, Object>();
 
-            var _userService = new UserService();
             var userInfo = _userService.LoadUserInfoJson();
 
             foreach (var user in userInfo.Users)
@@ -1516,7 +1514,6 @@ namespace MagicViewerApp.JsBinders
         }
         public void deleteAllUserData()
         {
-            var _userService = new UserService();
             var userInfo = _userService.LoadUserInfoJson();
             foreach (var user in userInfo.Users)
             {
@@ -1545,11 +1542,11 @@ namespace MagicViewerApp.JsBinders
         }
         public bool connectionTestDtsApi(int timeoutMs)
         {
-            return ApiClientService.Instance.connectionTestDts(timeoutMs);
+            return ApiClientService.Instance.ConnectionTestDts(timeoutMs);
         }
         public bool checkZipDownload(string url)
         {
-            return ApiClientService.Instance.checkZipDownload(url).GetAwaiter().GetResult();
+            return ApiClientService.Instance.CheckZipDownload(url).GetAwaiter().GetResult();
         }
 
         public void updateBookCooperation(string renkeiId)
