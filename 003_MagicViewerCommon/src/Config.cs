@@ -224,11 +224,8 @@ namespace MagicViewerCommon
         {
             get
             {
-                // With a single element this returns AppBooksPath unchanged. WebView2 user data
-                // therefore shares the books folder.
-                return Path.Combine(new String[] {
-                    AppBooksPath,
-                });
+                // WebView2 user data shares the books folder.
+                return AppBooksPath;
             }
         }
 
@@ -481,9 +478,8 @@ namespace MagicViewerCommon
         {
             get
             {
-               // Built from AppDataPath and "books". This is the same folder as AppBooksPath, so
-               // it also follows the install type.
-               return Path.Combine(AppDataPath, "books", "renkei");
+               // Under AppBooksPath, so it also follows the install type.
+               return Path.Combine(AppBooksPath, "renkei");
             }
         }
 

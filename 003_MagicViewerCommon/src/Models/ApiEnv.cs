@@ -28,14 +28,14 @@ namespace MagicViewerCommon.Models
         /// </summary>
         public abstract string SecretKey { get; }
 
-        private static string E(string value)
+        private static string Escape(string value)
         {
             return Uri.EscapeDataString(value ?? "");
         }
 
         private string Account(string accountId)
         {
-            return ApiBaseUrl + "/accounts/" + E(accountId);
+            return ApiBaseUrl + "/accounts/" + Escape(accountId);
         }
 
         public string GetAccountTokenEndPoint(string accountId)
@@ -45,12 +45,12 @@ namespace MagicViewerCommon.Models
 
         public string GetAccountInfoEndPoint(string accountId, string token)
         {
-            return Account(accountId) + "?token=" + E(token);
+            return Account(accountId) + "?token=" + Escape(token);
         }
 
         public string GetProductListEndPoint(string accountId, string token)
         {
-            return Account(accountId) + "/products?token=" + E(token);
+            return Account(accountId) + "/products?token=" + Escape(token);
         }
 
         public string GetAccountBookChaptersEndPoint(string accountId)
@@ -60,7 +60,7 @@ namespace MagicViewerCommon.Models
 
         public string GetAccountBookDownloadEndPoint(string accountId, string productId, string bookId)
         {
-            return Account(accountId) + "/products/" + E(productId) + "/books/" + E(bookId) + "/download";
+            return Account(accountId) + "/products/" + Escape(productId) + "/books/" + Escape(bookId) + "/download";
         }
 
         public string GetBookTokenEndPoint()
@@ -70,17 +70,17 @@ namespace MagicViewerCommon.Models
 
         public string GetBookInfoEndPoint(string bookId)
         {
-            return ApiBaseUrl + "/books/" + E(bookId);
+            return ApiBaseUrl + "/books/" + Escape(bookId);
         }
 
         public string GetBooksInfoEndPoint(string[] bookIds)
         {
-            return ApiBaseUrl + "/books?ids=" + string.Join(",", bookIds.Select(E));
+            return ApiBaseUrl + "/books?ids=" + string.Join(",", bookIds.Select(Escape));
         }
 
         public string GetBookUpdateEndPoint(string bookId)
         {
-            return ApiBaseUrl + "/books/" + E(bookId) + "/update";
+            return ApiBaseUrl + "/books/" + Escape(bookId) + "/update";
         }
 
         public string GetRenkeiJsonEndPoint(string renkeiId)
@@ -90,12 +90,12 @@ namespace MagicViewerCommon.Models
 
         public string GetRenkeiFileEndPoint(string renkeiId, string fileName)
         {
-            return ApiBaseUrl + "/renkei/" + E(renkeiId) + "/" + E(fileName);
+            return ApiBaseUrl + "/renkei/" + Escape(renkeiId) + "/" + Escape(fileName);
         }
 
         public string GetExerciseCommonEndPoint(string exerciseId)
         {
-            return ApiBaseUrl + "/exercise/" + E(exerciseId) + "/" + Config.ExerciseCommonJsonFileName;
+            return ApiBaseUrl + "/exercise/" + Escape(exerciseId) + "/" + Config.ExerciseCommonJsonFileName;
         }
 
         public string GetStdbTokenEndPoint()
