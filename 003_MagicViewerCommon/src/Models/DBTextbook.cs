@@ -90,7 +90,7 @@ namespace MagicViewerCommon.Models
 
             // Parts missing from DividedVer are skipped, but a part present in DividedVer and
             // absent from DividedLatestVer throws KeyNotFoundException.
-            int updateNoList = partList.Where(part =>
+            int updatedPartCount = partList.Where(part =>
              {
                  if (DividedVer.ContainsKey(part))
                  {
@@ -104,7 +104,7 @@ namespace MagicViewerCommon.Models
                  }
              }).Count();
 
-            return updateNoList > 0;
+            return updatedPartCount > 0;
         }
 
 
@@ -146,9 +146,9 @@ namespace MagicViewerCommon.Models
                     // treated as needing an update.
                     if (textbook.DividedLatestVer.ContainsKey(current.Key))
                     {
-                        var v1 = new Version(current.Value);
-                        var v2 = new Version(textbook.DividedLatestVer[current.Key]);
-                        return v1 < v2; // current.valueが古い
+                        var installedVersion = new Version(current.Value);
+                        var latestVersion = new Version(textbook.DividedLatestVer[current.Key]);
+                        return installedVersion < latestVersion; // current.valueが古い
                     }
                     else
                     {
